@@ -1,0 +1,23 @@
+using Forge.Domain;
+
+namespace Forge.OrganizationRegistry.Abstractions;
+
+public interface IOrganizationRegistry
+{
+    Task<IReadOnlyList<Organization>> GetOrganizationsAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// The return type is not nullable, so callers get an Organization rather than null.
+    /// </summary>
+    Task<Organization> GetOrganizationAsync(
+        Guid organizationId,
+        CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Takes the whole Organization record rather than separate fields, and no separate create
+    /// method is declared, so callers always pass a complete organization.
+    /// </summary>
+    Task UpsertOrganizationAsync(
+        Organization organization,
+        CancellationToken cancellationToken = default);
+}

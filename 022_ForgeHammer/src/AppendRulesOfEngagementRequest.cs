@@ -1,0 +1,9 @@
+namespace Forge.Hammer;
+
+/// <summary>
+/// Request contract for appending a rules-of-engagement revision through a longshoreman.
+/// </summary>
+/// <param name="Format">Document format, such as markdown or plain text.</param>
+/// <param name="Content">Replacement document content.</param>
+/// <param name="CreatedBy">Human or agent using Hammer.</param>
+public sealed record AppendRulesOfEngagementRequest(string Format, string Content, string CreatedBy);

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Forge.Spark.Setup;
+
+public partial class App : Application
+{
+}
