@@ -145,7 +145,7 @@ public sealed class EngineerPackageService : IEngineerPackageService
         var discovery = await ReadJsonAsync<Forge.EngineerRegistry.Abstractions.WorkspaceDiscoverySnapshot>(archive, "workspace/discovery.json", cancellationToken).ConfigureAwait(false);
         // The rules of engagement are re-entered as fresh input, and provenance is recorded as the
         // package id rather than the original requester.
-        return new EngineerOnboardingRequest(organization, engineer, new RulesOfEngagementInput(roe.Format, roe.Content, "Imported engineer package"), interview.Answers, discovery, RequestedBy: $"package:{manifest.PackageId}", CompletedAt: DateTimeOffset.UtcNow);
+        return new EngineerOnboardingRequest(organization, engineer, new RulesOfEngagementInput(roe.Format, roe.Content, "Imported engineer package"), interview.Answers, discovery, RequestedBy: $"package:{manifest.PackageId}", RequestedAt: DateTimeOffset.UtcNow);
     }
 
     private static async Task<T> ReadJsonAsync<T>(ZipArchive archive, string path, CancellationToken cancellationToken)

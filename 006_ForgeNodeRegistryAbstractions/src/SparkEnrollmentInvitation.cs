@@ -11,4 +11,4 @@ public sealed record SparkEnrollmentInvitation(
     string CreatedBy,
     DateTimeOffset CreatedAt,
     DateTimeOffset ExpiresAt,
-    DateTimeOffset? UsedAt);
+    DateTimeOffset? UsedAt = null);

@@ -8,4 +8,5 @@ public enum SparkEnrollmentState
     Pending,
     Approved,
     Revoked,
+    Enrolled = Approved,
 }

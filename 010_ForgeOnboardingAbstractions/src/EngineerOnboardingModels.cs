@@ -5,14 +5,15 @@ namespace Forge.Onboarding.Abstractions;
 
 /// <summary>
 /// Everything needed to onboard one engineer into one organization, with RequestedBy and
-/// RequestedAt recording who asked and when.
+/// RequestedAt recording who asked and when. Without a Discovery, onboarding asks the discovery
+/// provider for one.
 /// </summary>
 public sealed record EngineerOnboardingRequest(
     Organization Organization,
     EngineerProfile Engineer,
     RulesOfEngagementInput RulesOfEngagement,
     IReadOnlyList<KnowledgeAnswer> InterviewAnswers,
-    WorkspaceDiscoverySnapshot Discovery,
+    WorkspaceDiscoverySnapshot? Discovery,
     string RequestedBy,
     DateTimeOffset RequestedAt);
 

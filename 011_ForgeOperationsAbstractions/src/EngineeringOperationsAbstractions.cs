@@ -2,9 +2,6 @@ using Forge.AI.Abstractions;
 
 namespace Forge.Operations.Abstractions;
 
-/// <summary>Shared engineering record.</summary>
-public sealed record EngineerTimelineEntry(string Text, DateTimeOffset At);
-
 /// <summary>
 /// Extends the full operations service. Both extra calls carry the running conversation, one for a
 /// new directive and one for execution results returned to the engineer.
@@ -38,10 +35,9 @@ public interface IEngineerKernel : IEngineeringOperationsService
 public interface IOperationalMemoryStore
 {
     /// <summary>
-    /// Declared non-nullable, unlike the lookups in IMissionStore, so callers do not null-check the
-    /// result.
+    /// Null until a first snapshot has been saved for the engineer.
     /// </summary>
-    Task<OperationalMemorySnapshot> GetCurrentAsync(Guid engineerId, CancellationToken cancellationToken = default);
+    Task<OperationalMemorySnapshot?> GetCurrentAsync(Guid engineerId, CancellationToken cancellationToken = default);
     /// <summary>
     /// Returns at most limit snapshots, 100 unless given.
     /// </summary>
@@ -76,7 +72,7 @@ public interface IWorkingMemoryBuilder
 /// </summary>
 public interface IWorkingSessionStore
 {
-    Task<EngineerWorkingSession> GetSessionAsync(Guid engineerId, CancellationToken cancellationToken = default);
+    Task<EngineerWorkingSession?> GetSessionAsync(Guid engineerId, CancellationToken cancellationToken = default);
     Task SaveSessionAsync(EngineerWorkingSession session, CancellationToken cancellationToken = default);
 }
 
@@ -307,7 +303,7 @@ public interface IOperationalIntelligenceStore
         CancellationToken cancellationToken = default);
 }
 
-public enum CustomerStatus { Active, Inactive }
+public enum CustomerStatus { Active, Inactive, Prospect }
 
 /// <summary>
 /// Customers, projects and sessions are upserted. Reviews and billing are append-only, with

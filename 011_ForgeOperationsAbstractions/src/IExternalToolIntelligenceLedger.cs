@@ -24,3 +24,6 @@ public interface IExternalToolIntelligenceLedger
     /// <summary>Operational accepting corpus: current authority facts, not unresolved observations.</summary>
     Task<IReadOnlyList<VerifiedIntelligenceFact>> RetrieveForPromptAsync(Guid engineerId, CancellationToken cancellationToken = default);
 }
+
+/// <summary>An observation recorded through the compatibility ledger, before any promotion.</summary>
+public sealed record ExternalToolObservation(Guid ObservationId, Guid OrganizationId, Guid EngineerId, string HumanCaptureText, Guid SourceEventId, string? ProvenanceReference, string Confidence, DateTimeOffset RecordedAt);

@@ -28,6 +28,6 @@ public static class MissionAuthority
     };
     public static bool IsActiveAssignment(EngineerMission mission) =>
         !IsCharter(mission) && mission.Kind is "assignment" or null && mission.State is
-        MissionState.Created or MissionState.Active or MissionState.Blocked or
-        MissionState.ReviewRequested or MissionState.RevisionRequired;
+        MissionState.Queued or MissionState.Planned or MissionState.InProgress or
+        MissionState.Blocked or MissionState.InReview;
 }

@@ -14,6 +14,8 @@ namespace Forge.Operations.Abstractions
         Repository = 4,
         Validation = 5,
         Deployment = 6,
-        Risk = 7
+        Risk = 7,
+        Interview = 8,
+        Requirement = 9
     }
 }

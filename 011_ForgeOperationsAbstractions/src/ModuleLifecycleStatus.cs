@@ -8,6 +8,7 @@ namespace Forge.Operations.Abstractions
         Planned = 0,
         Active = 1,
         Paused = 2,
-        Retired = 3
+        Retired = 3,
+        Draft = Planned
     }
 }

@@ -13,6 +13,10 @@ namespace Forge.Operations.Abstractions
         ReadyForDirectorApproval = 4,
         ProductionApproved = 5,
         Deployed = 6,
-        ProductionVerified = 7
+        ProductionVerified = 7,
+        ConditionallyApproved = 8,
+        InReview = ReadyForPlatformReview,
+        PlatformRejected = ChangesRequired,
+        Approved = ProductionApproved
     }
 }

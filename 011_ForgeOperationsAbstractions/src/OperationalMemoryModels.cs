@@ -6,16 +6,29 @@ using System.Text.RegularExpressions;
 
 namespace Forge.Operations.Abstractions;
 
-public enum MissionPriority { Critical, High, Normal, Low }
-public enum MissionState { Assigned, Acknowledged, InProgress, WaitingOnAlviria, ReviewReady, Completed, Archived }
-public enum EngineerUpdateKind { Progress, ClarifyingQuestion }
-public enum EngineeringSessionStatus { Active, Completed, Abandoned }
+public enum MissionPriority { Critical, High, Normal, Low, Standard = Normal }
+public enum MissionState
+{
+    Queued, Planned, InProgress, Blocked, InReview, Done, Cancelled,
+    Assigned = Queued, Created = Queued, Acknowledged = Planned, Accepted = Planned, PacketAssigned = Planned, Planning = Planned,
+    Active = InProgress, MissionActive = InProgress, Executing = InProgress,
+    WaitingOnAlviria = Blocked, WaitingOnDirector = Blocked,
+    ReviewReady = InReview, ReadyForReview = InReview, ReviewRequested = InReview, Review = InReview, Verifying = InReview,
+    Completed = Done, Archived = Cancelled
+}
+public enum EngineerUpdateKind { Progress, Blocker, ProgressReport = Progress, ClarifyingQuestion = Blocker, Question = Blocker }
+public enum EngineeringSessionStatus { Active, Completed, Abandoned, Open = Active, Cancelled = Abandoned }
 public enum EngineeringFactType
 {
-    MissionAssigned, MissionAccepted, MissionStarted, MissionWaiting, MissionReviewReady,
-    MissionRedirected, MissionCompleted, ReviewApproved, ReviewRejected, KnowledgeUpdated,
-    EngineeringDecision, DirectiveRecorded, ProgressReported, ClarificationRequested,
-    TimelineUpdated, ProjectMemoryRebuilt
+    MissionCreated, MissionPlanned, MissionStarted, Block, ReviewRequest,
+    MissionRedirected, Completion, Approval, ReviewRejected, Knowledge,
+    Decision, DirectiveRecorded, Progress, ClarificationRequested,
+    TimelineUpdated, ProjectMemoryRebuilt,
+    Convention, Failure, Lesson, Recommendation, Resolution, LegacyAuthorityRestriction,
+    Dependency, ReviewOutcome, MissionStateChange,
+    MissionAssigned = MissionCreated, MissionAccepted = MissionPlanned, MissionWaiting = Block, MissionReviewReady = ReviewRequest,
+    MissionCompleted = Completion, ReviewApproved = Approval, KnowledgeUpdated = Knowledge, VerifiedKnowledge = Knowledge,
+    EngineeringDecision = Decision, ProgressReported = Progress
 }
 public enum EngineeringAttachmentClassification { Internal, Confidential, CustomerData, Public }
 /// <summary>
@@ -60,47 +73,5 @@ public static class RestrictionApplicabilityPolicy
         };
     }
 }
-public sealed record CustomerAccount(Guid CustomerId, Guid OrganizationId, string Name, CustomerStatus Status, string Notes);
-public sealed record EngineeringProject(Guid ProjectId, Guid OrganizationId, Guid CustomerId, string Name, string Summary, string Owner, bool Active);
-public sealed record EngineeringSessionRecord(Guid SessionId, Guid OrganizationId, Guid EngineerId, EngineeringSessionStatus Status, DateTimeOffset StartedAt, DateTimeOffset EndedAt, Guid? MissionId, string Summary);
-public sealed record MissionReview(Guid ReviewId, Guid MissionId, ReviewDisposition Disposition, string Feedback, DateTimeOffset ReviewedAt);
-/// <summary>
-/// With the optional arguments left out, a fact is a canonical current restriction with an
-/// "unrecorded" verifier.
-/// </summary>
-public sealed record VerifiedIntelligenceFact(
-    Guid FactId, Guid OrganizationId, Guid EngineerId, IntelligenceCategory Category, string Title,
-    string Evidence, Guid SourceEventId, string Confidence, DateTimeOffset LearnedAt,
-    string Provenance, string Scope, Guid? ProjectId = null, Guid? ModuleId = null, DateTimeOffset? VerifiedAt = null,
-    string Verifier = "unrecorded", string Authority = "canonical-restriction-source",
-    string Applicability = "current-restriction", DateTimeOffset? ExpiresOrSupersededAt = null,
-    Guid? SupersededByFactId = null, string MemoryClassification = "current-restriction");
-public sealed record BillingRecord(Guid BillingId, Guid OrganizationId, Guid CustomerId, string Period, decimal Amount, string Status, string Notes);
-public sealed record OperationalMemorySnapshot(
-    Guid SnapshotId,
-    Guid OrganizationId,
-    Guid EngineerId,
-    DateTimeOffset BuiltAt,
-    IReadOnlyList<EngineeringMissionReminder> CurrentMissions,
-    IReadOnlyList<EngineeringJournalEntry> RecentEvents,
-    IReadOnlyList<string> OpenQuestions,
-    IReadOnlyList<string> PendingDecisions,
-    IReadOnlyList<string> KnowledgeSummary);
-public sealed record EngineerWorkingSession(
-    Guid SessionId,
-    Guid OrganizationId,
-    Guid EngineerId,
-    DateTimeOffset StartedAt,
-    DateTimeOffset EndedAt,
-    IReadOnlyList<string> SessionDecisions,
-    IReadOnlyList<string> OpenQuestions,
-    string SessionSummary,
-    WorkingSessionState State);
-public sealed record DailyBriefing(
-    Guid OrganizationId,
-    Guid EngineerId,
-    string EngineerDisplayName,
-    DateTimeOffset AsOf,
-    IReadOnlyList<EngineerMission> ActiveMissions,
-    IReadOnlyList<EngineeringMissionReminder> Reminders,
-    string Summary);
+public sealed record EngineeringProject(Guid ProjectId, Guid OrganizationId, Guid? CustomerId, string Name, string Description, ProjectBillingModel BillingModel, decimal HourlyRate, decimal FixedFee, string Currency, bool Active, DateTimeOffset CreatedAt, DateTimeOffset UpdatedAt, string? DevelopmentUrl = null, string? ProductionUrl = null);
+public sealed record EngineeringSessionRecord(Guid SessionId, Guid OrganizationId, Guid EngineerId, Guid CheckoutId, Guid EngineeringDirectorId, Guid ClientId, Guid? CustomerId, Guid? ProjectId, EngineeringSessionStatus Status, DateTimeOffset StartedAt, DateTimeOffset? EndedAt, int HumanMinutes, int AiInputTokens, int AiOutputTokens, decimal AiCost, bool Billable, string? Notes = null);

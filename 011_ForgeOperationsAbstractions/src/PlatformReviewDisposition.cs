@@ -7,6 +7,8 @@ namespace Forge.Operations.Abstractions
     {
         Approved = 0,
         ChangesRequired = 1,
-        Rejected = 2
+        Rejected = 2,
+        ApprovedWithConditions = 3,
+        ChangesRequested = ChangesRequired
     }
 }

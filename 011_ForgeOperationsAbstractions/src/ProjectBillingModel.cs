@@ -8,6 +8,9 @@ namespace Forge.Operations.Abstractions
         Internal = 0,
         TimeAndMaterials = 1,
         FixedFee = 2,
-        NonBillable = 3
+        NonBillable = 3,
+        Unspecified = 4,
+        InternalOnly = Internal,
+        HumanAndAiAtInvoice = TimeAndMaterials
     }
 }

@@ -6,7 +6,9 @@ namespace Forge.Operations.Abstractions
     public enum ReasoningSpeaker
     {
         EngineeringDirector = 0,
-        Engineer = 1,
-        System = 2
+        EngineerAi = 1,
+        System = 2,
+        VerifiedSpark = 3,
+        Engineer = EngineerAi
     }
 }

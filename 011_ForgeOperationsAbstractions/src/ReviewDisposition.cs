@@ -5,9 +5,15 @@ namespace Forge.Operations.Abstractions
     /// </summary>
     public enum ReviewDisposition
     {
-        Approve = 0,
-        Reject = 1,
-        Redirect = 2,
-        RequestChanges = 3
+        Accepted = 0,
+        Rejected = 1,
+        RedirectionRequired = 2,
+        ChangesRequested = 3,
+        Approve = Accepted,
+        Approved = Accepted,
+        Reject = Rejected,
+        Redirect = RedirectionRequired,
+        Redirected = RedirectionRequired,
+        RequestChanges = ChangesRequested
     }
 }

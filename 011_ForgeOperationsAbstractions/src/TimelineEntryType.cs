@@ -7,12 +7,19 @@ namespace Forge.Operations.Abstractions
     {
         Directive = 0,
         EngineerResponse = 1,
-        EngineeringDecision = 2,
-        CompletedMission = 3,
+        Decision = 2,
+        Deployment = 3,
         JournalEntry = 4,
         RulesOfEngagementRevision = 5,
         KnowledgeUpdate = 6,
-        MissionStateChanged = 7,
-        Review = 8
+        MissionChange = 7,
+        Review = 8,
+        Activation = 9,
+        Milestone = 10,
+        Progress = 11,
+        Note = 12,
+        EngineeringDecision = Decision,
+        CompletedMission = Deployment,
+        MissionStateChanged = MissionChange
     }
 }

@@ -11,6 +11,9 @@ namespace Forge.Operations.Abstractions
         Blocked = 3,
         ReviewReady = 4,
         Completed = 5,
-        Archived = 6
+        Archived = 6,
+        Open = Proposed,
+        Draft = Proposed,
+        NeedsReview = ReviewReady
     }
 }

@@ -12,6 +12,8 @@ namespace Forge.Operations.Abstractions
         Note = 4,
         Risk = 5,
         Deliverable = 6,
-        DailyReport = 7
+        DailyReport = 7,
+        Requirement = 8,
+        Section = Phase
     }
 }

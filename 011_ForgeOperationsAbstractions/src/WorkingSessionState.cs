@@ -1,7 +1,7 @@
 namespace Forge.Operations.Abstractions
 {
     /// <summary>
-    /// Inactive is zero, so a new session defaults to it; Completed is highest.
+    /// Inactive is zero, so a new session defaults to it.
     /// </summary>
     public enum WorkingSessionState
     {
@@ -14,6 +14,10 @@ namespace Forge.Operations.Abstractions
         Waiting = 6,
         Testing = 7,
         Deploying = 8,
-        Completed = 9
+        Completed = 9,
+        Active = 10,
+        Offline = 11,
+        NoMission = Inactive,
+        SessionEnded = Completed
     }
 }

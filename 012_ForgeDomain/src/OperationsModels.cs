@@ -8,8 +8,8 @@ public sealed record Organization(
     string Name,
     string ShortName,
     string Accent,
-    string LogoPath,
-    int EngineerCount);
+    string LogoPath = "",
+    int EngineerCount = 0);
 
 public sealed record EngineerStatus(
     Guid EngineerId,

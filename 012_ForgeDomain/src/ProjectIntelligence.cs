@@ -13,7 +13,9 @@ public enum EngineerOperationalStatus
     Healthy = 1,
     Blocked = 2,
     Degraded = 3,
-    Offline = 4
+    Offline = 4,
+    Active = Healthy,
+    Online = Healthy
 }
 
 /// <summary>
@@ -27,7 +29,8 @@ public enum IntelligenceSeverity
     /// </summary>
     Information = 0,
     Attention = 1,
-    Critical = 2
+    Critical = 2,
+    Warning = Attention
 }
 
 /// <summary>

@@ -8,7 +8,13 @@
         Enabled,
         Paused,
         Disabled,
-        Archived
+        Archived,
+        Ready = Enabled,
+        Active = Enabled,
+        Available = Enabled,
+        Learning = Paused,
+        WindDown = Paused,
+        Standby = Disabled
     }
 
     /// <summary>
@@ -19,7 +25,12 @@
     {
         Pending,
         Promoted,
-        Rejected
+        Rejected,
+        Draft = Pending,
+        Verified = Promoted,
+        Accepted = Promoted,
+        Approved = Promoted,
+        Current = Promoted
     }
 
     /// <summary>
@@ -29,7 +40,12 @@
     {
         Disabled,
         Paused,
-        Enabled
+        Enabled,
+        Learning = Paused,
+        Observation = Paused,
+        WindDown = Paused,
+        Active = Enabled,
+        Autonomous = Enabled
     }
     /// <summary>
     /// Profiles are listed per organization but fetched by engineer id alone.

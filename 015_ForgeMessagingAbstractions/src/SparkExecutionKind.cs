@@ -15,4 +15,5 @@ public enum SparkExecutionKind
     ReadArtifact,
     SearchArtifact,
     WriteFile,
+    BlueprintCommand = Git,
 }

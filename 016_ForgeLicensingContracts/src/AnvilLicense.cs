@@ -23,19 +23,19 @@ public sealed record AnvilLicense(
 {
     /// <summary>
     /// True while the license is active or comped and still within its period,
-    /// or while the instance is unlicensed and still within its grace period.
+    /// or while the instance is in its grace period and that period has not passed.
     /// </summary>
     public bool AllowsOperation(DateTimeOffset now) =>
         Status is AnvilLicenseStatus.Active or AnvilLicenseStatus.Comped
         && (ExpiresUtc is null || now < ExpiresUtc.Value)
-        || Status == AnvilLicenseStatus.Unlicensed && now < GraceExpiresUtc;
+        || Status == AnvilLicenseStatus.Grace && now < GraceExpiresUtc;
 
     /// <summary>
-    /// Whole days remaining in the unlicensed grace period; 0 once it has passed and
-    /// for any status other than Unlicensed.
+    /// Whole days remaining in the grace period; 0 once it has passed and
+    /// for any status other than Grace.
     /// </summary>
     public int GraceDaysRemaining(DateTimeOffset now) =>
-        Status == AnvilLicenseStatus.Unlicensed
+        Status == AnvilLicenseStatus.Grace
             ? Math.Max(0, (int)Math.Ceiling((GraceExpiresUtc - now).TotalDays))
             : 0;
 }

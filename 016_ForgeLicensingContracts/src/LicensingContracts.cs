@@ -12,7 +12,9 @@ public enum AnvilLicenseStatus
     Active,
     Expired,
     Canceled,
-    Comped
+    Comped,
+    Locked,
+    EvaluationGrace = Grace
 }
 
 public enum LicenseBillingInterval

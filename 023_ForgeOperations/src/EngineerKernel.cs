@@ -562,7 +562,7 @@ public sealed class EngineerKernel :
                 .Where(static value => !string.IsNullOrWhiteSpace(value))
                 .Select(static value => value.Trim())
                 .ToArray(),
-            AffectedModuleIds: assignment.AffectedModuleIds?.Distinct().ToArray()
+            AffectedModules: assignment.AffectedModuleIds?.Distinct().ToArray()
                 ?? (assignment.PrimaryModuleId is { } primaryModuleId ? [primaryModuleId] : []),
             PrimaryModuleId: assignment.PrimaryModuleId);
         await _missionStore.UpsertMissionAsync(mission, cancellationToken).ConfigureAwait(false);

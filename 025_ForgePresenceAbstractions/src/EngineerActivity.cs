@@ -14,4 +14,9 @@ public enum EngineerActivity
     Reviewing = 3,
     Coding = 4,
     Waiting = 5,
+    Active = 6,
+    NeedsCoffee = 7,
+    InMeeting = 8,
+    Offline = 9,
+    Unavailable = Offline,
 }
