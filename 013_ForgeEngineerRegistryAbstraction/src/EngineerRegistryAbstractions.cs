@@ -142,11 +142,11 @@
     }
 
     /// <summary>
-    /// Initialize before use; GetAsync returns a configuration rather than null.
+    /// Initialize before use; GetAsync returns null until a configuration is saved.
     /// </summary>
     public interface ISentinelConfigurationStore
     {
         Task InitializeAsync(CancellationToken cancellationToken = default);
-        Task<SentinelConfiguration> GetAsync(Guid organizationId, CancellationToken cancellationToken = default);
+        Task<SentinelConfiguration?> GetAsync(Guid organizationId, CancellationToken cancellationToken = default);
         Task SaveAsync(SentinelConfiguration configuration, CancellationToken cancellationToken = default);
     }

@@ -2,7 +2,10 @@ namespace Forge.OrganizationRegistry.Abstractions;
 
 public interface IOrganizationConfigurationProvider
 {
-    Task<OrganizationConfiguration> GetAsync(
+    /// <summary>
+    /// Null until a configuration has been saved for the organization.
+    /// </summary>
+    Task<OrganizationConfiguration?> GetAsync(
         Guid organizationId,
         CancellationToken cancellationToken = default);
 

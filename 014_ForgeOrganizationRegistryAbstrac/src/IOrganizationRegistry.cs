@@ -7,9 +7,9 @@ public interface IOrganizationRegistry
     Task<IReadOnlyList<Organization>> GetOrganizationsAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// The return type is not nullable, so callers get an Organization rather than null.
+    /// Null when no organization with that id is registered.
     /// </summary>
-    Task<Organization> GetOrganizationAsync(
+    Task<Organization?> GetOrganizationAsync(
         Guid organizationId,
         CancellationToken cancellationToken = default);
 

@@ -108,7 +108,9 @@ public sealed class CertificateSecretVault : ISecretProvider
 
     private X509Certificate2 FindCertificate(bool requirePrivateKey)
     {
-        using var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+        // Off Windows the Local Machine store holds only Root and CertificateAuthority, so the
+        // certificate is read from the current user's My store there.
+        using var store = new X509Store(StoreName.My, OperatingSystem.IsWindows() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadOnly);
         // validOnly is false, so an expired or untrusted certificate is still used. Only the
         // thumbprint has to match.
