@@ -9,26 +9,24 @@ namespace Forge.Operations.Abstractions;
 public enum MissionPriority { Critical, High, Normal, Low, Standard = Normal }
 public enum MissionState
 {
-    Queued, Planned, InProgress, Blocked, InReview, Done, Cancelled,
-    Assigned = Queued, Created = Queued, Acknowledged = Planned, Accepted = Planned, PacketAssigned = Planned, Planning = Planned,
-    Active = InProgress, MissionActive = InProgress, Executing = InProgress,
-    WaitingOnAlviria = Blocked, WaitingOnDirector = Blocked,
-    ReviewReady = InReview, ReadyForReview = InReview, ReviewRequested = InReview, Review = InReview, Verifying = InReview,
-    Completed = Done, Archived = Cancelled
+    Queued, Assigned = Queued, Created = Queued,
+    Planned, Acknowledged = Planned, Accepted = Planned, PacketAssigned = Planned, Planning = Planned,
+    InProgress, Active = InProgress, MissionActive = InProgress, Executing = InProgress,
+    Blocked, WaitingOnAlviria = Blocked, WaitingOnDirector = Blocked,
+    InReview, ReviewReady = InReview, ReadyForReview = InReview, Review = InReview, Verifying = InReview, ApprovalPending = InReview,
+    Done, Completed = Done,
+    Cancelled, Archived = Cancelled
 }
 public enum EngineerUpdateKind { Progress, Blocker, ProgressReport = Progress, ClarifyingQuestion = Blocker, Question = Blocker }
 public enum EngineeringSessionStatus { Active, Completed, Abandoned, Open = Active, Cancelled = Abandoned }
 public enum EngineeringFactType
 {
     MissionCreated, MissionPlanned, MissionStarted, Block, ReviewRequest,
-    MissionRedirected, Completion, Approval, ReviewRejected, Knowledge,
+    MissionRedirected, Completion, Approval, ReviewRejected, Knowledge, VerifiedKnowledge = Knowledge,
     Decision, DirectiveRecorded, Progress, ClarificationRequested,
     TimelineUpdated, ProjectMemoryRebuilt,
     Convention, Failure, Lesson, Recommendation, Resolution, LegacyAuthorityRestriction,
-    Dependency, ReviewOutcome, MissionStateChange,
-    MissionAssigned = MissionCreated, MissionAccepted = MissionPlanned, MissionWaiting = Block, MissionReviewReady = ReviewRequest,
-    MissionCompleted = Completion, ReviewApproved = Approval, KnowledgeUpdated = Knowledge, VerifiedKnowledge = Knowledge,
-    EngineeringDecision = Decision, ProgressReported = Progress
+    Dependency, ReviewOutcome, MissionStateChange
 }
 public enum EngineeringAttachmentClassification { Internal, Confidential, CustomerData, Public }
 /// <summary>

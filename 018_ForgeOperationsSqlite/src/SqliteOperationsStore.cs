@@ -9,7 +9,7 @@ namespace Forge.Operations.Sqlite;
 /// plus a few copied columns used for filtering, ordering and the upsert conflict keys. Every call
 /// opens and disposes its own connection.
 /// </summary>
-public sealed class SqliteOperationsStore : IOperationsInitializer, IMissionStore, IEngineerTimelineStore, IWorkingSessionStore, IEngineeringJournal, IOperationalIntelligenceStore, IOperationalMemoryStore, IReasoningSessionTelemetryStore, IPlatformOperationsStore, IProjectWorkbookStore, IModuleStore
+public sealed class SqliteOperationsStore : IOperationsInitializer, IMissionStore, IEngineerTimelineStore, IWorkingSessionStore, IEngineeringJournal, IOperationalIntelligenceStore, IOperationalMemoryStore, IReasoningSessionTelemetryStore, IPlatformOperationsStore, IProjectWorkbookStore, IModuleStore, ILegacyAuthorityReviewStore
 {
     /// <summary>
     /// Maps an evidence collection name to its table, id, JSON, date and preview-title property.
@@ -235,6 +235,11 @@ CREATE TABLE IF NOT EXISTS platform_compatibility_reviews (
     reviewer_engineer_id TEXT NOT NULL, reviewed_at TEXT NOT NULL, review_json TEXT NOT NULL
 );
 CREATE INDEX IF NOT EXISTS ix_platform_reviews_release ON platform_compatibility_reviews(release_candidate_id, reviewed_at DESC);
+CREATE TABLE IF NOT EXISTS legacy_authority_reviews (
+    review_id TEXT PRIMARY KEY, engineer_id TEXT NOT NULL, mission_id TEXT NOT NULL,
+    reviewed_at TEXT NOT NULL, review_json TEXT NOT NULL
+);
+CREATE INDEX IF NOT EXISTS ix_legacy_authority_reviews_engineer ON legacy_authority_reviews(engineer_id, reviewed_at DESC);
 """;
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
@@ -410,6 +415,14 @@ ON CONFLICT(mission_id) DO UPDATE SET
     /// A repeated review id is silently ignored.
     /// </summary>
     public async Task AppendPlatformReviewAsync(PlatformCompatibilityReview review, CancellationToken cancellationToken = default){await using var connection=await OpenAsync(cancellationToken).ConfigureAwait(false);await using var command=connection.CreateCommand();command.CommandText="INSERT OR IGNORE INTO platform_compatibility_reviews(review_id,organization_id,release_candidate_id,reviewer_engineer_id,reviewed_at,review_json) VALUES($id,$organization,$release,$reviewer,$reviewed,$json);";command.Parameters.AddWithValue("$id",review.ReviewId.ToString("D"));command.Parameters.AddWithValue("$organization",review.OrganizationId.ToString("D"));command.Parameters.AddWithValue("$release",review.ReleaseCandidateId.ToString("D"));command.Parameters.AddWithValue("$reviewer",review.ReviewerEngineerId.ToString("D"));command.Parameters.AddWithValue("$reviewed",review.ReviewedAt.ToString("O"));command.Parameters.AddWithValue("$json",Serialize(review));await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);}
+    /// <summary>
+    /// Every review of the engineer, newest first; the negative limit reads them all.
+    /// </summary>
+    public Task<IReadOnlyList<LegacyAuthorityReview>> GetAuthorityReviewsAsync(Guid engineerId, CancellationToken ct = default) => ReadListAsync<LegacyAuthorityReview>("legacy_authority_reviews", "review_json", "reviewed_at", engineerId, -1, ct);
+    /// <summary>
+    /// Append-only: a repeated review id is silently ignored.
+    /// </summary>
+    public async Task AppendAuthorityReviewAsync(LegacyAuthorityReview review, CancellationToken ct = default){await using var connection=await OpenAsync(ct).ConfigureAwait(false);await using var command=connection.CreateCommand();command.CommandText="INSERT OR IGNORE INTO legacy_authority_reviews(review_id,engineer_id,mission_id,reviewed_at,review_json) VALUES($id,$engineer,$mission,$reviewed,$json);";command.Parameters.AddWithValue("$id",review.ReviewId.ToString("D"));command.Parameters.AddWithValue("$engineer",review.EngineerId.ToString());command.Parameters.AddWithValue("$mission",review.MissionId.ToString("D"));command.Parameters.AddWithValue("$reviewed",review.ReviewedAt.ToString("O"));command.Parameters.AddWithValue("$json",Serialize(review));await command.ExecuteNonQueryAsync(ct).ConfigureAwait(false);}
 
     /// <summary>
     /// Reads an engineer's rows newest first by the given date column. The limit is bound as a

@@ -14,15 +14,20 @@ namespace Forge.AI.OpenAI;
 /// </summary>
 public sealed class OpenAIProvider : IAIProvider
 {
-    private static readonly Uri ResponsesEndpoint = new("https://api.openai.com/v1/responses");
     private static readonly JsonSerializerOptions SerializerOptions = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _httpClient;
     private readonly ISecretProvider _secretProvider;
+    private readonly Uri _responsesEndpoint;
 
-    public OpenAIProvider(HttpClient httpClient, ISecretProvider secretProvider)
+    /// <summary>
+    /// The endpoint is the given address, else FORGE_OPENAI_RESPONSES_URL, else the OpenAI
+    /// Responses address.
+    /// </summary>
+    public OpenAIProvider(HttpClient httpClient, ISecretProvider secretProvider, Uri? responsesEndpoint = null)
     {
         _httpClient = httpClient;
         _secretProvider = secretProvider;
+        _responsesEndpoint = responsesEndpoint ?? new Uri(Environment.GetEnvironmentVariable("FORGE_OPENAI_RESPONSES_URL") ?? "https://api.openai.com/v1/responses");
     }
 
     public string Name => nameof(OpenAIProvider);
@@ -45,7 +50,7 @@ public sealed class OpenAIProvider : IAIProvider
         // The key is resolved for each call from the organization's secret reference. It is only
         // placed in the Authorization header, never in the body.
         var apiKey = await _secretProvider.ResolveAsync(context.OrganizationId, context.SecretReference, cancellationToken);
-        using var request = new HttpRequestMessage(HttpMethod.Post, ResponsesEndpoint)
+        using var request = new HttpRequestMessage(HttpMethod.Post, _responsesEndpoint)
         {
             Headers = { Authorization = new AuthenticationHeaderValue("Bearer", apiKey) },
             Content = new StringContent(BuildRequestBody(context).ToJsonString(SerializerOptions), Encoding.UTF8, "application/json")
@@ -99,7 +104,7 @@ public sealed class OpenAIProvider : IAIProvider
             structured.ExecutionRequests ?? []);
     }
 
-    private static JsonObject BuildRequestBody(AIExecutionContext context) => new()
+    internal static JsonObject BuildRequestBody(AIExecutionContext context) => new()
     {
         ["model"] = context.Model,
         ["store"] = false,
@@ -328,14 +333,14 @@ The session is disposable. Do not rely on earlier model conversations or imply t
     /// A missing usage object reaches this as a default JsonElement with kind Undefined. Missing or
     /// non-integer counts therefore read as 0 instead of throwing.
     /// </summary>
-    private static int ReadInt32(JsonElement parent, string propertyName) =>
+    internal static int ReadInt32(JsonElement parent, string propertyName) =>
         parent.ValueKind == JsonValueKind.Object &&
         parent.TryGetProperty(propertyName, out var value) &&
         value.TryGetInt32(out var result)
             ? result
             : 0;
 
-    private static string ReadApiError(string responseBody)
+    internal static string ReadApiError(string responseBody)
     {
         try
         {
@@ -355,7 +360,7 @@ The session is disposable. Do not rely on earlier model conversations or imply t
     /// Carries the schema fields as the model returns them. Message, Assessment,
     /// RecommendedNextAction and Readiness are checked for blank values by ReasonAsync before use.
     /// </summary>
-    private sealed record StructuredReasoning(
+    internal sealed record StructuredReasoning(
         string Message,
         string Assessment,
         IReadOnlyList<string> Concerns,
