@@ -24,46 +24,7 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.IdentityModel.Tokens;
 using Serilog;
 
-var builder = WebApplication.CreateBuilder(args);
-builder.Host.UseWindowsService(static options => options.ServiceName = "TelraZo");
-
-var options = AnvilOptions.Load(builder.Configuration, builder.Environment);
-Directory.CreateDirectory(options.DataDirectory);
-Directory.CreateDirectory(Path.Combine(options.DataDirectory, "logs"));
-Directory.CreateDirectory(Path.Combine(options.DataDirectory, "packages"));
-builder.Host.UseSerilog((context, configuration) => configuration
-    .Enrich.FromLogContext()
-    .WriteTo.Console()
-    .WriteTo.File(
-        Path.Combine(options.DataDirectory, "logs", "telrazo-.log"),
-        rollingInterval: RollingInterval.Day,
-        retainedFileCountLimit: 31,
-        retainedFileSizeLimitBytes: 64L * 1024 * 1024,
-        rollOnFileSizeLimit: true,
-        shared: false));
-
-var certificate = options.AllowInsecureHttp ? null : AnvilCertificateLoader.Load(options.CertificateThumbprint);
-builder.WebHost.ConfigureKestrel(kestrel =>
-{
-    kestrel.Limits.MaxRequestBodySize = Forge.Domain.AttachmentPolicy.MaximumUploadBytes + (1024L * 1024);
-
-    if (options.AllowInsecureHttp)
-    {
-        kestrel.Listen(options.HttpAddress);
-        return;
-    }
-
-    kestrel.Listen(options.HttpsAddress, listen => listen.UseHttps(certificate!));
-});
-
-SecurityKey signingKey = certificate is not null
-    ? new X509SecurityKey(certificate)
-    : new SymmetricSecurityKey(SHA256.HashData(Encoding.UTF8.GetBytes(options.AdminPasswordHash)));
-var issuer = $"telrazo:{options.OrganizationId:D}";
-
-builder.Services.AddSingleton(options);
 builder.Services.ConfigureHttpJsonOptions(static jsonOptions => jsonOptions.SerializerOptions.Converters.Add(new InstantJsonConverter()));
-builder.Services.AddSingleton(signingKey);
 builder.Services.AddAuthentication("Bearer").AddJwtBearer(jwt =>
 {
     jwt.MapInboundClaims = false;
@@ -89,90 +50,8 @@ builder.Services.AddAuthorization(authorization =>
         .RequireClaim("role", "Director")
         .RequireClaim(AnvilUserAccessStore.AdministratorClaimType, "true"));
 });
-builder.Services.AddRateLimiter(static limiter =>
-{
-    limiter.RejectionStatusCode = StatusCodes.Status429TooManyRequests;
-    limiter.AddFixedWindowLimiter("authentication", window =>
-    {
-        window.PermitLimit = 8;
-        window.Window = TimeSpan.FromMinutes(1);
-        window.QueueLimit = 0;
-    });
-});
-var databaseFile = Path.Combine(options.DataDirectory, "telrazo.db");
-var connectionString = $"Data Source={databaseFile};Mode=ReadWriteCreate;Cache=Shared;Foreign Keys=True";
-builder.Services.AddSingleton(new SqlitePlatformRegistry(connectionString));
-builder.Services.AddSingleton(new HammerTrustStore(connectionString));
-builder.Services.AddSingleton(new AnvilUserAccessStore(connectionString));
-builder.Services.AddSingleton(new AnvilArtifactManifestStore(connectionString));
-builder.Services.AddSingleton<ISentinelConfigurationStore>(new SqliteSentinelConfigurationStore(connectionString));
-builder.Services.AddSingleton<IRegistryInitializer>(static services => services.GetRequiredService<SqlitePlatformRegistry>());
-builder.Services.AddSingleton<IOrganizationRegistry>(static services => services.GetRequiredService<SqlitePlatformRegistry>());
-builder.Services.AddSingleton<IOrganizationConfigurationProvider>(static services => services.GetRequiredService<SqlitePlatformRegistry>());
-builder.Services.AddSingleton<IEngineerRegistry>(static services => services.GetRequiredService<SqlitePlatformRegistry>());
-builder.Services.AddSingleton<IEngineerCheckoutStore>(static services => services.GetRequiredService<SqlitePlatformRegistry>());
-builder.Services.AddSingleton<IRulesOfEngagementStore>(static services => services.GetRequiredService<SqlitePlatformRegistry>());
-builder.Services.AddSingleton<IKnowledgeInterviewStore>(static services => services.GetRequiredService<SqlitePlatformRegistry>());
-builder.Services.AddSingleton<AnvilWorkspaceDiscoveryStore>();
-builder.Services.AddSingleton<WorkspaceDiscoveryService>();
-builder.Services.AddSingleton<ConnectWorkspaceTrust>();
-builder.Services.AddSingleton<ConnectWorkspaceDiscovery>();
-builder.Services.AddSingleton<IWorkspaceDiscoveryStore>(static services => services.GetRequiredService<AnvilWorkspaceDiscoveryStore>());
-builder.Services.AddSingleton(new CertificateSecretVault(options.DataDirectory, options.CertificateThumbprint));
-builder.Services.AddSingleton<AnvilAttachmentStore>();
-builder.Services.AddSingleton(new SqliteOperationsStore(connectionString));
-builder.Services.AddSingleton(new AnvilIdentityStore(connectionString));
-builder.Services.AddSingleton<IOperationsInitializer>(static services => services.GetRequiredService<SqliteOperationsStore>());
-builder.Services.AddSingleton<IMissionStore>(static services => services.GetRequiredService<SqliteOperationsStore>());
-builder.Services.AddSingleton<IEngineerTimelineStore>(static services => services.GetRequiredService<SqliteOperationsStore>());
-builder.Services.AddSingleton<IWorkingSessionStore>(static services => services.GetRequiredService<SqliteOperationsStore>());
-builder.Services.AddSingleton<IEngineeringJournal>(static services => services.GetRequiredService<SqliteOperationsStore>());
-builder.Services.AddSingleton<IOperationalIntelligenceStore>(static services => services.GetRequiredService<SqliteOperationsStore>());
-builder.Services.AddSingleton<IOperationalMemoryStore>(static services => services.GetRequiredService<SqliteOperationsStore>());
-builder.Services.AddSingleton<IReasoningSessionTelemetryStore>(static services => services.GetRequiredService<SqliteOperationsStore>());
-builder.Services.AddSingleton<IPlatformOperationsStore>(static services => services.GetRequiredService<SqliteOperationsStore>());
-builder.Services.AddSingleton<IProjectWorkbookStore>(static services => services.GetRequiredService<SqliteOperationsStore>());
-builder.Services.AddSingleton<IModuleStore>(static services => services.GetRequiredService<SqliteOperationsStore>());
-builder.Services.AddSingleton(new SqliteNodeRegistry(connectionString));
-builder.Services.AddSingleton<INodeRegistry>(static services => services.GetRequiredService<SqliteNodeRegistry>());
-builder.Services.AddSingleton<ISparkRegistry>(static services => services.GetRequiredService<SqliteNodeRegistry>());
-builder.Services.AddSingleton<IWorkspaceDiscoveryProvider, DeferredWorkspaceDiscoveryProvider>();
-builder.Services.AddSingleton<IEngineerPackageService, EngineerPackageService>();
-builder.Services.AddSingleton<IEngineerOnboardingService, EngineerOnboardingService>();
-builder.Services.AddHostedService<AnvilStorageInitializer>();
 builder.Services.AddHostedService<SentinelMonitoringService>();
-builder.Services.AddHealthChecks();
-builder.Services.AddSignalR();
-builder.Services.AddSingleton<SparkExecutionBroker>();
-builder.Services.AddSingleton<AnvilLicenseManager>();
-builder.Services.AddHostedService<AnvilLicenseInitializer>();
 
-var app = builder.Build();
-app.UseSerilogRequestLogging();
-app.UseRateLimiter();
-app.UseAuthentication();
-app.Use(static (context, next) =>
-{
-    context.Response.Headers.CacheControl = "no-store";
-    context.Response.Headers.XContentTypeOptions = "nosniff";
-    context.Response.Headers["Referrer-Policy"] = "no-referrer";
-    context.Response.Headers["Content-Security-Policy"] = "frame-ancestors 'self'";
-    return next();
-});
-app.Use(static (context, next) =>
-{
-    if (!context.Request.Path.StartsWithSegments("/api/v1/auth", StringComparison.Ordinal))
-    {
-        return next();
-    }
-    context.Response.Headers.AccessControlAllowOrigin = "*";
-    context.Response.Headers.AccessControlAllowMethods = "GET, POST, PUT, PATCH, DELETE, OPTIONS";
-    context.Response.Headers.AccessControlAllowHeaders = "authorization, content-type, x-bootstrap-token";
-    return HttpMethods.IsOptions(context.Request.Method) ? Task.CompletedTask : next();
-});
-app.UseAuthorization();
-app.MapHealthChecks("/health/live").AllowAnonymous();
-app.MapHub<SparkHub>("/hubs/spark").AllowAnonymous();
 app.MapGet("/health/ready", static () => Results.Ok(new StatusResponse("ready"))).RequireAuthorization("Director");
 app.MapPost("/api/v1/auth/token", async (
     TokenRequest request,

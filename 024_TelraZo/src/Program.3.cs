@@ -136,24 +136,6 @@ builder.Services.AddSingleton<AnvilLicenseManager>();
 var issuer = builder.Configuration["Authentication:Issuer"] ?? options.OrganizationName;
 var hammerKey = builder.Configuration["Authentication:SigningKey"] ?? Environment.GetEnvironmentVariable("TELRAZO_SIGNING_KEY") ?? AnvilConfiguration.ReadOrCreateSigningSecret(Path.Combine(options.DataDirectory, "jwt-secret.txt"));
 var signingKey = new SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(hammerKey));
-builder.Services.AddAuthorization(authorization =>
-{
-    authorization.AddPolicy("Director", policy => policy.RequireAuthenticatedUser()
-        .RequireRole("EngineeringDirector", "Administrator")
-        .RequireClaim("forge_organization_id", options.OrganizationId.ToString("D")));
-    authorization.AddPolicy("Administrator", policy => policy.RequireAuthenticatedUser()
-        .RequireRole("Administrator")
-        .RequireClaim("forge_organization_id", options.OrganizationId.ToString("D")));
-});
-builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(JwtBearerDefaults.AuthenticationScheme, jwt =>
-{
-    jwt.TokenValidationParameters = new TokenValidationParameters
-    {
-        ValidateIssuer = true, ValidIssuer = issuer, ValidateAudience = true, ValidAudience = "forge-hammer",
-        ValidateIssuerSigningKey = true, IssuerSigningKey = signingKey, ValidateLifetime = true,
-        ClockSkew = TimeSpan.FromMinutes(1), RoleClaimType = ClaimTypes.Role
-    };
-});
 builder.Services.AddSignalR().AddHubOptions<SparkHub>(hub => hub.MaximumReceiveMessageSize = 128 * 1024);
 builder.Services.ConfigureHttpJsonOptions(json => json.SerializerOptions.Converters.Add(
     new JsonStringEnumConverter(JsonNamingPolicy.CamelCase, true)));
@@ -166,59 +148,9 @@ var registry = builder.Services.BuildServiceProvider().GetRequiredService<Sqlite
 app.UseMiddleware<AnvilExceptionMiddleware>();
 app.UseMiddleware<ForgeLanguageDocumentValidationMiddleware>();
 app.UseAuthentication();
-app.Use(async (context, next) =>
-{
-    var user = context.User;
-    if (user.FindFirstValue("forge_hammer_id") is { } hammer &&
-        Guid.TryParse(hammer, out var hammerId))
-    {
-        var record = await context.RequestServices.GetRequiredService<HammerTrustStore>().FindAsync(hammerId, context.RequestAborted);
-        if (record is null || record.Revoked || record.OrganizationId != options.OrganizationId)
-        {
-            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
-            await context.Response.WriteAsJsonAsync(new { error = "This Hammer workstation is no longer trusted by TelraZo." }, context.RequestAborted);
-            return;
-        }
-        if (!Guid.TryParse(user.FindFirstValue(ClaimTypes.NameIdentifier), out var userId) ||
-            !await context.RequestServices.GetRequiredService<AnvilUserAccessStore>().IsSessionAuthorizedAsync(
-                userId, hammerId, options.OrganizationId,
-                user.FindFirstValue(ClaimTypes.Role) ?? "", context.RequestAborted))
-        {
-            context.Response.StatusCode = StatusCodes.Status401Unauthorized;
-            await context.Response.WriteAsJsonAsync(new { error = "The invited user session is no longer authorized. Reconnect after resolving its current access." }, context.RequestAborted);
-            return;
-        }
-    }
-    await next();
-});
 app.UseAuthorization();
 app.UseRateLimiter();
 
-app.Use(async (context, next) =>
-{
-    var license = await context.RequestServices.GetRequiredService<AnvilLicenseManager>()
-        .GetStatusAsync(false, context.RequestAborted);
-    var allowsLicenseRecovery = context.Request.Path.StartsWithSegments("/api/v1/license");
-    var allowsAuthentication = context.Request.Path.StartsWithSegments("/api/v1/auth");
-    var allowsHealth = context.Request.Path.StartsWithSegments("/health");
-    var isSparkTransport = context.Request.Path.StartsWithSegments("/hubs/spark")
-        || context.Request.Path.StartsWithSegments("/api/v1/sparks");
-    var isMutation = !HttpMethods.IsGet(context.Request.Method)
-        && !HttpMethods.IsHead(context.Request.Method)
-        && !HttpMethods.IsOptions(context.Request.Method);
-    if (!license.OperationAllowed && !allowsLicenseRecovery && !allowsAuthentication
-        && !allowsHealth && (isMutation || isSparkTransport))
-    {
-        context.Response.StatusCode = StatusCodes.Status423Locked;
-        await context.Response.WriteAsJsonAsync(new
-        {
-            error = "TelraZo requires activation before engineering operations can continue.",
-            state = license.License.Status.ToString().ToLowerInvariant(), locked = true
-        }, context.RequestAborted);
-        return;
-    }
-    await next();
-});
 
 app.UsePadlock(options.DataDirectory, options.ApiThreadCount, key => username =>
     key switch
@@ -234,61 +166,6 @@ app.UsePadlock(options.DataDirectory, options.ApiThreadCount, key => username =>
     });
 
 app.MapHub<SparkHub>("/hubs/spark");
-app.MapPost("/api/v1/operations/sparks/{sparkId:guid}/heartbeat",
-    async (Guid sparkId, HttpRequest request, ISparkRegistry registry, CancellationToken ct) =>
-    {
-        if (!request.Headers.TryGetValue("X-Forge-Spark-Credential", out var credential) ||
-            string.IsNullOrWhiteSpace(credential))
-        {
-            return Results.Unauthorized();
-        }
-        var accepted = await registry.RecordHeartbeatAsync(sparkId,
-            DecodeSparkCredential(credential.ToString()), DateTimeOffset.UtcNow, ct);
-        return accepted ? Results.Accepted() : Results.Unauthorized();
-    });
-
-app.MapGet("/api/v1/license", async (AnvilLicenseManager licensing, CancellationToken ct) =>
-    Results.Ok(await licensing.GetStatusAsync(true, ct)));
-app.MapPost("/api/v1/license/redeem", async (RedeemLocalCouponRequest request,
-    AnvilLicenseManager licensing, CancellationToken ct) =>
-{
-    try
-    {
-        return await licensing.RedeemCouponAsync(request.CouponCode, ct) is { } response
-            ? Results.Ok(response) : Results.BadRequest(new { error = "The coupon or license code could not be redeemed." });
-    }
-    catch (InvalidOperationException failure)
-    {
-        return Results.BadRequest(new { error = failure.Message });
-    }
-});
-app.MapPost("/api/v1/license/checkout", async (CreateLocalCheckoutRequest request, ClaimsPrincipal user,
-    AnvilLicenseManager licensing, CancellationToken ct) =>
-{
-    return await licensing.CreateCheckoutAsync(request.BillingInterval,
-        user.FindFirstValue(ClaimTypes.Email), ct) is { } url
-        ? Results.Ok(new CreateCheckoutSessionResponse(url))
-        : Results.Problem("The Forge License Server could not create a Stripe checkout session.",
-            statusCode: StatusCodes.Status503ServiceUnavailable);
-});
-app.MapPost("/api/v1/license/recover", async (AnvilLicenseManager licensing, CancellationToken ct) =>
-    await licensing.RequestRecoveryAsync(ct) is { } response
-        ? Results.Accepted(value: response)
-        : Results.Problem("A verification email could not be sent. Confirm the License Server email configuration.",
-            statusCode: StatusCodes.Status503ServiceUnavailable));
-app.MapPost("/api/v1/license/recover/complete", async (CompleteLocalLicenseRecoveryRequest request,
-    AnvilLicenseManager licensing, CancellationToken ct) =>
-    await licensing.CompleteRecoveryAsync(request.VerificationCode, ct) is { } response
-        ? Results.Ok(response)
-        : Results.BadRequest(new { error = "The verification code is invalid, expired, or already used." }));
-app.MapPost("/api/v1/sparks/{sparkId:guid}/approve", async (Guid sparkId,
-    ISparkRegistry registry, CancellationToken ct) =>
-{
-    var spark = await registry.ApproveAsync(sparkId, DateTimeOffset.UtcNow, ct);
-    return spark is null
-        ? Results.Conflict(new { error = "Spark was not found or is not awaiting approval." })
-        : Results.Ok(spark);
-});
 
 foreach (var constituent in builder.Configuration.GetSection("Forge:Constituents").GetChildren())
     foreach (var system in constituent.GetSection("OperatingSystems").GetChildren())

@@ -155,7 +155,6 @@ app.MapPost("/api/v1/node-execution-reports", async (NodeExecutionReport report,
     return await operations.RecordNodeExecutionReportAsync(report, ct) is { } result ? Results.Ok<NodeExecutionAcceptance>(result) : Results.Problem("Unable to process node execution report.", statusCode: StatusCodes.Status500InternalServerError);
 });
 app.MapHub<OperationsHub>("/stream/operations").RequireAuthorization("Director");
-var api = app.MapGroup("/api/v1").RequireAuthorization("Director").RequireRateLimiting("administrative");
 var organization = options.OrganizationId;
 AgentCertificate agent = new(options.LocalNodeId, "Anvil Local Node", organization, null, CertificateType.NodeAgent, [options.AgentName, options.AgentVersion], options.AgentHealth, AgentStatus.Ready, Array.Empty<string>());
 api.MapGet("/system/summary", async (IOrganizationRegistry registry, IOrganizationConfigurationProvider configurations, IOperationsService runtime, IPlatformOperationsStore store, HttpRequest http, CancellationToken ct) => Results.Ok(await AnvilSummaryBuilder.BuildAsync(organization, agent, options.DataDirectory, AnvilSecurity.HasValidCertificate(http, configurations, ct), registry, runtime, store, ct)));
@@ -176,17 +175,6 @@ api.MapGet("/anvil/runtime-state", async ([AsParameters] RuntimeStateQuery query
     var state = await service.GetAsync(kind, query.EngineerId, query.EngineerName, query.VisitorId, query.Message, query.SessionId, ct);
     return state is null ? Results.NotFound() : Results.Ok(state);
 });
-api.MapGet("/engineers", async (bool? includeArchived, ClaimsPrincipal principal, IEngineerRegistry registry, AnvilUserAccessStore users, CancellationToken ct) =>
-{
-    var engineers = (await registry.GetEngineersAsync(options.OrganizationId, ct))
-        .Where(e => includeArchived == true || e.OperationalState != EngineerOperationalState.Archived).ToArray();
-    (Guid directorId, string? role) = EngineeringHostAccess.CurrentSubject(principal);
-    if (directorId == options.DirectorId) return Results.Ok(engineers);
-    var grants = await users.GetEngineerGrantsAsync(directorId, ct);
-    return Results.Ok(engineers.Where(engineer => grants.Contains(engineer.EngineerId)));
-});
-api.MapGet("/modules", async (IModuleStore modules, CancellationToken ct) => Results.Ok(await modules.GetModulesAsync(options.OrganizationId, ct)));
-api.MapGet("/modules/{moduleId:guid}", async (Guid moduleId, IModuleStore modules, CancellationToken ct) => await modules.GetModuleAsync(moduleId, ct) is { } result && result.OrganizationId == options.OrganizationId ? Results.Ok(result) : Results.NotFound());
 api.MapPost("/modules", async (CreateModuleRequest request, IPlatformOperationsStore projects, IEngineerRegistry engineers, IModuleStore modules, CancellationToken ct) =>
 {
     if (string.IsNullOrWhiteSpace(request.Name) || string.IsNullOrWhiteSpace(request.Purpose) || string.IsNullOrWhiteSpace(request.RepositoryPath)) return Results.BadRequest(new { message = "Name, purpose, and repository path are required." });
@@ -206,67 +194,6 @@ api.MapPost("/modules", async (CreateModuleRequest request, IPlatformOperationsS
     EngineeringModule module = new(Guid.NewGuid(), options.OrganizationId, request.ProjectId, request.Name.Trim(), request.Purpose.Trim(), path, request.Language?.Trim() ?? "", request.Framework?.Trim() ?? "", request.MaintainerEngineerId, now, now);
     await modules.UpsertModuleAsync(module, ct);
     return Results.Created($"/api/v1/modules/{module.ModuleId:D}", module);
-});
-api.MapPatch("/modules/{moduleId:guid}", async (Guid moduleId, EngineeringModule module, IModuleStore modules, CancellationToken ct) =>
-{
-    if (module.ModuleId != moduleId || module.OrganizationId != options.OrganizationId) return Results.BadRequest(new { message = "Module identity does not match this Anvil." });
-    await modules.UpsertModuleAsync(module with { UpdatedAt = DateTimeOffset.UtcNow }, ct);
-    return Results.Ok(await modules.GetModuleAsync(moduleId, ct));
-});
-api.MapGet("/modules/{moduleId:guid}/knowledge", async (Guid moduleId, IModuleStore modules, CancellationToken ct) =>
-    await modules.GetModuleAsync(moduleId, ct) is { OrganizationId: var module } && module == options.OrganizationId
-        ? Results.Ok(await modules.GetModuleKnowledgeAsync(moduleId, ct)) : Results.NotFound());
-api.MapPost("/modules/{moduleId:guid}/knowledge", async (Guid moduleId, CreateModuleKnowledgeRequest request, IModuleStore modules, CancellationToken ct) =>
-{
-    if (await modules.GetModuleAsync(moduleId, ct) is not { OrganizationId: var owner } || owner != options.OrganizationId) return Results.NotFound();
-    ModuleKnowledgeEntry entry = new(Guid.NewGuid(), options.OrganizationId, moduleId, request.Kind, request.Title.Trim(), request.Content.Trim(), request.Evidence.Trim(), request.SourceEngineerId, request.SourceMissionId, request.Commit, request.Verified, request.Protected, DateTimeOffset.UtcNow);
-    await modules.AppendModuleKnowledgeAsync(entry, ct);
-    return Results.Created($"/api/v1/modules/{moduleId:D}/knowledge/{entry.KnowledgeId:D}", entry);
-});
-api.MapPost("/modules/{moduleId:guid}/knowledge/import-engineer-interview/{engineerId:guid}", async (Guid moduleId, Guid engineerId,
-    IModuleStore modules, IEngineerRegistry engineers, IKnowledgeInterviewStore knowledge, CancellationToken ct) =>
-{
-    if (await modules.GetModuleAsync(moduleId, ct) is not { OrganizationId: var ownerOrganization } || ownerOrganization != options.OrganizationId) return Results.NotFound();
-    if (await engineers.GetEngineerAsync(engineerId, ct) is not { OrganizationId: var engineerOrganization } || engineerOrganization != options.OrganizationId) return Results.NotFound();
-    KnowledgeInterview? interview = await knowledge.GetCurrentAsync(engineerId, ct);
-    if (interview is null) return Results.BadRequest(new { message = "The selected engineer has no knowledge interview to migrate." });
-
-    var existingKnowledge = await modules.GetModuleKnowledgeAsync(moduleId, ct);
-    string provenance = $"Migrated from engineer knowledge interview {interview.InterviewId:D}, version {interview.Version}";
-    int migrated = 0;
-    foreach (var answer in interview.Answers.Where(answer => answer.Disposition == KnowledgeDisposition.Approved))
-    {
-        if (existingKnowledge.Any(entry =>
-            entry.Evidence.Contains(provenance, StringComparison.OrdinalIgnoreCase)
-            && entry.Title.Equals(answer.Question, StringComparison.Ordinal))) continue;
-
-        await modules.AppendModuleKnowledgeAsync(new ModuleKnowledgeEntry(
-            Guid.NewGuid(), options.OrganizationId, moduleId,
-            ModuleKnowledgeKind.Interview,
-            answer.Question,
-            answer.Answer,
-            provenance + ", question " + answer.QuestionId + ".",
-            engineerId,
-            SourceMissionId: null,
-            Commit: null,
-            Verified: true,
-            answer.IsProtected,
-            DateTimeOffset.UtcNow), ct);
-        migrated++;
-    }
-    return Results.Ok(new { moduleId, engineerId, migrated, interview.InterviewId, interview.Version });
-});
-api.MapGet("/module-releases", async (Guid? moduleId, IModuleStore modules, CancellationToken ct) => Results.Ok(await modules.GetReleaseCandidatesAsync(options.OrganizationId, moduleId, ct)));
-api.MapGet("/module-releases/{releaseCandidateId:guid}", async (Guid releaseCandidateId, IModuleStore modules, CancellationToken ct) =>
-    await modules.GetReleaseCandidateAsync(releaseCandidateId, ct) is { } release && release.OrganizationId == options.OrganizationId ? Results.Ok(release) : Results.NotFound());
-api.MapPost("/module-releases", async (CreateReleaseCandidateRequest request, IModuleStore modules, IMissionStore missions, CancellationToken ct) =>
-{
-    if (await modules.GetModuleAsync(request.ModuleId, ct) is not { OrganizationId: var module } || module != options.OrganizationId) return Results.BadRequest(new { message = "Release module does not belong to this Anvil." });
-    if (await missions.GetMissionAsync(request.MissionId, ct) is not { OrganizationId: var mission } || mission != options.OrganizationId) return Results.BadRequest(new { message = "Release mission does not belong to this Anvil." });
-    DateTimeOffset now = DateTimeOffset.UtcNow;
-    ModuleReleaseCandidate release = new(Guid.NewGuid(), options.OrganizationId, request.ModuleId, request.MissionId, request.ImplementingEngineerId, ModuleReleaseStatus.InReview, request.PlatformVersion.Trim(), request.Commits ?? Array.Empty<string>(), request.ChangedFiles ?? Array.Empty<string>(), request.ValidationEvidence ?? Array.Empty<string>(), request.AffectedPlatformContracts ?? Array.Empty<string>(), request.RollbackPlan.Trim(), request.ArtifactHashes ?? Array.Empty<string>(), now, now);
-    await modules.UpsertReleaseCandidateAsync(release, ct);
-    return Results.Created($"/api/v1/module-releases/{release.ReleaseCandidateId:D}", release);
 });
 api.MapGet("/products", async (Guid? projectId, IPlatformOperationsStore operations, CancellationToken ct) => Results.Ok(await operations.GetProductsAsync(options.OrganizationId, projectId, ct)));
 api.MapGet("/releases", async (Guid? projectId, IPlatformOperationsStore operations, CancellationToken ct) => Results.Ok(await operations.GetReleasesAsync(options.OrganizationId, projectId, ct)));
@@ -295,97 +222,6 @@ api.MapGet("/engineers/{engineerId:guid}/artifacts", async (Guid engineerId, Gui
     await engineers.GetEngineerAsync(engineerId, ct) is not { OrganizationId: var owner } || owner != options.OrganizationId
         ? Results.NotFound()
         : Results.Ok(await artifacts.GetForEngineerAsync(options.OrganizationId, engineerId, missionId, Math.Clamp(limit ?? 100, 1, 500), ct)));
-api.MapGet("/organization", async (IOrganizationRegistry registry, CancellationToken ct) => await registry.GetOrganizationAsync(options.OrganizationId, ct) is { } result ? Results.Ok(result) : Results.NotFound());
-api.MapPut("/organization", async (Organization organization, IOrganizationRegistry registry, CancellationToken ct) =>
-{
-    if (organization.Id != options.OrganizationId) return Results.BadRequest(new { message = "This Anvil accepts only its configured organization identifier." });
-    await registry.UpsertOrganizationAsync(organization, ct);
-    return Results.Ok(await registry.GetOrganizationAsync(organization.Id, ct));
-});
-api.MapGet("/llm-configuration", async (IOrganizationConfigurationProvider provider, CancellationToken ct) => await provider.GetAsync(options.OrganizationId, ct) is { } configuration ? Results.Ok(configuration) : Results.NotFound());
-api.MapPut("/llm-configuration", async (OrganizationConfiguration configuration, IOrganizationConfigurationProvider provider, CancellationToken ct) =>
-{
-    if (configuration.OrganizationId != options.OrganizationId) return Results.BadRequest(new { message = "Configuration organization does not match this Anvil." });
-    if (!configuration.SecretReference.StartsWith("secret:", StringComparison.Ordinal)) return Results.BadRequest(new { message = "AI credentials must be stored as a secret: reference; secret material is rejected." });
-    return Results.Ok(await provider.SaveAsync(configuration, ct));
-});
-api.MapPost("/org-secrets/resolve", async (SecretResolutionRequest request, CertificateSecretVault vault, CancellationToken ct) =>
-{
-    try
-    {
-        var material = await vault.ResolveAsync(options.OrganizationId, request.SecretReference, ct);
-        return Results.Ok(new SecretResolutionResponse(material));
-    }
-    catch (FileNotFoundException)
-    {
-        return Results.NotFound(new { message = "The configured Anvil secret was not found." });
-    }
-    catch (InvalidOperationException exception)
-    {
-        return Results.Problem(exception.Message, statusCode: StatusCodes.Status503ServiceUnavailable);
-    }
-});
-api.MapGet("/customers", async (IPlatformOperationsStore store, CancellationToken ct) => Results.Ok(await store.GetCustomersAsync(options.OrganizationId, ct)));
-api.MapPost("/customers", async (CreateCustomerRequest request, IPlatformOperationsStore store, CancellationToken ct) =>
-{
-    var now = DateTimeOffset.UtcNow;
-    var customer = new CustomerAccount(Guid.NewGuid(), options.OrganizationId, request.Name.Trim(), request.BillingEmail.Trim(), request.CustomerPortalEnabled, CustomerStatus.Prospect, now, now);
-    await store.UpsertCustomerAsync(customer, ct);
-    return Results.Created($"/api/v1/customers/{customer.CustomerId:D}", customer);
-});
-api.MapPatch("/customers/{customerId:guid}", async (Guid customerId, CustomerAccount customer, IPlatformOperationsStore store, CancellationToken ct) =>
-{
-    if (customer.CustomerId != customerId || customer.OrganizationId != options.OrganizationId) return Results.BadRequest(new { message = "Customer identity does not match this Anvil." });
-    await store.UpsertCustomerAsync(customer with { UpdatedAt = DateTimeOffset.UtcNow }, ct);
-    return Results.Ok(await store.GetCustomerAsync(customerId, ct));
-});
-api.MapGet("/projects", async (IPlatformOperationsStore store, CancellationToken ct) => Results.Ok(await store.GetProjectsAsync(options.OrganizationId, ct)));
-api.MapPost("/projects", async (CreateProjectRequest request, IPlatformOperationsStore store, CancellationToken ct) =>
-{
-    if (request.CustomerId is { } customerId) { var customer = await store.GetCustomerAsync(customerId, ct); if (customer is null || customer.OrganizationId != options.OrganizationId) return Results.BadRequest(new { message = "Project customer does not belong to this Anvil." }); }
-    var now = DateTimeOffset.UtcNow;
-    var project = new EngineeringProject(Guid.NewGuid(), options.OrganizationId, request.CustomerId, request.Name.Trim(), request.Description.Trim(), request.BillingModel, Math.Max(0, request.HourlyRate), Math.Max(0, request.FixedFee), string.IsNullOrWhiteSpace(request.Currency) ? "USD" : request.Currency.Trim().ToUpperInvariant(), true, now, now, TrimUrl(request.DevelopmentUrl), TrimUrl(request.ProductionUrl));
-    await store.UpsertProjectAsync(project, ct);
-    return Results.Created($"/api/v1/projects/{project.ProjectId:D}", project);
-});
-api.MapPatch("/projects/{projectId:guid}", async (Guid projectId, EngineeringProject project, IPlatformOperationsStore store, CancellationToken ct) =>
-{
-    if (project.ProjectId != projectId || project.OrganizationId != options.OrganizationId) return Results.BadRequest(new { message = "Project identity does not match this Anvil." });
-    await store.UpsertProjectAsync(project with { UpdatedAt = DateTimeOffset.UtcNow }, ct);
-    return Results.Ok(await store.GetProjectAsync(projectId, ct));
-});
-api.MapGet("/projects/{projectId:guid}/workbook", async (Guid projectId, IPlatformOperationsStore projects, IProjectWorkbookStore workbook, CancellationToken ct) =>
-{
-    var project = await projects.GetProjectAsync(projectId, ct);
-    return project is null || project.OrganizationId != options.OrganizationId
-        ? Results.NotFound()
-        : Results.Ok(await workbook.GetWorkbookAsync(projectId, ct));
-});
-api.MapPost("/projects/{projectId:guid}/workbook", async (Guid projectId, CreateWorkbookItemRequest request,
-    ClaimsPrincipal user, IPlatformOperationsStore projects, IProjectWorkbookStore workbook, CancellationToken ct) =>
-{
-    var project = await projects.GetProjectAsync(projectId, ct);
-    if (project is null || project.OrganizationId != options.OrganizationId) return Results.NotFound();
-    if (string.IsNullOrWhiteSpace(request.Title)) return Results.BadRequest(new { message = "Workbook item title is required." });
-
-    var now = DateTimeOffset.UtcNow;
-    var item = new ProjectWorkbookItem(
-        Guid.NewGuid(), options.OrganizationId, projectId, request.ParentItemId, request.Type, request.Title.Trim(), request.Details.Trim(),
-        request.Status, request.Priority, request.TargetDate, Math.Max(0, request.EstimatedMinutes), 0,
-        request.AccountableEngineerId, (request.ContributorEngineerIds ?? Array.Empty<Guid>()).Distinct().ToArray(), request.LinkedMissionId,
-        request.Type != WorkbookItemType.Requirement || request.Verified, user.Identity?.Name ?? "Engineering Director",
-        now, now, request.SortOrder);
-    await workbook.UpsertWorkbookItemAsync(item, ct);
-    return Results.Created($"/api/v1/projects/{projectId:D}/workbook/{item.ItemId:D}", item);
-});
-api.MapPatch("/projects/{projectId:guid}/workbook/{itemId:guid}", async (Guid projectId, Guid itemId,
-    ProjectWorkbookItem item, IProjectWorkbookStore workbook, CancellationToken ct) =>
-{
-    if (item.ItemId != itemId || item.ProjectId != projectId || item.OrganizationId != options.OrganizationId)
-        return Results.BadRequest(new { message = "Workbook item identity does not match this project." });
-    await workbook.UpsertWorkbookItemAsync(item with { UpdatedAt = DateTimeOffset.UtcNow }, ct);
-    return Results.Ok(await workbook.GetWorkbookItemAsync(itemId, ct));
-});
 await api.RunTail(options, organization, agent);
 var hub = app.MapGroup("/anvil").RequireAuthorization("Director");
 hub.MapHub<OperationsHub>("/operations").RequireCors("AnvilConsole");
@@ -434,7 +270,6 @@ api.MapPost("/generated-applications/publish", async (GeneratedApplicationPublis
     var result = await generatedPublishingService.PublishAsync(descriptorPath, new GeneratedApplicationPublishingOptions(options.OrganizationId, generatedAppsRoot, logsDirectory, options.PostgreSqlAdministratorUser), ct);
     return result.Succeeded ? Results.Ok(result) : Results.Problem(result.Message, statusCode: result.ExitCode == 0 ? StatusCodes.Status500InternalServerError : StatusCodes.Status400BadRequest);
 });
-static string TrimUrl(string? value) => string.IsNullOrWhiteSpace(value) ? "" : value.Trim().TrimEnd('/');
 static string GeneratedApplicationKey(string projectName)
 {
     string key = new(projectName.ToLowerInvariant().Select(character => char.IsLetterOrDigit(character) ? character : '-').ToArray());

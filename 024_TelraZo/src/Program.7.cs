@@ -271,7 +271,7 @@ public partial class Program
             return await TryAppend(() => store.AppendTimelineAsync(entry, ct));
         }
 
-        internal async Task<IResult> GetEvidencePage(Guid engineerId, string collection, string order, long? ceiling, long? after, int? limit, IEngineerRegistry engineers, SqliteOperationsStore store, CancellationToken ct)
+        internal async Task<IResult> GetEvidencePage(Guid engineerId, string collection, string? order, long? ceiling, long? after, int? limit, IEngineerRegistry engineers, SqliteOperationsStore store, CancellationToken ct)
         {
             if (await Eng(engineerId, options, engineers, ct) is null) return Results.NotFound();
             try

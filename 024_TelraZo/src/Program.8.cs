@@ -229,7 +229,6 @@ public partial class Program
                         Forge.Operations.Abstractions.MissionState.InProgress => 20,
                         Forge.Operations.Abstractions.MissionState.Blocked => 55,
                         Forge.Operations.Abstractions.MissionState.Review => 60,
-                        Forge.Operations.Abstractions.MissionState.ApprovalPending => 90,
                         _ => 0
                     },
                     missionsForEngineer.Where(mission => mission.State is Forge.Operations.Abstractions.MissionState.Blocked or Forge.Operations.Abstractions.MissionState.ApprovalPending).Take(5).Select(mission => mission.Title).ToArray(),

@@ -255,127 +255,8 @@ static async Task<IResult> assignProjectBilling(
 
 
 
-static async Task<IResult> assignEngineer(Guid engineerId, Forge.EngineerRegistry.Abstractions.EngineerProfile engineer, Forge.EngineerRegistry.Abstractions.IEngineerRegistry registry, TelraZo.AnvilOptions options, CancellationToken ct) {
-    var current = await registry.GetEngineerAsync(engineerId, ct);
-    if (current?.OperationalState == Forge.EngineerRegistry.Abstractions.EngineerOperationalState.Archived
-        || engineer.OperationalState == Forge.EngineerRegistry.Abstractions.EngineerOperationalState.Archived)
-        return Results.Conflict(new { error = "USE_ENGINEER_ARCHIVE_WORKFLOW" });
-    if (engineer.EngineerId != engineerId || engineer.OrganizationId != options.OrganizationId)
-        return Results.BadRequest(new { error = "Engineer identity does not match this Anvil or route." });
 
-    await registry.UpsertEngineerAsync(engineer, ct);
-    return Results.Ok(await registry.GetEngineerAsync(engineerId, ct));
-}
 
-static async Task<IResult> createModule(
-    CreateModuleRequest request,
-    IPlatformOperationsStore projects,
-    Forge.EngineerRegistry.Abstractions.IEngineerRegistry engineers,
-    IModuleStore modules,
-    TelraZo.AnvilOptions options,
-    CancellationToken ct)
-{
-    if (string.IsNullOrWhiteSpace(request.Name))
-        return Results.BadRequest(new { error = "Module name is required." });
-
-    if (request.ProjectId is { } projectId) {
-        var project = await projects.GetProjectAsync(projectId, ct);
-        if (project is null || project.OrganizationId != options.OrganizationId)
-            return Results.BadRequest(new { error = "Module project does not belong to this Anvil." });
-    }
-    if (request.PrimaryEngineerId is { } primaryEngineerId) {
-        var engineer = await engineers.GetEngineerAsync(primaryEngineerId, ct);
-        if (engineer is null || engineer.OrganizationId != options.OrganizationId)
-            return Results.BadRequest(new { error = "Primary engineer does not belong to this Anvil." });
-    }
-
-    var now = DateTimeOffset.UtcNow;
-    var module = new EngineeringModule(
-        Guid.NewGuid(),
-        options.OrganizationId,
-        request.ProjectId,
-        request.Name.Trim(),
-        request.Description.Trim(),
-        request.Route.Trim().Trim('/'),
-        ModuleLifecycleStatus.Draft,
-        request.PrimaryEngineerId,
-        request.RepositoryPaths ?? [],
-        request.DevelopmentTargets ?? [],
-        request.ProductionTargets ?? [],
-        request.PermissionContracts ?? [],
-        request.ApiContracts ?? [],
-        request.DependencyModuleIds ?? [],
-        request.ValidationContract ?? [],
-        request.DeploymentContract ?? [],
-        request.ProtectedRules ?? [],
-        now,
-        now);
-    await modules.UpsertModuleAsync(module, ct);
-    return Results.Created($"/api/v1/modules/{module.ModuleId:D}", module);
-}
-
-static async Task<IResult> completeSession(
-    Guid sessionId,
-    CompleteEngineeringSessionRequest request,
-    IPlatformOperationsStore store,
-    AnvilUserAccessStore users,
-    TelraZo.AnvilOptions options,
-    System.Security.Claims.ClaimsPrincipal user,
-    CancellationToken ct) {
-    var session = await store.GetSessionRecordAsync(sessionId, ct);
-    var caller = CurrentActor(user);
-    if (session is null || session.OrganizationId != options.OrganizationId) return Results.NotFound();
-    if (session.EngineeringDirectorId != caller.ActorId)
-        return Results.Conflict(new { error = "Only the Engineering Director who started this session may complete it." });
-    if (session.Status != EngineeringSessionStatus.Active)
-        return Results.Conflict(new { error = "Engineering session is already closed." });
-
-    var endedAt = DateTimeOffset.UtcNow;
-    var completed = session with {
-        Status = EngineeringSessionStatus.Completed,
-        EndedAt = endedAt,
-        HumanMinutes = Math.Max(0, request.HumanMinutes),
-        AiInputTokens = Math.Max(0, request.AiInputTokens),
-        AiOutputTokens = Math.Max(0, request.AiOutputTokens),
-        AiCost = Math.Max(0, request.AiCost),
-        Notes = string.IsNullOrWhiteSpace(request.Notes) ? null : request.Notes.Trim()
-    };
-    await store.UpsertSessionAsync(completed, ct);
-
-    var project = completed.ProjectId is { } projectId
-        ? await store.GetProjectAsync(projectId, ct)
-        : null;
-    var model = project?.BillingModel ?? ProjectBillingModel.InternalOnly;
-    var director = await users.FindUserAsync(completed.EngineeringDirectorId, ct);
-    var humanRate = director?.HumanCostRate ?? 0m;
-    var engineerRate = project?.HourlyRate ?? 0m;
-    var humanCost = decimal.Round(completed.HumanMinutes / 60m * humanRate, 2, MidpointRounding.AwayFromZero);
-    var engineerCost = decimal.Round(completed.HumanMinutes / 60m * engineerRate, 2, MidpointRounding.AwayFromZero);
-    var directCost = humanCost + completed.AiCost;
-    var billable = completed.Billable && model == ProjectBillingModel.HumanAndAiAtInvoice ? engineerCost + completed.AiCost : 0m;
-    var record = new Forge.Operations.Abstractions.BillingRecord(
-        Guid.NewGuid(),
-        options.OrganizationId,
-        completed.SessionId,
-        completed.EngineerId,
-        completed.CustomerId,
-        completed.ProjectId,
-        model,
-        completed.HumanMinutes,
-        completed.AiInputTokens,
-        completed.AiOutputTokens,
-        completed.AiCost,
-        humanCost,
-        directCost,
-        billable,
-        project?.Currency ?? director?.RateCurrency ?? "USD",
-        endedAt,
-        humanRate,
-        engineerRate,
-        engineerCost);
-    await store.AppendBillingAsync(record, ct);
-    return Results.Ok(new CompleteEngineeringSessionResponse(completed, record));
-}
 static async Task<IResult> capacity(IPlatformOperationsStore store, TelraZo.AnvilOptions options, Guid engineerId, CancellationToken ct) {
     var engineer = await Authorize(store, options, engineerId, ct);
     return engineer is null ? Results.Forbid() : Results.Ok(await TelraZo.AnvilOperationsHandlers.EngineerCapacityAsync(store, engineer, ct));
@@ -579,17 +460,7 @@ static string RoleForProvisioning(TelraZo.AnvilOptions options, Guid? userId, Fo
     };
 }
 
-static Guid? User(System.Security.Claims.ClaimsPrincipal user) {
-    var value = System.Security.Claims.PrincipalExtensions.FindFirstValue(user, "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier");
-    return Guid.TryParse(value, out var id) ? id : null;
-}
 
-static (Guid ActorId, string Role) CurrentActor(System.Security.Claims.ClaimsPrincipal user) =>
-    (
-        User(user) ?? Guid.Empty,
-        System.Security.Claims.PrincipalExtensions.FindFirstValue(
-            user,
-            System.Security.Claims.ClaimTypes.Role) ?? "");
 
 static Forge.Registries.Sqlite.AnvilUserRole? ParseUserRole(string? value) {
     return Enum.TryParse<Forge.Registries.Sqlite.AnvilUserRole>(value, ignoreCase: true, out var role) ? role : null;
@@ -597,4 +468,3 @@ static Forge.Registries.Sqlite.AnvilUserRole? ParseUserRole(string? value) {
 
 public partial class Program { }
 
-public sealed record RedeemLocalCouponRequest(string CouponCode);

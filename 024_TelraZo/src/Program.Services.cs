@@ -107,7 +107,7 @@ public partial class Program
         return new Guid(bytes);
     }
 
-    internal static (Guid OrganizationId, string DisplayName) VerifiedDirector(ClaimsPrincipal user)
+    internal static (Guid Id, string DisplayName) VerifiedDirector(ClaimsPrincipal user)
     {
         var rawIdentifier = user.FindFirstValue(ClaimTypes.NameIdentifier);
         if (!Guid.TryParse(rawIdentifier, out var directorId))

@@ -10,6 +10,7 @@ public static class StubServer
         var app = WebApplication.CreateBuilder(args).Build();
         OpenAIResponses.Map(app);
         AnthropicMessages.Map(app);
+        LicenseServer.Map(app);
         return app;
     }
 
