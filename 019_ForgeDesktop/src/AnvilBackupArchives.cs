@@ -1,5 +1,3 @@
-using Forge.Desktop.FeatureServices;
-using Forge.Desktop.PowerShellRuntime;
 using System;
 using System.Collections.Generic;
 using System.IO;

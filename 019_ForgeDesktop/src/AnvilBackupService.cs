@@ -6,8 +6,14 @@ namespace Forge.Desktop;
 public sealed class AnvilBackupService : IAnvilBackupService
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true, PropertyNameCaseInsensitive = true };
-    private readonly string dataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Forge");
+    private readonly string dataRoot;
     private readonly string installRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Forge", "Anvil");
+
+    /// <summary>
+    /// The data directory is the Anvil's, %ProgramData%\Forge, unless another is given.
+    /// </summary>
+    public AnvilBackupService(string? dataDirectory = null) =>
+        dataRoot = dataDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Forge");
 
     public async Task<AnvilBackupPolicy> GetPolicyAsync(CancellationToken cancellationToken = default)
     {

@@ -11,11 +11,17 @@ namespace Forge.Desktop;
 
 public sealed class AnvilLicenseAdministrationService
 {
-    private readonly string _statePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-        "Forge", "license-state.json");
+    private readonly string _statePath;
     private readonly string _serverUrl = (Environment.GetEnvironmentVariable("TELRAZO_LICENSE_SERVER_URL") ?? "https://licenses.vendor.example").TrimEnd('/') + "/";
     private static readonly byte[] Entropy = "TelraZo Instance License"u8.ToArray();
     private static readonly JsonSerializerOptions JsonOptions = CreateJsonOptions();
+
+    /// <summary>
+    /// The license state is the Anvil's, in %ProgramData%\Forge, unless another data directory is given.
+    /// </summary>
+    public AnvilLicenseAdministrationService(string? dataDirectory = null) =>
+        _statePath = Path.Combine(dataDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Forge"), "license-state.json");
+
     public async Task<AnvilLicenseStatusResponse?> GetStatusAsync(bool validate = true, CancellationToken cancellationToken = default)
     {
         LocalState? state = await ReadAsync(cancellationToken);

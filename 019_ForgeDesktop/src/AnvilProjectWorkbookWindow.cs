@@ -18,7 +18,7 @@ public partial class AnvilProjectWorkbookWindow : Window
         _project = project;
         _store = store;
         ProjectTitle.Text = project.Name;
-        ItemType.ItemsSource = Enum.GetValues<WorkbookItemType>();
+        ItemType.ItemsSource = Enum.GetValues<WorkbookItemType>().Distinct();
         ItemType.SelectedItem = WorkbookItemType.Risk;
         // The list loads once the window is shown, not in the constructor.
         Loaded += async (_, _) => await RefreshAsync();

@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Forge.Operations.Abstractions;
 using Forge.Registries.Sqlite;
 
@@ -7,8 +8,14 @@ namespace Forge.Desktop;
 
 public sealed partial class OrganizationAdministrationViewModel : ObservableObject
 {
+    [RelayCommand]
     public async Task SaveAnvilUserAsync()
     {
+        if (!EnsureLicensedForOperation())
+        {
+            return;
+        }
+
         // The save stops here if no organization is selected, the name is blank, or the email
         // fails the DataAnnotations email check. In that case nothing is written and only the
         // status message changes.
@@ -49,7 +56,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
         // The grant list is built from the rows whose IsGranted flag is set at save time. Only
         // those engineer ids are passed with the user, so any unchecked engineer is left out of
         // the saved access.
-        await _userRegistry.UpsertUserAsync(user,
+        await _userAccessStore.UpsertUserAsync(user,
             UserEngineerAccess.Where(item => item.IsGranted).Select(item => item.Engineer.EngineerId).ToArray());
 
         StatusMessage = $"{user.DisplayName} saved. Anvil will enforce access to {UserEngineerAccess.Count(item => item.IsGranted)} Product Engineer(s).";
@@ -57,6 +64,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
         await RefreshAnvilUsersAsync(user.UserId);
     }
 
+    [RelayCommand]
     public async Task SaveCustomerAsync()
     {
         // The licence check runs before any input validation. An empty customer name also returns
@@ -90,11 +98,12 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
                 now,
                 now);
 
-        await _operations.UpsertCustomerAsync(customer);
+        await _operationsStore.UpsertCustomerAsync(customer);
         StatusMessage = $"Customer {customer.Name} saved permanently in Anvil.";
         await RefreshBusinessRecordsAsync(selectedCustomerId: customer.CustomerId);
     }
 
+    [RelayCommand]
     public async Task SaveProjectAsync()
     {
         if (!EnsureLicensedForOperation())
@@ -138,7 +147,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
                 OptionalUrl(ProjectDevelopmentUrl),
                 OptionalUrl(ProjectProductionUrl));
 
-        await _operations.UpsertProjectAsync(project);
+        await _operationsStore.UpsertProjectAsync(project);
         StatusMessage = $"Project {project.Name} saved permanently in Anvil.";
         await RefreshBusinessRecordsAsync(selectedProjectId: project.ProjectId);
     }

@@ -296,10 +296,10 @@ public sealed partial class EngineerOnboardingViewModel : ObservableObject
                 result.Engineer.EngineerId,
                 result.Engineer.DisplayName,
                 result.Engineer.ProductOwnership);
-            // First throws when no mission is New, Ready or Approved. The catch below then shows
-            // that message instead of a completion.
+            // The kernel records onboarding as the engineer's first mission, already Done.
             var missions = await missionStore.GetMissionsAsync(result.Engineer.EngineerId, false);
-            var mission = missions.First(item => item.State is MissionState.New or MissionState.Ready or MissionState.Approved);
+            var mission = missions.Where(item => item.State is MissionState.Done).MinBy(item => item.CreatedAt)
+                ?? throw new InvalidOperationException("The onboarding mission was not recorded.");
             // Only answers marked Promoted go to Project Memory. Imported answers are all marked
             // Promoted in ApplyBotHandoff.
             foreach (var answer in result.Interview.Answers.Where(answer => answer.Disposition == KnowledgeDisposition.Promoted))

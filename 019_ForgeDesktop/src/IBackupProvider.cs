@@ -19,7 +19,7 @@ public interface IAnvilBackupService
     /// Checks an archive at the given path and returns its description.
     /// </summary>
     Task<AnvilBackupArchive> ValidateAsync(string path, CancellationToken cancellationToken = default);
-    Task<AnvilBackupHealth> GetHealthAsync(CancellationToken cancellationToken = default);
+    Task<AnvilBackupHealth?> GetHealthAsync(CancellationToken cancellationToken = default);
     /// <summary>
     /// Queues a restore rather than running it, tied to the given administration process id.
     /// </summary>

@@ -150,7 +150,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         JournalEntries = [];
         VerifiedFacts = [];
         ReasoningSessions = [];
-        MissionPriorities = Enum.GetValues<MissionPriority>();
+        MissionPriorities = Enum.GetValues<MissionPriority>().Distinct().ToArray();
     }
 
     public ObservableCollection<Organization> Organizations { get; }

@@ -12,13 +12,27 @@ public sealed class OrganizationAdministrationService : IOrganizationAdministrat
     private readonly IEngineerRegistry _engineers;
     private readonly CertificateSecretVault _secrets;
     private readonly WindowsCredentialSecretProvider _legacySecrets;
-    public OrganizationAdministrationService(IOrganizationRegistry organizationRegistry, IOrganizationConfigurationProvider configurationProvider, IEngineerRegistry engineerRegistry, CertificateSecretVault secretProvider, WindowsCredentialSecretProvider legacySecretProvider)
+    private readonly bool _perUser;
+    public OrganizationAdministrationService(IOrganizationRegistry organizationRegistry, IOrganizationConfigurationProvider configurationProvider, IEngineerRegistry engineerRegistry, CertificateSecretVault secretProvider, WindowsCredentialSecretProvider legacySecretProvider, AnvilAdministrationContext context)
     {
         _organizations = organizationRegistry;
         _configurations = configurationProvider;
         _engineers = engineerRegistry;
         _secrets = secretProvider;
         _legacySecrets = legacySecretProvider;
+        _perUser = !context.IsAdministration;
+    }
+
+    // Keys are kept where the AI providers read them: the Anvil certificate vault in Anvil
+    // administration, Windows Credential Manager in per-user mode, which has no Anvil certificate.
+    private Task StoreAsync(Guid organizationId, string reference, string value, CancellationToken cancellationToken) => _perUser
+        ? _legacySecrets.StoreAsync(organizationId, reference, value, cancellationToken)
+        : _secrets.StoreAsync(organizationId, reference, value, cancellationToken);
+    private bool Exists(Guid organizationId, string reference) => _perUser ? _legacySecrets.Exists(organizationId, reference) : _secrets.Exists(organizationId, reference);
+    private void Delete(Guid organizationId, string reference)
+    {
+        if (_perUser) _legacySecrets.Delete(organizationId, reference);
+        else _secrets.Delete(organizationId, reference);
     }
 
     public async Task EnsureDefaultsAsync(CancellationToken cancellationToken = default)
@@ -42,7 +56,7 @@ public sealed class OrganizationAdministrationService : IOrganizationAdministrat
             if (!string.IsNullOrWhiteSpace(suppliedKey))
             {
                 reference = CertificateSecretVault.CreateReference(organization.Id);
-                await _secrets.StoreAsync(organization.Id, reference, suppliedKey, cancellationToken);
+                await StoreAsync(organization.Id, reference, suppliedKey, cancellationToken);
             }
 
             // The reference stays empty when no key was supplied, which leaves the organization
@@ -60,21 +74,21 @@ public sealed class OrganizationAdministrationService : IOrganizationAdministrat
             // Keys that exist only in the legacy store are copied into the vault on read, under
             // the same reference, so later reads find them in the vault. The legacy copy is left
             // in place.
-            if (!string.IsNullOrWhiteSpace(configuration.SecretReference) && !_secrets.Exists(organization.Id, configuration.SecretReference) && _legacySecrets.Exists(organization.Id, configuration.SecretReference))
+            if (!string.IsNullOrWhiteSpace(configuration.SecretReference) && !Exists(organization.Id, configuration.SecretReference) && _legacySecrets.Exists(organization.Id, configuration.SecretReference))
             {
                 var legacySecret = await _legacySecrets.ResolveAsync(organization.Id, configuration.SecretReference, cancellationToken);
-                await _secrets.StoreAsync(organization.Id, configuration.SecretReference, legacySecret, cancellationToken);
+                await StoreAsync(organization.Id, configuration.SecretReference, legacySecret, cancellationToken);
             }
 
             // The flag is computed after any migration, so a key that was just copied reports as
             // present.
-            records.Add(new(organization, configuration, _secrets.Exists(organization.Id, configuration.SecretReference)));
+            records.Add(new(organization, configuration, Exists(organization.Id, configuration.SecretReference)));
         }
 
         return records;
     }
 
-    public async Task<OrganizationAdministrationRecord> SaveOrganizationAsync(Organization organization, OrganizationConfiguration configuration, string replacementApiKey, CancellationToken cancellationToken = default)
+    public async Task<OrganizationAdministrationRecord> SaveOrganizationAsync(Organization organization, OrganizationConfiguration configuration, string? replacementApiKey, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(organization.Name)) throw new InvalidDataException("Organization name is required.");
         if (configuration.OrganizationId != organization.Id) throw new InvalidDataException("Configuration and organization IDs must match.");
@@ -85,25 +99,25 @@ public sealed class OrganizationAdministrationService : IOrganizationAdministrat
         if (!string.IsNullOrWhiteSpace(replacementApiKey))
         {
             reference = CertificateSecretVault.CreateReference(organization.Id);
-            await _secrets.StoreAsync(organization.Id, reference, replacementApiKey, cancellationToken);
+            await StoreAsync(organization.Id, reference, replacementApiKey, cancellationToken);
         }
 
         await _organizations.UpsertOrganizationAsync(organization, cancellationToken);
         var saved = await _configurations.SaveAsync(configuration with { SecretReference = reference }, cancellationToken);
         // The flag reflects the reference as saved, not as passed in.
-        return new(organization, saved, _secrets.Exists(organization.Id, saved.SecretReference));
+        return new(organization, saved, Exists(organization.Id, saved.SecretReference));
     }
 
     public Task RemoveCredentialAsync(Guid organizationId, string secretReference, CancellationToken cancellationToken = default)
     {
         // Deletion is synchronous, so cancellation is honoured only before it starts.
         cancellationToken.ThrowIfCancellationRequested();
-        _secrets.Delete(organizationId, secretReference);
+        Delete(organizationId, secretReference);
         return Task.CompletedTask;
     }
 
     public Task<IReadOnlyList<EngineerProfile>> GetEngineersAsync(Guid organizationId, CancellationToken cancellationToken = default) => _engineers.GetEngineersAsync(organizationId, cancellationToken);
-    public async Task<EngineerProfile> SaveEngineerAsync(EngineerProfile engineer, bool useOrganizationProvider, string providerProfile, string model, string replacementApiKey, CancellationToken cancellationToken = default)
+    public async Task<EngineerProfile> SaveEngineerAsync(EngineerProfile engineer, bool useOrganizationProvider, string? providerProfile, string? model, string? replacementApiKey, CancellationToken cancellationToken = default)
     {
         EngineerReasoningOverride? reasoning = null;
         if (!useOrganizationProvider)
@@ -120,12 +134,12 @@ public sealed class OrganizationAdministrationService : IOrganizationAdministrat
             var reference = CertificateSecretVault.CreateEngineerProviderReference(engineer.OrganizationId, engineer.EngineerId, providerProfile);
             if (!string.IsNullOrWhiteSpace(replacementApiKey))
             {
-                await _secrets.StoreAsync(engineer.OrganizationId, reference, replacementApiKey, cancellationToken);
+                await StoreAsync(engineer.OrganizationId, reference, replacementApiKey, cancellationToken);
             }
 
             // An override is rejected unless a key exists for it. This applies whether the key was
             // just entered or stored earlier.
-            if (!_secrets.Exists(engineer.OrganizationId, reference))
+            if (!Exists(engineer.OrganizationId, reference))
             {
                 throw new InvalidDataException($"Enter the {providerProfile} API key before assigning this provider to {engineer.DisplayName}.");
             }

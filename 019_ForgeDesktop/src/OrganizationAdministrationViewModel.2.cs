@@ -14,6 +14,7 @@ using Forge.EngineerRegistry.Abstractions;
 using Forge.NodeRegistry.Abstractions;
 using Forge.Operations.Abstractions;
 using Forge.Registries.Sqlite;
+using static Forge.Desktop.AnvilDeviceEnrollment;
 
 namespace Forge.Desktop;
 
@@ -109,16 +110,16 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
         _backupSchedule = "02:00"; _backupRetentionDays = 30;
         _sharePointBackupPath = string.Empty; _googleDriveBackupPath = string.Empty;
         _backupHealthStatus = "Sytato is checking backup protection..."; _lastBackupStatus = "No validated backup has been found yet.";
-        _licenseStatus = "CHECKING"; _licenseMessage = "Sytato is checking this Anvil instance license."; _licenseInstanceId = string.Empty; _licenseCouponCode = string.Empty; _licenseRecoveryCode = string.Empty; _licenseOperationAllowed = true;
+        _licenseStatus = "CHECKING"; _licenseMessage = "Sytato is checking this Anvil instance license."; _licenseInstanceId = string.Empty; _licenseCouponCode = string.Empty; _licenseRecoveryCode = string.Empty; _licenseOperationAllowed = !administrationContext.IsAdministration;
         _anvilUserName = string.Empty; _anvilUserEmail = string.Empty; _anvilUserRole = "EngineeringDirector"; _anvilUserEnabled = true; _anvilUserRateCurrency = "USD";
         _smtpHost = string.Empty; _smtpPort = 587; _smtpUseTls = true; _smtpUsername = string.Empty; _smtpPassword = string.Empty; _smtpFromName = "TelraZo"; _smtpFromAddress = string.Empty;
         _updateStatus = "Checking for Forge Platform updates...";
         _sentinelAlertRecipients = string.Empty;
         Organizations = []; Engineers = []; Sparks = []; TrustedHammers = [];
         Customers = []; Projects = []; BillingRecords = []; Backups = []; AnvilUsers = []; UserEngineerAccess = []; SentinelPolicies = [];
-        SentinelModes = Enum.GetValues<SentinelOperatingMode>();
+        SentinelModes = Enum.GetValues<SentinelOperatingMode>().Distinct().ToArray();
         AnvilUserRoles = ["Administrator", "EngineeringDirector"];
-        BillingModels = Enum.GetValues<ProjectBillingModel>(); ProviderProfiles = ["OpenAI", "Anthropic"];
+        BillingModels = Enum.GetValues<ProjectBillingModel>().Distinct().ToArray(); ProviderProfiles = ["OpenAI", "Anthropic"];
         HammerAnvilAddress = DefaultHammerAnvilAddress(); HammerDirectorEmail = ReadDirectorEmail();
         ProductVersion = typeof(OrganizationAdministrationViewModel).Assembly.GetName().Version?.ToString(3) ?? "0.0.0";
         // Each support and legal value can be overridden by environment variable, read once at
@@ -143,7 +144,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     {
         // Archiving works only when the registry also implements the archive store; otherwise the
         // command does nothing without any message.
-        if (SelectedEngineer is not { } selected || _engineerRegistry is not IEngineerArchiveStore archiveStore) return;
+        if (SelectedEngineer is not { } selected || _engineerRegistry is not IEngineerArchiveStore archiveStore || !EnsureLicensedForOperation()) return;
 
         if (MessageBox.Show($"{(archived ? "Archive" : "Restore")} {selected.DisplayName}? All knowledge and history will be preserved. Checked-out engineers must be checked in first.",
             "Product Engineer", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
@@ -222,6 +223,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     [RelayCommand]
     private async Task SaveSentinelAsync()
     {
+        if (!EnsureLicensedForOperation()) return;
         // The configuration is created by the service, not here, so there is nothing to save until
         // a refresh has loaded it.
         if (SentinelConfiguration is null) { StatusMessage = "Sentinel is initialized by the TelraZo service. Restart the service, then refresh Administration."; return; }
@@ -257,7 +259,8 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
         try
         {
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-            var manifest = await client.GetFromJsonAsync<ForgeReleaseManifest>("https://vendor.example/downloads/forge/latest.json");
+            var manifest = await client.GetFromJsonAsync<ForgeReleaseManifest>(
+                Environment.GetEnvironmentVariable("FORGE_UPDATE_MANIFEST_URL") ?? "https://vendor.example/downloads/forge/latest.json");
             // A null manifest or unparsable version is thrown into the catch below so every
             // failure reports the same status.
             if (manifest is null || !Version.TryParse(manifest.Version, out var latest)) throw new InvalidDataException("The published release manifest is invalid.");
@@ -322,27 +325,6 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     }
 
     [RelayCommand]
-    private async Task SaveAnvilUserAsync()
-    {
-        if (SelectedOrganization is null) return;
-        // A new user starts with an empty id; the store's returned record supplies the real id
-        // used for grants and reselection.
-        var existing = SelectedAnvilUser ?? new() { UserId = Guid.Empty, OrganizationId = SelectedOrganization.Organization.Id, Source = "Local" };
-        var user = existing with
-        {
-            OrganizationId = SelectedOrganization.Organization.Id,
-            DisplayName = AnvilUserName.Trim(), Email = AnvilUserEmail.Trim(), Role = AnvilUserRole, Enabled = AnvilUserEnabled,
-            HumanCostRate = AnvilUserHumanCostRate, RateCurrency = AnvilUserRateCurrency.Trim(), RateEffectiveAt = AnvilUserRateEffectiveAt ?? DateTimeOffset.UtcNow
-        };
-        var saved = await _userAccessStore.UpsertUserAsync(user);
-        // Grants are replaced wholesale from the checked boxes, so any engineer left unchecked
-        // loses access.
-        await _userAccessStore.ReplaceEngineerGrantsAsync(saved.UserId, UserEngineerAccess.Where(item => item.IsGranted).Select(item => item.Engineer.EngineerId), "TelraZo Administration");
-        await RefreshAnvilUsersAsync(saved.UserId);
-        StatusMessage = $"Anvil user {saved.DisplayName} was saved with {UserEngineerAccess.Count(item => item.IsGranted)} engineering permissions.";
-    }
-
-    [RelayCommand]
     private async Task SaveSmtpAsync()
     {
         try { await SaveSmtpCoreAsync(); StatusMessage = "SMTP invitation delivery settings saved. The password is encrypted in Anvil's certificate vault."; }
@@ -381,6 +363,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     {
         // The user must already exist, since the invitation is bound to their stored id.
         if (SelectedOrganization is null || SelectedAnvilUser is null) { StatusMessage = "Save and select an Anvil user first."; return; }
+        if (!EnsureLicensedForOperation()) return;
         // 32 random bytes encoded as unpadded URL-safe Base64 give a 43-character code that can
         // sit in a file name, email body or URL without escaping.
         var rawCode = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');

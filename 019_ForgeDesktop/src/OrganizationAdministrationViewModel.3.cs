@@ -42,7 +42,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
         // reselected afterwards.
         var selectedId = SelectedTrustedHammer?.HammerId;
         TrustedHammers.Clear();
-        var hammers = await _trustedHammerStore.GetTrustedAsync(SelectedOrganization.Organization.Id);
+        var hammers = await _hammerTrustStore.GetTrustedAsync(SelectedOrganization.Organization.Id);
         foreach (var hammer in hammers)
         {
             // Revoked records are retained by Anvil for audit. The administrator workbench is a
@@ -90,10 +90,10 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
             // The id is captured for the same reason: after the refresh, SelectedTrustedHammer may
             // point at a different workstation.
             var hammerId = SelectedTrustedHammer.HammerId;
-            var changed = await _trustedHammerStore.RevokeAsync(hammerId, SelectedOrganization.Organization.Id);
+            var changed = await _hammerTrustStore.RevokeAsync(hammerId, SelectedOrganization.Organization.Id);
             // The stored record is read back because a false result from RevokeAsync alone cannot
             // tell an already-revoked workstation apart from a missing record.
-            var stored = await _trustedHammerStore.FindAsync(hammerId);
+            var stored = await _hammerTrustStore.FindAsync(hammerId);
             var revoked = stored?.Revoked == true;
             await RefreshTrustedHammersAsync();
             // There are three outcomes. Changed and revoked means newly revoked. Revoked but
@@ -153,7 +153,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
         // Owner is null when no administration window is open, and the workbook window then opens
         // unowned.
         var owner = System.Windows.Application.Current.Windows.OfType<OrganizationAdministrationWindow>().FirstOrDefault();
-        new AnvilProjectWorkbookWindow(SelectedProject, _services) { Owner = owner }.Show();
+        new AnvilProjectWorkbookWindow(SelectedProject, _projectWorkbookStore) { Owner = owner }.Show();
     }
 
     /// <summary>Reloads customer/project pickers and the billing ledger.</summary>
@@ -350,7 +350,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
         StatusMessage = "The complete Hammer pairing token, including its forge-pair prefix, was copied to the clipboard.";
     }
 
-    private async Task RefreshBusinessRecordsAsync(Guid? customerId, Guid? projectId)
+    private async Task RefreshBusinessRecordsAsync(Guid? selectedCustomerId = null, Guid? selectedProjectId = null)
     {
         if (SelectedOrganization is null)
         {
@@ -391,13 +391,13 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
 
         // A null id keeps the current selection. An id that is no longer in the reloaded list
         // clears the selection to null.
-        SelectedCustomer = customerId is null ? SelectedCustomer : Customers.FirstOrDefault(item => item.CustomerId == customerId.Value);
-        SelectedProject = projectId is null ? SelectedProject : Projects.FirstOrDefault(item => item.ProjectId == projectId.Value);
+        SelectedCustomer = selectedCustomerId is null ? SelectedCustomer : Customers.FirstOrDefault(item => item.CustomerId == selectedCustomerId.Value);
+        SelectedProject = selectedProjectId is null ? SelectedProject : Projects.FirstOrDefault(item => item.ProjectId == selectedProjectId.Value);
     }
 
     private string ImportAsset(string source, string category)
     {
-        var directory = Path.Combine(_options.AssetDirectory, category);
+        var directory = Path.Combine(_paths.AssetDirectory, category);
         Directory.CreateDirectory(directory);
         // Each import gets a random name and keeps only the lowercased extension, so "Logo.PNG"
         // becomes 32 hex digits followed by ".png". With overwrite set to false, an existing file
@@ -458,12 +458,6 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     }
 
     /// <summary>
-    /// Input is trimmed and upper-cased before hashing, so " ab@x " and "AB@X" give the same
-    /// digest. HashExact below hashes the text byte-for-byte with no normalization.
-    /// </summary>
-    private static string Hash(string value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value.Trim().ToUpperInvariant())));
-
-    /// <summary>
     /// Conservative legacy migration value. New customer-specific credentials should always
     /// provide their exact commercial threshold from the administration console.
     /// </summary>
@@ -475,24 +469,5 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
         DateTimeOffset.UtcNow);
 
     private static string FormatLocalTime(DateTimeOffset value) => ServerLocalTime.Format(value);
-
-    private static string HashExact(string value) =>
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
-
-    /// <summary>
-    /// A legacy invitation may name an existing AI principal rather than a provider account.
-    /// Derive the same stable Sparks client identity for such invitations so Hammer and Anvil
-    /// continue to agree after upgrading without changing historical ownership rules.
-    /// </summary>
-    private static Guid StableSparkId(Guid invitationId)
-    {
-        using var hash = SHA256.Create();
-        // The NUL separator and the "D" GUID format are part of the derived identity. Any change
-        // to this text changes every Spark id derived from an invitation.
-        var bytes = hash.ComputeHash(Encoding.UTF8.GetBytes($"Forge Spark\0{invitationId:D}"));
-        // Only the first 16 of the 32 hash bytes are used. The same invitation id always yields
-        // the same Guid.
-        return new Guid(bytes.AsSpan(0, 16));
-    }
 
 }

@@ -15,25 +15,6 @@ namespace Forge.Desktop;
 public sealed partial class OrganizationAdministrationViewModel : ObservableObject
 {
     /// <summary>
-    /// The dependency fields are all mutable and set elsewhere in this partial class; nothing here
-    /// assigns them, so they are null until that code runs.
-    /// </summary>
-    private IOrganizationAdministrationService _administration;
-    private IDesktopFileDialogService _fileDialogs;
-    private IEngineerRegistry _engineerRegistry;
-    private ISentinelConfigurationStore _sentinelConfigurationStore;
-    private ISparkRegistry _sparkRegistry;
-    private IPlatformOperationsStore _operationsStore;
-    private IProjectWorkbookStore _workbookStore;
-    private HammerTrustStore _trustStore;
-    private AnvilUserAccessStore _userAccessStore;
-    private AnvilInvitationEmailService _invitationEmailService;
-    private IAnvilBackupService _backupService;
-    private IOnboardingDialogService _dialogs;
-    private AnvilLicenseAdministrationService _licenseAdministration;
-    private ForgeRuntimePaths _runtimePaths;
-    private AnvilAdministrationContext _administrationContext;
-    /// <summary>
     /// Kept apart from SelectedOrganization. This holds a record of its own, which may differ from
     /// what the list selection currently points to.
     /// </summary>
@@ -328,7 +309,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     private string _anvilUserEmail = string.Empty;
 
     [ObservableProperty]
-    private string _anvilUserRole = AnvilUserRole.AccountManager;
+    private string _anvilUserRole = "EngineeringDirector";
 
     [ObservableProperty]
     private bool _anvilUserEnabled = true;
@@ -384,7 +365,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     private string? _availableUpdateUrl;
 
     [ObservableProperty]
-    private SentinelOperatingMode _sentinelMode = SentinelConfiguration.Default.SelectedMode;
+    private SentinelOperatingMode _sentinelMode = SentinelOperatingMode.Disabled;
 
     [ObservableProperty]
     private string _sentinelAlertRecipients = string.Empty;

@@ -10,7 +10,8 @@ namespace Forge.Desktop;
 /// </summary>
 public sealed class SytatoKnowledgeService : IDisposable
 {
-    private static readonly Uri BaseAddress = new("https://vellaliotech.com/api/sytato/");
+    // FORGE_SYTATO_URL points the service elsewhere, e.g. at the stand-in under stubs/.
+    private static Uri BaseAddress => new((Environment.GetEnvironmentVariable("FORGE_SYTATO_URL") ?? "https://vellaliotech.com/api/sytato").TrimEnd('/') + "/");
     private readonly HttpClient _client = new() { BaseAddress = BaseAddress, Timeout = TimeSpan.FromSeconds(30) };
 
     public async Task<SytatoAnswer> AskAsync(string question, CancellationToken cancellationToken = default)
@@ -29,7 +30,7 @@ public sealed class SytatoKnowledgeService : IDisposable
         string answer = Text(r, "answer", "message", "escalationMessage") ?? "Sytato returned no verified answer.";
         // When no article URL is sent, one is built from the article id under the base address; an
         // id of "a b" becomes ".../articles/a%20b".
-        string? url = Text(r, "articleUrl", "article_url") ?? (string.IsNullOrWhiteSpace(article) ? null : new Uri(BaseAddress, "articles/" + Uri.EscapeDataString(article)).ToString());
+        string? url = Text(r, "articleUrl", "article_url") ?? (string.IsNullOrWhiteSpace(article) ? null : new Uri(_client.BaseAddress!, "articles/" + Uri.EscapeDataString(article)).ToString());
         // Escalation is inferred solely from a non-blank case id.
         return new SytatoAnswer(answer, article, url, caseId, !string.IsNullOrWhiteSpace(caseId));
     }

@@ -27,9 +27,9 @@ public partial class AnvilAdministrationWindow
         // Data loads after the window is shown, so the lists start empty; any load error only
         // appears in StatusText.
         Loaded += async (_, _) => await RefreshAsync();
-        ProjectBilling.ItemsSource = Enum.GetValues<ProjectBillingModel>();
+        ProjectBilling.ItemsSource = Enum.GetValues<ProjectBillingModel>().Distinct();
         ProjectBilling.SelectedItem = ProjectBillingModel.Unspecified;
-        SentinelMode.ItemsSource = Enum.GetValues<SentinelOperatingMode>();
+        SentinelMode.ItemsSource = Enum.GetValues<SentinelOperatingMode>().Distinct();
     }
 
     /// <summary>

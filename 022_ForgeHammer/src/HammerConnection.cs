@@ -32,6 +32,7 @@ public sealed class HammerConnection : IDisposable
         // A single remote store object scoped to the session's organization fills every store
         // parameter below.
         Stores = new AnvilRemoteStores(client, session.OrganizationId);
+        Harness = new AnvilProjectTargetHarness(client);
         var workingMemoryBuilder = new WorkingMemoryBuilder(Stores, Stores, Stores, Stores, Stores, Stores, Stores, Stores, Stores, Stores, Stores, Stores);
         var projectMemoryBuilder = new ProjectMemoryBuilder(Stores, Stores, Stores, Stores, Stores);
         Kernel = new EngineerKernel(
@@ -56,6 +57,7 @@ public sealed class HammerConnection : IDisposable
     public Organization Organization { get; }
     public AnvilRemoteStores Stores { get; }
     public IEngineerKernel Kernel { get; }
+    public IWorkspaceActionHarness Harness { get; }
     public bool UseLocalCodex
     {
         // Forwards to the selectable provider so toggling the local code agent takes effect

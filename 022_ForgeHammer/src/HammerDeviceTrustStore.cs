@@ -32,7 +32,7 @@ public sealed class HammerDeviceTrustStore
         SaveSecret("Forge/Hammer/AnvilCatalog", string.Join('\n', known), "Forge Hammer trusted Anvil connection catalog");
     }
 
-    public string ReadLastAnvilUrl() => ReadSecret("Forge/Hammer/LastAnvil");
+    public string? ReadLastAnvilUrl() => ReadSecret("Forge/Hammer/LastAnvil");
 
     public IReadOnlyList<string> ReadAnvilUrls()
     {
@@ -51,7 +51,7 @@ public sealed class HammerDeviceTrustStore
         => SaveSecret(OperatorTarget(anvilUrl), $"{value.UserId:D}|{value.DisplayName}|{value.Email}|{value.Credential}",
             "Forge Hammer Anvil user credential");
 
-    public HammerOperatorCredential ReadOperator(Uri anvilUrl)
+    public HammerOperatorCredential? ReadOperator(Uri anvilUrl)
     {
         var secret = ReadSecret(OperatorTarget(anvilUrl));
         if (secret == null) return null;
@@ -84,7 +84,7 @@ public sealed class HammerDeviceTrustStore
         finally { Marshal.FreeCoTaskMem(pointer); }
     }
 
-    public HammerDeviceCredential Read(Uri anvilUrl)
+    public HammerDeviceCredential? Read(Uri anvilUrl)
     {
         var secret = ReadSecret(Target(anvilUrl));
         if (secret == null) return null;
@@ -95,7 +95,7 @@ public sealed class HammerDeviceTrustStore
         return parts.Length == 3 ? new HammerDeviceCredential(id, parts[2], parts[1]) : new HammerDeviceCredential(id, parts[1], string.Empty);
     }
 
-    private static string ReadSecret(string target)
+    private static string? ReadSecret(string target)
     {
         if (!CredRead(target, CredentialTypeGeneric, 0, out var pointer)) return null;
         try

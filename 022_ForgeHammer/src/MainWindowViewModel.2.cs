@@ -11,7 +11,6 @@ using Forge.OrganizationRegistry.Abstractions;
 using Forge.Onboarding.Abstractions;
 using Forge.Operations.Abstractions;
 using Forge.NodeRegistry.Abstractions;
-using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Win32;
 
 namespace Forge.Hammer;
@@ -99,6 +98,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
             throw new InvalidOperationException("The reported development URL did not look like a development address; Forge did not open it.");
         Navigate(url);
         StatusMessage = (production ? "Production" : "Development") + " target opened: " + url;
+    }
+
+    /// <summary>Opens a checked web address in the default browser.</summary>
+    private static void Navigate(string url)
+    {
+        if (!TryGetWebAddress(url, out var uri))
+            throw new InvalidOperationException("Only an absolute http or https address can be opened.");
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
     }
 
     [RelayCommand]

@@ -21,7 +21,6 @@ using Forge.Messaging.Abstractions;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 
 namespace Forge.Hammer;

@@ -511,6 +511,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
         CheckInCommand.NotifyCanExecuteChanged();
         ReleaseCheckoutCommand.NotifyCanExecuteChanged();
         RefreshCommand.NotifyCanExecuteChanged();
+        NotifyMissionCommands();
     }
 
     public void Dispose()

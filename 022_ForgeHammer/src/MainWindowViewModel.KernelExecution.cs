@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using CommunityToolkit.Mvvm.Input;
 using Forge.AI.Abstractions;
 using Forge.AI.Codex;
+using Forge.Messaging.Abstractions;
 using Forge.NodeRegistry.Abstractions;
 using Forge.Operations.Abstractions;
 
@@ -580,6 +581,28 @@ public sealed partial class MainWindowViewModel
         OnPropertyChanged(nameof(CanCancelLiveWork));
     }
 
+    /// <summary>Fills the four usage displays from the signed-in Codex account; a failure is shown, not thrown.</summary>
+    [RelayCommand]
+    private async Task RefreshCodexUsageAsync()
+    {
+        try
+        {
+            var usage = await CodexProvider.ReadAccountUsageAsync();
+            CodexUsageRemainingDisplay = $"{usage.RemainingPercent}% LEFT";
+            CodexUsageWindowDisplay = $"{usage.PlanType} plan · {usage.Window.TotalHours:0.#}-hour window";
+            CodexUsageResetsDisplay = usage.ResetsAt is { } resetsAt ? "Resets " + ForgeTime.Format(resetsAt) : "No reset scheduled";
+            CodexUsageDetail = usage.AvailableResets > 0
+                ? $"{usage.AvailableResets:N0} usage reset{(usage.AvailableResets == 1 ? string.Empty : "s")} available for the signed-in Codex account."
+                : "Usage of the signed-in Codex account.";
+        }
+        catch (Exception exception)
+        {
+            CodexUsageRemainingDisplay = "UNAVAILABLE";
+            CodexUsageResetsDisplay = "Usage not loaded";
+            CodexUsageDetail = "Codex usage could not be read: " + exception.Message;
+        }
+    }
+
     /// <summary>
     /// This runs on the UI thread, because the tool turn and the session state belong to the view
     /// model.
@@ -611,5 +634,139 @@ public sealed partial class MainWindowViewModel
         return Task.FromResult(sparks.Length == 0
             ? "No approved online Spark is currently available for this Anvil."
             : "APPROVED ONLINE SPARKS\n" + string.Join('\n', sparks));
+    }
+
+    /// <summary>
+    /// Preserves every attachment not yet in Anvil before reasoning starts. A file that cannot be
+    /// preserved stops the GO, so the engineer never reasons over evidence Anvil does not hold.
+    /// </summary>
+    private async Task UploadPendingAttachmentsAsync(ActiveEngineerSession active, Guid? missionId, CancellationToken cancellationToken)
+    {
+        foreach (var attachment in active.Attachments.Where(item => item.Record is null).ToArray())
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            attachment.Status = "UPLOADING";
+            var content = await File.ReadAllBytesAsync(attachment.LocalPath, cancellationToken);
+            if (content.Length == 0 || content.Length > AnvilAttachmentStoreMaximumBytes)
+            {
+                attachment.Status = "TOO LARGE OR EMPTY";
+                throw new InvalidOperationException($"{attachment.FileName} must be between 1 byte and 20 MB to be preserved in Anvil.");
+            }
+            attachment.Record = await active.Connection.Client.UploadAttachmentAsync(new UploadEngineeringAttachmentRequest(
+                active.Engineer.EngineerId, missionId, attachment.FileName, ContentTypeFor(attachment.FileName),
+                attachment.Classification, attachment.PreserveAsProjectArtifact, Convert.ToBase64String(content)), cancellationToken);
+            attachment.Status = "PRESERVED IN ANVIL";
+            if (attachment.DeleteLocalFileAfterUpload) TryDeleteTemporaryAttachment(attachment.LocalPath);
+            active.WorkActivity.Add(new WorkspaceActivityEvent(DateTimeOffset.UtcNow, "ATTACHMENT PRESERVED",
+                $"{attachment.FileName} is preserved in Anvil as mission evidence.",
+                $"attachment_id={attachment.Record.AttachmentId:D}; sha256={attachment.Record.Sha256}; bytes={attachment.Record.Length}"));
+        }
+    }
+
+    /// <summary>The same Spark, kind, directory, executable and arguments give the same fingerprint.</summary>
+    private static string ExecutionFingerprint(AIExecutionRequest request) =>
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(string.Join('\0',
+            new[]
+            {
+                request.SparkHint.Trim().ToUpperInvariant(), request.Kind.Trim().ToUpperInvariant(),
+                request.WorkingDirectory.Trim().TrimEnd('/', '\\').ToUpperInvariant(), request.Executable.Trim()
+            }.Concat(request.Arguments)))));
+
+    /// <summary>
+    /// Runs one engineer request on a Spark of the live catalog through Anvil and reports it as
+    /// text with a "/ Succeeded=True /" or "/ Succeeded=False /" marker. A read-only Git request
+    /// refused for dubious ownership is retried once with a safe.directory override for that
+    /// repository alone. A request Anvil cannot carry out is reported as failed, not thrown.
+    /// </summary>
+    private async Task<string> ExecuteKernelRequestAsync(
+        ActiveEngineerSession active,
+        AIExecutionRequest request,
+        Guid? missionId,
+        IReadOnlyCollection<SparkRegistration> runtimeCatalog,
+        CancellationToken cancellationToken)
+    {
+        var hint = request.SparkHint.Trim();
+        var spark = runtimeCatalog.FirstOrDefault(item =>
+            item.SparkId.ToString("D").Equals(hint, StringComparison.OrdinalIgnoreCase) ||
+            item.Name.Equals(hint, StringComparison.OrdinalIgnoreCase) ||
+            item.Hostname.Equals(hint, StringComparison.OrdinalIgnoreCase));
+        if (spark is null)
+            return $"FAILED / Spark={hint} / Kind={request.Kind} / Succeeded=False / No approved Spark of this Anvil is named '{hint}'. Choose one from the runtime catalog.";
+        if (!Enum.TryParse<SparkExecutionKind>(request.Kind, true, out var kind))
+            return $"FAILED / Spark={spark.Name} / Kind={request.Kind} / Succeeded=False / '{request.Kind}' is not a Spark execution kind ({string.Join(", ", Enum.GetNames<SparkExecutionKind>())}).";
+
+        active.LiveWorkState = "EXECUTING";
+        active.LiveWorkSummary = $"{spark.Name}: {request.Purpose}";
+        var arguments = request.Arguments.ToArray();
+        var recovered = false;
+        SparkExecutionResult result;
+        try
+        {
+            result = await SendAsync(arguments);
+            if (!result.Succeeded && kind == SparkExecutionKind.Git && !request.ChangesState &&
+                result.StandardError.Contains("dubious ownership", StringComparison.OrdinalIgnoreCase) &&
+                !string.IsNullOrWhiteSpace(request.WorkingDirectory))
+            {
+                result = await SendAsync(["-c", "safe.directory=" + request.WorkingDirectory.Trim(), .. arguments]);
+                recovered = result.Succeeded;
+            }
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or HttpRequestException)
+        {
+            active.WorkActivity.Add(new WorkspaceActivityEvent(DateTimeOffset.UtcNow, "SPARK OPERATION FAILED", request.Purpose, exception.Message));
+            return $"FAILED / Spark={spark.Name} / Kind={kind} / Succeeded=False / Anvil could not run the operation: {exception.Message}";
+        }
+
+        if (result.Succeeded && EffectivelyChangesState(request))
+        {
+            active.HasFileChanges = true;
+            active.FileChangeDetails = (active.FileChangeDetails + Environment.NewLine + $"{spark.Name}: {request.Purpose}").Trim();
+            var changes = active.FileChangeDetails.Split('\n').Length;
+            active.FileChangeSummary = $"{changes} state-changing operation{(changes == 1 ? string.Empty : "s")} in this GO";
+        }
+        active.WorkActivity.Add(new WorkspaceActivityEvent(result.CompletedAt,
+            result.Succeeded ? "SPARK OPERATION COMPLETED" : "SPARK OPERATION FAILED",
+            $"{spark.Name}: {request.Purpose}",
+            $"{request.Executable} {string.Join(' ', request.Arguments)} (exit {result.ExitCode}{(result.TimedOut ? ", timed out" : string.Empty)})"));
+        return new StringBuilder()
+            .Append(result.Succeeded ? "COMPLETED" : "FAILED")
+            .Append($" / Spark={spark.Name} / Kind={kind} / Succeeded={result.Succeeded} / ExitCode={result.ExitCode} / TimedOut={result.TimedOut}")
+            .Append(recovered ? " / RecoveredFromGitOwnershipFailure=True" : string.Empty)
+            .Append($" / Purpose={request.Purpose}").AppendLine()
+            .AppendLine("STDOUT:").AppendLine(string.IsNullOrWhiteSpace(result.StandardOutput) ? "(none)" : result.StandardOutput.Trim())
+            .Append(result.OutputTruncated ? "[output truncated by Spark]" + Environment.NewLine : string.Empty)
+            .AppendLine("STDERR:").Append(LimitActionableErrorEvidence(result.StandardError))
+            .ToString();
+
+        Task<SparkExecutionResult> SendAsync(IReadOnlyList<string> commandArguments) =>
+            active.Connection.Client.ExecuteSparkAsync(new SparkExecutionRequest(
+                Guid.NewGuid(), active.Connection.Session.OrganizationId, spark.SparkId, active.Engineer.EngineerId,
+                missionId ?? Guid.Empty, kind, request.WorkingDirectory, request.Executable, commandArguments,
+                request.TimeoutSeconds, request.ArtifactName), cancellationToken);
+    }
+
+    /// <summary>Asks the engineer for a director-facing conclusion from the evidence already gathered.</summary>
+    private Task<DirectiveExchange> RequestFinalSynthesisAsync(
+        ActiveEngineerSession active,
+        string reason,
+        string results,
+        IReadOnlyCollection<SparkRegistration> runtimeCatalog,
+        IReadOnlyCollection<string> executionLedger,
+        string? targetLock,
+        Guid? missionId,
+        CancellationToken cancellationToken,
+        bool diagnoseOnly,
+        bool authoritativeTruthUpdate)
+    {
+        active.LiveWorkState = "SYNTHESIZING";
+        active.LiveWorkSummary = reason;
+        return active.Connection.Kernel.ContinueAfterExecutionAsync(
+            active.Connection.Session.OrganizationId,
+            active.Engineer.EngineerId,
+            active.Engineer.DisplayName,
+            $"FORGE FINAL SYNTHESIS REQUIRED: {reason} execution_requests must be empty. Report to the Engineering Director what the verified evidence below establishes, what remains unverified, and the exact next action.\n{results}",
+            BuildKernelConversation(active, runtimeCatalog, executionLedger, targetLock, false, diagnoseOnly, authoritativeTruthUpdate),
+            missionId,
+            cancellationToken);
     }
 }

@@ -186,7 +186,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
     public ObservableCollection<EngineeringJournalEntry> JournalEntries { get; } = [];
     public ObservableCollection<VerifiedIntelligenceFact> VerifiedFacts { get; } = [];
     public ObservableCollection<ReasoningSessionTelemetry> ReasoningSessions { get; } = [];
-    public IReadOnlyList<WorkingSessionState> WorkingStates { get; } = Enum.GetValues<WorkingSessionState>();
+    public IReadOnlyList<WorkingSessionState> WorkingStates { get; } = Enum.GetValues<WorkingSessionState>().Distinct().ToArray();
     public IReadOnlyList<EngineeringAttachmentClassification> AttachmentClassifications { get; } =
         Enum.GetValues<EngineeringAttachmentClassification>();
     public IReadOnlyList<string> ReasoningEngines { get; } = ["Codex (Local)", "Anvil Provider"];
@@ -251,7 +251,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
             using HttpClient client = new();
             client.Timeout = TimeSpan.FromSeconds(8);
             var manifest = await client.GetFromJsonAsync<ForgeHammerReleaseManifest>(
-                "https://updates.example/downloads/forge/hammer-latest.json");
+                Environment.GetEnvironmentVariable("FORGE_HAMMER_UPDATE_MANIFEST_URL") ?? "https://updates.example/downloads/forge/hammer-latest.json");
             // Any missing or unparseable version, empty installer address, or non-web installer
             // address is treated as an invalid manifest, which lands in the catch and clears any
             // earlier offered update.

@@ -12,7 +12,7 @@ public partial class ProjectWorkbookWindow : Window
     private IReadOnlyList<ProjectWorkbookItem> _items=Array.Empty<ProjectWorkbookItem>();
     private IReadOnlyList<EngineerProfile> _engineers=Array.Empty<EngineerProfile>();
     private ProjectWorkbookItem? _editingItem;
-    public ProjectWorkbookWindow(HammerConnection connection,EngineeringProject project){InitializeComponent();_connection=connection;_project=project;ProjectName.Text=project.Name;ItemType.ItemsSource=Enum.GetValues<WorkbookItemType>();ItemStatus.ItemsSource=Enum.GetValues<WorkbookItemStatus>();ItemPriority.ItemsSource=Enum.GetValues<MissionPriority>();Loaded+=async(_,_)=>await RefreshAsync();}
+    public ProjectWorkbookWindow(HammerConnection connection,EngineeringProject project){InitializeComponent();_connection=connection;_project=project;ProjectName.Text=project.Name;ItemType.ItemsSource=Enum.GetValues<WorkbookItemType>().Distinct();ItemStatus.ItemsSource=Enum.GetValues<WorkbookItemStatus>().Distinct();ItemPriority.ItemsSource=Enum.GetValues<MissionPriority>().Distinct();Loaded+=async(_,_)=>await RefreshAsync();}
     /// <summary>
     /// Flatten walks parents depth-first, ordering siblings by SortOrder then CreatedAt, and
     /// indents 18 pixels per level, so a subtask two levels down sits at 36. Items whose

@@ -11,8 +11,11 @@ public static class StubServer
         OpenAIResponses.Map(app);
         AnthropicMessages.Map(app);
         LicenseServer.Map(app);
+        SytatoAsk.Map(app);
+        UpdateManifest.Map(app);
         return app;
     }
 
-    public static async Task Main(string[] args) => await Build(args).RunAsync();
+    // "app-server" runs the Codex CLI stand-in on standard input and output instead of the web program.
+    public static async Task Main(string[] args) => await (args is ["app-server", ..] ? CodexAppServer.RunAsync(Console.In, Console.Out) : Build(args).RunAsync());
 }
