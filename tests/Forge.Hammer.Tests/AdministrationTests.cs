@@ -7,7 +7,7 @@ namespace Forge.Hammer.Tests;
 public sealed class AdministrationTests(AnvilFixture anvil)
 {
     [Fact]
-    public async Task The_administration_window_calls_reach_the_Anvil()
+    public async Task TheAdministrationWindowCallsReachTheAnvil()
     {
         using var connection = await anvil.ConnectAsync(new NoCodexTools());
         var client = connection.Client;
@@ -60,7 +60,7 @@ public sealed class AdministrationTests(AnvilFixture anvil)
     }
 
     [Fact]
-    public async Task The_workbook_window_adds_updates_and_moves_items()
+    public async Task TheWorkbookWindowAddsUpdatesAndMovesItems()
     {
         using var client = await anvil.SignInAdministratorAsync();
         var project = await client.CreateProjectAsync(new CreateProjectRequest(null, "Roadmap", "Roadmap", ProjectBillingModel.Internal, 0m, 0m, "USD", null, null));
@@ -79,7 +79,7 @@ public sealed class AdministrationTests(AnvilFixture anvil)
     }
 
     [Fact]
-    public async Task A_bot_handoff_becomes_an_onboarding_request_and_one_missing_a_field_is_refused()
+    public async Task ABotHandoffBecomesAnOnboardingRequestAndOneMissingAFieldIsRefused()
     {
         using var client = await anvil.SignInAdministratorAsync();
         var organization = (await client.GetOrganizationAsync())!;

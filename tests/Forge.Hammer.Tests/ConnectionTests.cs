@@ -7,7 +7,7 @@ namespace Forge.Hammer.Tests;
 public sealed class ConnectionTests(AnvilFixture anvil)
 {
     [Fact]
-    public async Task Pairing_then_an_invitation_lets_the_stored_credentials_sign_in_again()
+    public async Task PairingThenAnInvitationLetsTheStoredCredentialsSignInAgain()
     {
         var pairing = MainWindowViewModel.ParsePairingToken(await anvil.IssuePairingTokenAsync());
         using var device = new AnvilClient();
@@ -31,7 +31,7 @@ public sealed class ConnectionTests(AnvilFixture anvil)
     }
 
     [Fact]
-    public async Task A_new_Hammer_redeeming_an_invitation_receives_its_device_credential()
+    public async Task ANewHammerRedeemingAnInvitationReceivesItsDeviceCredential()
     {
         using var administrator = await anvil.SignInAdministratorAsync();
         var userId = Guid.NewGuid();
@@ -49,7 +49,7 @@ public sealed class ConnectionTests(AnvilFixture anvil)
     }
 
     [Fact]
-    public async Task A_wrong_certificate_pin_is_refused()
+    public async Task AWrongCertificatePinIsRefused()
     {
         var pairing = MainWindowViewModel.ParsePairingToken(await anvil.IssuePairingTokenAsync());
         using var client = new AnvilClient();
@@ -59,7 +59,7 @@ public sealed class ConnectionTests(AnvilFixture anvil)
     }
 
     [Fact]
-    public async Task A_checkout_runs_from_floor_to_billed_check_in_and_holds_the_engineer()
+    public async Task ACheckoutRunsFromFloorToBilledCheckInAndHoldsTheEngineer()
     {
         var engineer = await anvil.AddEngineerAsync("Ada");
         using var client = await anvil.SignInAdministratorAsync();

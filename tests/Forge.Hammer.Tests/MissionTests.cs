@@ -6,7 +6,7 @@ namespace Forge.Hammer.Tests;
 public sealed class MissionTests(AnvilFixture anvil)
 {
     [Fact]
-    public async Task A_mission_runs_from_assignment_to_approval_and_another_is_redirected_through_the_kernel()
+    public async Task AMissionRunsFromAssignmentToApprovalAndAnotherIsRedirectedThroughTheKernel()
     {
         var engineer = await anvil.AddEngineerAsync("Grace");
         using var connection = await anvil.ConnectAsync(new NoCodexTools());
@@ -48,7 +48,7 @@ public sealed class MissionTests(AnvilFixture anvil)
     }
 
     [Fact]
-    public async Task A_pending_attachment_is_preserved_in_the_Anvil_the_way_GO_uploads_it()
+    public async Task APendingAttachmentIsPreservedInTheAnvilTheWayGOUploadsIt()
     {
         using var connection = await anvil.ConnectAsync(new NoCodexTools());
         var engineer = await AnvilFixture.OnboardAsync(connection.Client, "Quinn");

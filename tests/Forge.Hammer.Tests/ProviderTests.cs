@@ -26,7 +26,7 @@ public sealed class ProviderTests(AnvilFixture anvil) : IAsyncLifetime
     public async Task DisposeAsync() => await _stubs!.DisposeAsync();
 
     [Fact]
-    public async Task A_directive_reaches_the_engineer_through_each_provider_and_Codex_uses_the_host_tools()
+    public async Task ADirectiveReachesTheEngineerThroughEachProviderAndCodexUsesTheHostTools()
     {
         var tools = new RecordingTools();
         using var connection = await anvil.ConnectAsync(tools);
@@ -57,7 +57,7 @@ public sealed class ProviderTests(AnvilFixture anvil) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_Codex_account_usage_is_read_from_the_CLI()
+    public async Task TheCodexAccountUsageIsReadFromTheCLI()
     {
         var usage = await CodexProvider.ReadAccountUsageAsync();
 

@@ -17,7 +17,7 @@ public sealed class HandlerTests(AnvilFactory anvil) : IClassFixture<AnvilFactor
     private static readonly Guid Organization = AnvilFactory.OrganizationId;
 
     [Fact]
-    public async Task Spark_created_from_a_key_file_enrols_under_its_pending_id_beats_and_is_revoked()
+    public async Task SparkCreatedFromAKeyFileEnrolsUnderItsPendingIdBeatsAndIsRevoked()
     {
         var director = await anvil.DirectorAsync();
         var (created, enrolled) = await anvil.EnrolSparkAsync(director);
@@ -34,7 +34,7 @@ public sealed class HandlerTests(AnvilFactory anvil) : IClassFixture<AnvilFactor
     }
 
     [Fact]
-    public async Task Execute_answers_409_without_a_connected_Spark_and_relays_to_one_connected_over_SignalR()
+    public async Task ExecuteAnswers409WithoutAConnectedSparkAndRelaysToOneConnectedOverSignalR()
     {
         var (_, spark) = await anvil.EnrolSparkAsync(await anvil.DirectorAsync());
         var hammer = anvil.CreateClient();
@@ -53,12 +53,19 @@ public sealed class HandlerTests(AnvilFactory anvil) : IClassFixture<AnvilFactor
             received.RequestId, received.SparkId, true, 0, received.Executable + " " + string.Join(' ', received.Arguments), "", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, false));
         await connection.StartAsync();
 
-        var result = await (await hammer.PostAsJsonAsync(execute, request)).Content.ReadFromJsonAsync<SparkExecutionResult>();
+        // The hub registers the Spark after the handshake that StartAsync waits for.
+        var response = await hammer.PostAsJsonAsync(execute, request);
+        for (var attempt = 0; response.StatusCode == HttpStatusCode.Conflict && attempt < 50; attempt++)
+        {
+            await Task.Delay(100);
+            response = await hammer.PostAsJsonAsync(execute, request);
+        }
+        var result = await response.Content.ReadFromJsonAsync<SparkExecutionResult>();
         Assert.Equal((request.RequestId, "git rev-parse HEAD"), (result!.RequestId, result.StandardOutput));
     }
 
     [Fact]
-    public async Task Rules_knowledge_timeline_and_journal_round_trip()
+    public async Task RulesKnowledgeTimelineAndJournalRoundTrip()
     {
         var director = await anvil.DirectorAsync();
         var engineer = (await AnvilFactory.OnboardAsync(director, "Quinn")).EngineerId;
@@ -81,7 +88,7 @@ public sealed class HandlerTests(AnvilFactory anvil) : IClassFixture<AnvilFactor
     }
 
     [Fact]
-    public async Task Intelligence_memory_telemetry_and_working_session_round_trip()
+    public async Task IntelligenceMemoryTelemetryAndWorkingSessionRoundTrip()
     {
         var director = await anvil.DirectorAsync();
         var engineer = (await AnvilFactory.OnboardAsync(director, "Vera")).EngineerId;
@@ -105,7 +112,7 @@ public sealed class HandlerTests(AnvilFactory anvil) : IClassFixture<AnvilFactor
     }
 
     [Fact]
-    public async Task Mission_put_refuses_a_stale_version_and_reads_back()
+    public async Task MissionPutRefusesAStaleVersionAndReadsBack()
     {
         var director = await anvil.DirectorAsync();
         var engineer = (await AnvilFactory.OnboardAsync(director, "Milo")).EngineerId;
@@ -119,7 +126,7 @@ public sealed class HandlerTests(AnvilFactory anvil) : IClassFixture<AnvilFactor
     }
 
     [Fact]
-    public async Task Workspace_discovery_reads_the_onboarding_snapshot_refuses_imports_and_has_no_verified_history()
+    public async Task WorkspaceDiscoveryReadsTheOnboardingSnapshotRefusesImportsAndHasNoVerifiedHistory()
     {
         var director = await anvil.DirectorAsync();
         var engineer = (await AnvilFactory.OnboardAsync(director, "Wren")).EngineerId;
@@ -130,7 +137,7 @@ public sealed class HandlerTests(AnvilFactory anvil) : IClassFixture<AnvilFactor
     }
 
     [Fact]
-    public async Task Evidence_page_lists_journal_records_and_refuses_unknown_collections()
+    public async Task EvidencePageListsJournalRecordsAndRefusesUnknownCollections()
     {
         var director = await anvil.DirectorAsync();
         var engineer = (await AnvilFactory.OnboardAsync(director, "Ezra")).EngineerId;
@@ -142,7 +149,7 @@ public sealed class HandlerTests(AnvilFactory anvil) : IClassFixture<AnvilFactor
     }
 
     [Fact]
-    public async Task Authority_review_is_recorded_against_the_snapshot_it_was_shown()
+    public async Task AuthorityReviewIsRecordedAgainstTheSnapshotItWasShown()
     {
         var director = await anvil.DirectorAsync();
         var engineer = (await AnvilFactory.OnboardAsync(director, "Ada")).EngineerId;

@@ -13,7 +13,7 @@ public sealed class ServerEndpointTests(AnvilFactory anvil) : IClassFixture<Anvi
     private static readonly Guid Organization = AnvilFactory.OrganizationId;
 
     [Fact]
-    public async Task Hammer_pairing_gives_a_device_credential_that_alone_yields_no_user_token()
+    public async Task HammerPairingGivesADeviceCredentialThatAloneYieldsNoUserToken()
     {
         var paired = await anvil.PairHammerAsync();
         Assert.Equal("HammerDevice", paired.Token.Role);
@@ -29,7 +29,7 @@ public sealed class ServerEndpointTests(AnvilFactory anvil) : IClassFixture<Anvi
     }
 
     [Fact]
-    public async Task User_invitation_file_redeems_once_into_a_Hammer_session_limited_to_granted_engineers()
+    public async Task UserInvitationFileRedeemsOnceIntoAHammerSessionLimitedToGrantedEngineers()
     {
         var director = await anvil.DirectorAsync();
         var granted = await AnvilFactory.OnboardAsync(director, "Iris");
@@ -58,7 +58,7 @@ public sealed class ServerEndpointTests(AnvilFactory anvil) : IClassFixture<Anvi
     }
 
     [Fact]
-    public async Task Customers_projects_and_workbook_items_are_created_and_read_back()
+    public async Task CustomersProjectsAndWorkbookItemsAreCreatedAndReadBack()
     {
         var director = await anvil.DirectorAsync();
         var customer = await (await director.PostAsJsonAsync("/api/v1/customers", new CreateCustomerRequest(" Globex ", "ap@globex.example", true)))
@@ -79,7 +79,7 @@ public sealed class ServerEndpointTests(AnvilFactory anvil) : IClassFixture<Anvi
     }
 
     [Fact]
-    public async Task Module_release_needs_an_approving_platform_review_before_approval()
+    public async Task ModuleReleaseNeedsAnApprovingPlatformReviewBeforeApproval()
     {
         var director = await anvil.DirectorAsync();
         var engineer = await AnvilFactory.OnboardAsync(director, "Mona");
@@ -102,7 +102,7 @@ public sealed class ServerEndpointTests(AnvilFactory anvil) : IClassFixture<Anvi
     }
 
     [Fact]
-    public async Task Engineer_onboarding_refuses_an_empty_field_and_accepts_a_complete_request()
+    public async Task EngineerOnboardingRefusesAnEmptyFieldAndAcceptsACompleteRequest()
     {
         var director = await anvil.DirectorAsync();
         var request = AnvilFactory.Onboarding("Nell");
@@ -115,7 +115,7 @@ public sealed class ServerEndpointTests(AnvilFactory anvil) : IClassFixture<Anvi
     }
 
     [Fact]
-    public async Task Checkout_is_refused_while_another_Hammer_holds_the_engineer_and_renewed_only_by_the_holder()
+    public async Task CheckoutIsRefusedWhileAnotherHammerHoldsTheEngineerAndRenewedOnlyByTheHolder()
     {
         var director = await anvil.DirectorAsync();
         var engineer = await AnvilFactory.OnboardAsync(director, "Cole");
@@ -131,7 +131,7 @@ public sealed class ServerEndpointTests(AnvilFactory anvil) : IClassFixture<Anvi
     }
 
     [Fact]
-    public async Task Completing_a_session_closes_it_and_appends_its_billing_record()
+    public async Task CompletingASessionClosesItAndAppendsItsBillingRecord()
     {
         var director = await anvil.DirectorAsync();
         var engineer = await AnvilFactory.OnboardAsync(director, "Sage");
@@ -152,7 +152,7 @@ public sealed class ServerEndpointTests(AnvilFactory anvil) : IClassFixture<Anvi
     }
 
     [Fact]
-    public async Task Sentinel_mode_change_is_saved_and_moves_its_engineer()
+    public async Task SentinelModeChangeIsSavedAndMovesItsEngineer()
     {
         var director = await anvil.DirectorAsync();
         var sentinel = await director.GetFromJsonAsync<SentinelConfiguration>("/api/v1/sentinel");
@@ -167,7 +167,7 @@ public sealed class ServerEndpointTests(AnvilFactory anvil) : IClassFixture<Anvi
     }
 
     [Fact]
-    public async Task Mission_review_must_name_the_mission_engineer()
+    public async Task MissionReviewMustNameTheMissionEngineer()
     {
         var director = await anvil.DirectorAsync();
         var engineer = await AnvilFactory.OnboardAsync(director, "Rhea");
@@ -181,7 +181,7 @@ public sealed class ServerEndpointTests(AnvilFactory anvil) : IClassFixture<Anvi
     }
 
     [Fact]
-    public async Task Uploaded_attachment_downloads_to_an_enrolled_Spark_only()
+    public async Task UploadedAttachmentDownloadsToAnEnrolledSparkOnly()
     {
         var director = await anvil.DirectorAsync();
         var engineer = await AnvilFactory.OnboardAsync(director, "Tess");

@@ -10,7 +10,7 @@ namespace Forge.Server.Tests;
 public sealed class ServerStartTests(AnvilFactory anvil) : IClassFixture<AnvilFactory>
 {
     [Fact]
-    public async Task Server_starts_and_provisions_its_organization_director_and_sentinel()
+    public async Task ServerStartsAndProvisionsItsOrganizationDirectorAndSentinel()
     {
         Assert.Equal(HttpStatusCode.OK, (await anvil.CreateClient().GetAsync("/health/live")).StatusCode);
         var director = await anvil.DirectorAsync();
@@ -23,7 +23,7 @@ public sealed class ServerStartTests(AnvilFactory anvil) : IClassFixture<AnvilFa
     }
 
     [Fact]
-    public async Task Director_signs_in_with_the_provisioned_password_only_and_the_token_opens_director_endpoints()
+    public async Task DirectorSignsInWithTheProvisionedPasswordOnlyAndTheTokenOpensDirectorEndpoints()
     {
         Assert.Equal(HttpStatusCode.Unauthorized, (await anvil.SignInAsync("not the password")).StatusCode);
         var signedIn = await anvil.SignInAsync(AnvilFactory.Password);
@@ -35,7 +35,7 @@ public sealed class ServerStartTests(AnvilFactory anvil) : IClassFixture<AnvilFa
     }
 
     [Fact]
-    public async Task After_the_grace_period_mutations_are_locked_but_licence_and_sign_in_pass()
+    public async Task AfterTheGracePeriodMutationsAreLockedButLicenceAndSignInPass()
     {
         using var locked = new AnvilFactory().WithGraceEndingAt(DateTimeOffset.UtcNow.AddMinutes(-1));
         var director = await locked.DirectorAsync();

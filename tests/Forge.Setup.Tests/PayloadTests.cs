@@ -24,7 +24,7 @@ public sealed class PayloadTests
     private static Version BuildVersion => typeof(PayloadTests).Assembly.GetName().Version!;
 
     [Fact]
-    public void A_payload_of_the_installers_version_is_verified_file_by_file()
+    public void APayloadOfTheInstallersVersionIsVerifiedFileByFile()
     {
         var evidence = AnvilProvisioningService.VerifyPayload(Payload(Layout), BuildVersion);
 
@@ -33,7 +33,7 @@ public sealed class PayloadTests
     }
 
     [Fact]
-    public void A_payload_of_another_version_or_with_a_file_missing_is_refused()
+    public void APayloadOfAnotherVersionOrWithAFileMissingIsRefused()
     {
         var mismatch = Assert.Throws<InvalidDataException>(() => AnvilProvisioningService.VerifyPayload(Payload(Layout), new Version(9, 9, 9, 9)));
         Assert.Contains("version mismatch", mismatch.Message);

@@ -10,7 +10,7 @@ namespace Forge.Setup.Tests;
 public sealed class SetupOutputTests(ProvisionedAnvil anvil) : IClassFixture<ProvisionedAnvil>
 {
     [Fact]
-    public async Task The_director_provisioned_by_setup_signs_in_to_the_organization_it_recorded()
+    public async Task TheDirectorProvisionedBySetupSignsInToTheOrganizationItRecorded()
     {
         using var client = anvil.Client();
         var signedIn = await client.PostAsJsonAsync("/api/v1/auth/token", new TokenRequest(anvil.State.DirectorEmail, ProvisionedAnvil.Password));
@@ -23,7 +23,7 @@ public sealed class SetupOutputTests(ProvisionedAnvil anvil) : IClassFixture<Pro
     }
 
     [Fact]
-    public async Task A_spark_key_file_written_by_the_anvil_enrols_the_machine_through_the_pinned_certificate()
+    public async Task ASparkKeyFileWrittenByTheAnvilEnrolsTheMachineThroughThePinnedCertificate()
     {
         using var director = await anvil.DirectorAsync();
         var created = await (await director.PostAsJsonAsync("/api/v1/sparks/create", new CreateSparkRequest("Build Box #1", anvil.Address)))
@@ -38,7 +38,7 @@ public sealed class SetupOutputTests(ProvisionedAnvil anvil) : IClassFixture<Pro
     }
 
     [Fact]
-    public void A_key_file_that_is_expired_not_https_or_not_a_spark_key_is_refused_and_a_spark_stays_with_its_anvil()
+    public void AKeyFileThatIsExpiredNotHttpsOrNotASparkKeyIsRefusedAndASparkStaysWithItsAnvil()
     {
         var key = new SparkEnrollmentToken(2, "https://anvil.acme.example", Guid.NewGuid(), Guid.NewGuid(), "Build Box", "code", "", DateTimeOffset.UtcNow.AddHours(1));
         static string File(SparkEnrollmentToken token) => "forge-spark:" + Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(token));
