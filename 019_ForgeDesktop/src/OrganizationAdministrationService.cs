@@ -71,9 +71,9 @@ public sealed class OrganizationAdministrationService : IOrganizationAdministrat
         foreach (var organization in await _organizations.GetOrganizationsAsync(cancellationToken))
         {
             var configuration = await _configurations.GetAsync(organization.Id, cancellationToken) ?? DefaultConfiguration(organization.Id);
-            // Keys that exist only in the legacy store are copied into the vault on read, under
-            // the same reference, so later reads find them in the vault. The legacy copy is left
-            // in place.
+            // In Anvil administration, keys that exist only in the legacy store are copied into the
+            // vault on read, under the same reference, so later reads find them in the vault. The
+            // legacy copy is left in place. Per user, the legacy store is where keys are kept.
             if (!string.IsNullOrWhiteSpace(configuration.SecretReference) && !Exists(organization.Id, configuration.SecretReference) && _legacySecrets.Exists(organization.Id, configuration.SecretReference))
             {
                 var legacySecret = await _legacySecrets.ResolveAsync(organization.Id, configuration.SecretReference, cancellationToken);

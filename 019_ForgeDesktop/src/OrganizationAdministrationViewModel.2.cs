@@ -324,6 +324,29 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
         foreach (var access in UserEngineerAccess) access.IsGranted = false;
     }
 
+#if false // A second SaveAnvilUserAsync, built on members that exist nowhere; App.2.xaml.cs holds the one that is built.
+    [RelayCommand]
+    private async Task SaveAnvilUserAsync()
+    {
+        if (SelectedOrganization is null) return;
+        // A new user starts with an empty id; the store's returned record supplies the real id
+        // used for grants and reselection.
+        var existing = SelectedAnvilUser ?? new() { UserId = Guid.Empty, OrganizationId = SelectedOrganization.Organization.Id, Source = "Local" };
+        var user = existing with
+        {
+            OrganizationId = SelectedOrganization.Organization.Id,
+            DisplayName = AnvilUserName.Trim(), Email = AnvilUserEmail.Trim(), Role = AnvilUserRole, Enabled = AnvilUserEnabled,
+            HumanCostRate = AnvilUserHumanCostRate, RateCurrency = AnvilUserRateCurrency.Trim(), RateEffectiveAt = AnvilUserRateEffectiveAt ?? DateTimeOffset.UtcNow
+        };
+        var saved = await _userAccessStore.UpsertUserAsync(user);
+        // Grants are replaced wholesale from the checked boxes, so any engineer left unchecked
+        // loses access.
+        await _userAccessStore.ReplaceEngineerGrantsAsync(saved.UserId, UserEngineerAccess.Where(item => item.IsGranted).Select(item => item.Engineer.EngineerId), "TelraZo Administration");
+        await RefreshAnvilUsersAsync(saved.UserId);
+        StatusMessage = $"Anvil user {saved.DisplayName} was saved with {UserEngineerAccess.Count(item => item.IsGranted)} engineering permissions.";
+    }
+#endif
+
     [RelayCommand]
     private async Task SaveSmtpAsync()
     {

@@ -18,6 +18,69 @@ namespace Forge.Desktop;
 
 public sealed partial class OrganizationAdministrationViewModel : ObservableObject
 {
+#if false // Repeats the observable state that OrganizationAdministrationViewModel.cs declares; left out of the build.
+    [ObservableProperty]
+    public partial string AnvilUserEmail { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string AnvilUserRole { get; set; } = "Persona";
+
+    [ObservableProperty]
+    public partial bool AnvilUserEnabled { get; set; } = true;
+
+    [ObservableProperty]
+    public partial decimal AnvilUserHumanCostRate { get; set; }
+
+    [ObservableProperty]
+    public partial string AnvilUserRateCurrency { get; set; } = "USD";
+
+    [ObservableProperty]
+    public partial DateTimeOffset? AnvilUserRateEffectiveAt { get; set; }
+
+    [ObservableProperty]
+    public partial string UpdateStatus { get; set; } = "Ready to check for Forge Trenches updates.";
+
+    [ObservableProperty]
+    public partial string? AvailableUpdateUrl { get; set; }
+
+    [ObservableProperty]
+    public partial string SmtpHost { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial int SmtpPort { get; set; } = 587;
+
+    [ObservableProperty]
+    public partial bool SmtpUseTls { get; set; } = true;
+
+    [ObservableProperty]
+    public partial string SmtpUsername { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string SmtpPassword { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial string SmtpFromName { get; set; } = "Forge Signal";
+
+    [ObservableProperty]
+    public partial string SmtpFromAddress { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial bool SmtpHasPassword { get; set; }
+
+    [ObservableProperty]
+    public partial SentinelOperatingMode SentinelMode { get; set; } = SentinelOperatingMode.Suggest;
+
+    [ObservableProperty]
+    public partial string SentinelAlertRecipients { get; set; } = string.Empty;
+
+    [ObservableProperty]
+    public partial SentinelConfiguration? SentinelConfiguration { get; set; }
+
+    [RelayCommand]
+    private async Task RefreshEngineerListAsync() =>
+        await ReloadEngineersAsync(SelectedOrganization?.Organization.Id, SelectedEngineer?.Id);
+
+#endif
     partial void OnSelectedOrganizationChanged(OrganizationAdministrationRecord? value)
     {
         // Deselecting keeps the last organization's values in the form. Only a real selection
@@ -160,4 +223,237 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
 
     partial void OnSelectedAnvilUserChanged(AnvilUserAccount? value) =>
         _ = LoadSelectedAnvilUserAsync(value);
+#if false // Another variant of commands that OrganizationAdministrationViewModel.2.cs holds, built on names that exist nowhere; left out of the build.
+
+    [RelayCommand]
+    private async Task ArchiveEngineerAsync()
+    {
+        if (SelectedEngineer is not { } engineer ||
+            SelectedOrganization is not { } record)
+        {
+            StatusMessage = "Select an engineer before archiving.";
+            return;
+        }
+        var archived = new EngineerProfileRevision(
+            engineer.DisplayName,
+            engineer.Role,
+            engineer.ProductId,
+            engineer.ProductOwnership,
+            engineer.Preferences,
+            engineer.ActiveProjectIds,
+            engineer.Status) { Archived = true };
+        var operation = new EngineeringOperation("Archive Engineer");
+        try
+        {
+            await record.Domain.EngineerRegistry.UpdateAsync(engineer.Id,
+                archived, operation);
+            _operationLog.Record(operation);
+            StatusMessage = "Archived " + engineer.DisplayName + ".";
+            // The archived list is switched on before the reload so the engineer just archived is
+            // still visible and can be reselected by id.
+            ShowArchivedEngineers = true;
+            await ReloadEngineersAsync(record.Organization.Id, engineer.Id);
+        }
+        catch (EngineerRegistryException exception)
+            when (exception.Code == EngineerRegistryFailureCode.ArchiveBlocked)
+        {
+            // An ArchiveBlocked failure for the sentinel engineer gets a fixed message naming the
+            // routes to move, and other engineers show the registry's own message. Every other
+            // failure falls to the general handler below.
+            StatusMessage = IsSentinel(engineer)
+                ? "SENTINEL cannot be archived while it is selected as a provider route from security rules, remediation authority, or System Chief settings. Move those routes to another engineer first."
+                : exception.Message;
+        }
+        catch (Exception exception)
+        {
+            StatusMessage = "Could not archive engineer: " + exception.Message;
+        }
+        // The save request fires even after a failure, so the stored state is written whether or
+        // not the registry update succeeded.
+        SaveStateRequested?.Invoke();
+    }
+
+    [RelayCommand]
+    private async Task RestoreEngineerAsync()
+    {
+        if (SelectedEngineer is not { } engineer ||
+            SelectedOrganization is not { } record ||
+            !engineer.Archived)
+        {
+            StatusMessage = "Select an archived engineer before restoring.";
+            return;
+        }
+        var restored = new EngineerProfileRevision(
+            engineer.DisplayName,
+            engineer.Role,
+            engineer.ProductId,
+            engineer.ProductOwnership,
+            engineer.Preferences,
+            engineer.ActiveProjectIds,
+            engineer.Status,
+            false);
+        var operation = new EngineeringOperation("Restore Engineer");
+        try
+        {
+            await record.Domain.EngineerRegistry.UpdateAsync(engineer.Id,
+                restored, operation);
+            _operationLog.Record(operation);
+            StatusMessage = "Restored " + engineer.DisplayName + ".";
+            await ReloadEngineersAsync(record.Organization.Id, engineer.Id);
+        }
+        catch (Exception exception)
+        {
+            StatusMessage = "Could not restore engineer: " + exception.Message;
+        }
+        SaveStateRequested?.Invoke();
+    }
+
+    [RelayCommand]
+    private async Task SaveSentinelAsync()
+    {
+        if (SelectedOrganization is not { } record) return;
+        var recipients = SentinelAlertRecipients
+            .Split([',', ';', '\n', '\r'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        // Only the mode and recipients come from the screen. Every other setting is carried over
+        // from the last loaded configuration, or from the service default when none was loaded
+        // yet.
+        var previous = SentinelConfiguration ?? record.Domain.SentinelService.DefaultConfiguration();
+        var configuration = new SentinelConfiguration(
+            SentinelMode,
+            recipients,
+            previous.InvestigatorHasFullReadAccess,
+            previous.AutomaticFallbackEnabled,
+            previous.AutomaticFallbackRoutingTimeoutMilliseconds,
+            previous.AutomaticFallbackRoutingRetryCount,
+            previous.RuleDefinitions,
+            previous.RemediationAuthority,
+            null,
+            previous.LastSecurityAssessment,
+            previous.LastSecurityAssessmentPassed,
+            previous.LastMultiWaveSimulationUtc,
+            previous.LastMultiWaveSimulationPassed,
+            TrenchSession.LicenseContextId,
+            1,
+            previous.AIUseApproval,
+            previous.BadActorRegister,
+            previous.RuleReviewRegister,
+            previous.EvidencePreservation,
+            previous.SecurityPostureSnapshots);
+        var operation = new EngineeringOperation("Update Sentinel");
+        // No try/catch wraps this save, so a failure here leaves the cached configuration and
+        // status text unchanged and the exception escapes the command.
+        await record.Domain.SentinelService.SetConfigurationAsync(configuration, operation);
+        // Annotations are cleared under the same operation right after the new configuration is
+        // stored, and before the operation is logged.
+        FreeFallOptimization.ClearAnnotations(record.Domain.MessageService, operation);
+        _operationLog.Record(operation);
+        // The cached configuration is replaced only after the service accepted it, so the next
+        // save builds on what was actually stored.
+        SentinelConfiguration = configuration;
+        StatusMessage = "Sentinel security settings saved.";
+        SaveStateRequested?.Invoke();
+    }
+
+    [RelayCommand]
+    private async Task CheckForUpdatesAsync()
+    {
+        // The flag is cleared before the request so a stale "update available" state never
+        // survives a check that fails.
+        HasAvailableUpdate = false;
+        UpdateStatus = "Checking GitHub releases...";
+        try
+        {
+            var latest = await _updateService.LatestPublishedInstallerAsync();
+            // The download URL is kept even when the release is not newer. The download command
+            // relies only on the URL, not on HasAvailableUpdate.
+            AvailableUpdateUrl = latest.BrowserDownloadUrl;
+            HasAvailableUpdate = TrenchUpdateService.IsNewer(
+                latest.VersionText,
+                _updateService.CurrentVersion());
+            UpdateStatus = HasAvailableUpdate
+                ? $"Update {latest.VersionText} is available."
+                : "Forge Trenches is current with the latest published release.";
+        }
+        catch (Exception exception)
+        {
+            // A failed check clears the URL, so the download command does nothing until a check
+            // succeeds.
+            AvailableUpdateUrl = null;
+            UpdateStatus = "Could not check for updates: " + exception.Message;
+        }
+    }
+
+    [RelayCommand]
+    private void DownloadAvailableUpdate()
+    {
+        if (string.IsNullOrWhiteSpace(AvailableUpdateUrl)) return;
+        // UseShellExecute hands the URL to the system's default handler, because a URL cannot be
+        // started as an executable.
+        Process.Start(new ProcessStartInfo(AvailableUpdateUrl) { UseShellExecute = true });
+    }
+
+    [RelayCommand]
+    private void NewAnvilUser()
+    {
+        // Clearing the selection makes the next save register a new account instead of updating
+        // one.
+        SelectedAnvilUser = null;
+        AnvilUserEmail = string.Empty;
+        AnvilUserRole = AnvilUserAccount.OperatorRole;
+        AnvilUserEnabled = true;
+        AnvilUserHumanCostRate = 0m;
+        AnvilUserRateCurrency = "USD";
+        AnvilUserRateEffectiveAt = null;
+        StatusMessage = "Ready to register a new platform user.";
+    }
+
+    [RelayCommand]
+    private async Task SaveAnvilUserAsync()
+    {
+        try
+        {
+            // A selected user is updated in place with its existing id. With no selection a new id
+            // is generated and the current session user is recorded as the registering user.
+            var account = SelectedAnvilUser is not null
+                ? await _anvilUserCatalog.UpdateAsync(
+                    SelectedAnvilUser.UserId,
+                    AnvilUserEmail,
+                    AnvilUserRole,
+                    AnvilUserEnabled,
+                    default,
+                    AnvilUserHumanCostRate,
+                    AnvilUserRateCurrency)
+                : await _anvilUserCatalog.RegisterAsync(
+                    Guid.NewGuid(),
+                    AnvilUserEmail,
+                    AnvilUserRole,
+                    null,
+                    AnvilUserEnabled,
+                    TrenchSession.CurrentAnvilUser?.UserId,
+                    AnvilUserHumanCostRate,
+                    AnvilUserRateCurrency);
+            // The list is reloaded before reselecting, so the selection points at the refreshed
+            // account instance and not at the stale one.
+            AnvilUsers = await _anvilUserCatalog.ListAsync();
+            // When the edited account is the signed-in user, the session user is rebuilt from the
+            // saved account so role and enabled changes take effect in this session.
+            if (TrenchSession.CurrentPrincipal is not null &&
+                TrenchSession.CurrentAnvilUser?.UserId == account.UserId)
+                TrenchSession.CurrentAnvilUser = TrenchSession.CurrentPrincipal.RefreshUser(account);
+            SelectedAnvilUser = AnvilUsers.FirstOrDefault(user => user.UserId == account.UserId);
+            // These derived properties are raised by hand because they depend on the account and
+            // not on a generated property setter.
+            OnPropertyChanged(nameof(AnvilUserCanReadPlatformFinancials));
+            OnPropertyChanged(nameof(AnvilUserCostRateText));
+            OnPropertyChanged(nameof(AnvilUserCostSourceText));
+            OnPropertyChanged(nameof(SelectedAnvilUserSummary));
+            StatusMessage = "Saved platform user " + account.Email + " as " + account.Role + ".";
+            SaveStateRequested?.Invoke();
+        }
+        catch (Exception exception)
+        {
+            StatusMessage = "Could not save platform user: " + exception.Message;
+        }
+    }
+#endif
 }

@@ -144,7 +144,6 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     [RelayCommand]
     private void NewOrganization()
     {
-        if (_administrationContext.IsAdministration) { StatusMessage = "This Anvil administers only its own organization."; return; }
         SelectedOrganization = null;
         _selectedRecord = null;
         OrganizationName = ShortName = string.Empty;

@@ -14,6 +14,27 @@ namespace Forge.Desktop;
 
 public sealed partial class OrganizationAdministrationViewModel : ObservableObject
 {
+#if false // Repeats the service fields that OrganizationAdministrationViewModel.2.cs declares and assigns; left out of the build.
+    /// <summary>
+    /// The dependency fields are all mutable and set elsewhere in this partial class; nothing here
+    /// assigns them, so they are null until that code runs.
+    /// </summary>
+    private IOrganizationAdministrationService _administration;
+    private IDesktopFileDialogService _fileDialogs;
+    private IEngineerRegistry _engineerRegistry;
+    private ISentinelConfigurationStore _sentinelConfigurationStore;
+    private ISparkRegistry _sparkRegistry;
+    private IPlatformOperationsStore _operationsStore;
+    private IProjectWorkbookStore _workbookStore;
+    private HammerTrustStore _trustStore;
+    private AnvilUserAccessStore _userAccessStore;
+    private AnvilInvitationEmailService _invitationEmailService;
+    private IAnvilBackupService _backupService;
+    private IOnboardingDialogService _dialogs;
+    private AnvilLicenseAdministrationService _licenseAdministration;
+    private ForgeRuntimePaths _runtimePaths;
+    private AnvilAdministrationContext _administrationContext;
+#endif
     /// <summary>
     /// Kept apart from SelectedOrganization. This holds a record of its own, which may differ from
     /// what the list selection currently points to.

@@ -66,9 +66,6 @@ public sealed record TrustedHammerTokenRequest(Guid HammerId, string Credential,
 
 public sealed record RedeemAnvilUserInvitationRequest(Guid HammerId, string DeviceCredential, string InvitationCode, string? Name = null, string? MachineName = null);
 
-/// <summary>The <c>forge-user:</c> invitation file an Anvil administrator hands to a new Hammer user.</summary>
-public sealed record HammerUserInvitation(int Version, string AnvilUrl, Guid OrganizationId, string InvitationCode, string CertificateSha256, DateTimeOffset ExpiresAt);
-
 public sealed record SecretResolutionRequest(string SecretReference);
 
 public sealed record SecretResolutionResponse(string Secret);

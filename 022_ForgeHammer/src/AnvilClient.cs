@@ -22,15 +22,11 @@ namespace Forge.Hammer;
 public sealed class AnvilClient : IDisposable
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    private readonly HttpMessageHandler? _handler;
     private HttpClient? _http;
     private TokenResponse? _token;
     private TrustedHammerTokenRequest? _signIn;
 
     public AnvilClient() { }
-
-    /// <summary>Uses the given handler instead of a pinned HTTPS handler.</summary>
-    internal AnvilClient(HttpMessageHandler handler) => _handler = handler;
 
     public AnvilSession? Session { get; private set; }
 
@@ -223,11 +219,11 @@ public sealed class AnvilClient : IDisposable
         if (!Uri.TryCreate(anvilUrl.Trim().TrimEnd('/') + "/", UriKind.Absolute, out var baseAddress))
             throw new InvalidOperationException("The Anvil address is not valid.");
         _http?.Dispose();
-        var handler = _handler ?? new SocketsHttpHandler
+        var handler = new SocketsHttpHandler
         {
             SslOptions = { RemoteCertificateValidationCallback = (_, certificate, _, errors) => MatchesPin(certificate, errors, certificateSha256) }
         };
-        _http = new HttpClient(handler, disposeHandler: _handler is null) { BaseAddress = baseAddress, Timeout = TimeSpan.FromMinutes(5) };
+        _http = new HttpClient(handler) { BaseAddress = baseAddress, Timeout = TimeSpan.FromMinutes(5) };
         _token = null;
         _signIn = null;
         Session = null;

@@ -15,9 +15,9 @@ public sealed partial class MainWindowViewModel
     }
 
     /// <summary>Reads a <c>forge-user:</c> invitation: the prefix, then base64url JSON.</summary>
-    public static HammerUserInvitation ParseUserInvitation(string value)
+    public static HammerPairingToken ParseUserInvitation(string value)
     {
-        var invitation = ReadPrefixedToken<HammerUserInvitation>(value, "forge-user:");
+        var invitation = ReadPrefixedToken<HammerPairingToken>(value, "forge-user:");
         if (string.IsNullOrWhiteSpace(invitation.AnvilUrl) || string.IsNullOrWhiteSpace(invitation.InvitationCode))
             throw new InvalidDataException("The user invitation has no Anvil address or invitation code.");
         return invitation;

@@ -314,7 +314,7 @@ public partial class Program
             return spark is null
                 ? Results.Conflict(new { error = "Spark was not found or is not awaiting approval." })
                 : Results.Ok(spark);
-        });
+        }).RequireAuthorization("Director");
         var v1 = app.MapGroup("/api/v1");
         app.MapHealthChecks("/healthz").AllowAnonymous();
         app.MapGet("/", () => Results.Ok(new

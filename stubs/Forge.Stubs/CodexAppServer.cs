@@ -111,11 +111,11 @@ public static class CodexAppServer
             ["assessment"] = findings.Count == 0 ? "No tool was offered, so nothing was inspected." : $"{findings.Count} tool call(s) were made.",
             ["concerns"] = new JsonArray(),
             ["questions"] = new JsonArray(),
-            ["recommended_next_action"] = "Review the reported tool results.",
+            ["recommended_next_action"] = spark is null ? "Enrol or start a Spark before this direction can be inspected." : $"Continue \"{direction}\" from the state of {spark}.",
             ["impact_areas"] = new JsonArray(),
             ["durable_updates"] = new JsonArray(),
             ["execution_requests"] = new JsonArray(),
-            ["readiness"] = parameters?["outputSchema"]?["properties"]?["readiness"]?["enum"]?[0]?.GetValue<string>() ?? "ready"
+            ["readiness"] = spark is null ? "blocked" : direction.Length == 0 || direction.EndsWith('?') ? "needs_direction" : "ready"
         }.ToJsonString();
         await WriteAsync(output, new JsonObject { ["method"] = "item/completed", ["params"] = new JsonObject { ["item"] = new JsonObject { ["type"] = "agentMessage", ["text"] = answer } } });
         await WriteAsync(output, new JsonObject

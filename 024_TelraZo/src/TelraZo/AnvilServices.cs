@@ -6,13 +6,11 @@ using Microsoft.AspNetCore.Authorization;
 namespace TelraZo
 {
     /// <summary>
-    /// Artifact manifests share telrazo.db; no endpoint of this server reads them yet, so starting
-    /// up needs nothing from it.
+    /// Artifact manifests share telrazo.db; no endpoint of this server reads them, so starting up
+    /// needs nothing from it.
     /// </summary>
     public sealed class AnvilArtifactManifestStore(string connectionString)
     {
-        public string ConnectionString { get; } = connectionString;
-
         public Task InitializeAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
     }
 

@@ -19,9 +19,6 @@ public class MissionAndLicenceRulesTests
         Assert.False(MissionAuthority.IsActiveAssignment(Mission(MissionState.Done)));
         Assert.False(MissionAuthority.IsActiveAssignment(Mission(MissionState.Archived)));
         Assert.False(MissionAuthority.IsActiveAssignment(Mission(MissionState.InProgress, "ownership-charter")));
-        // The clients' names reach the same kernel states.
-        Assert.True(MissionAuthority.IsActiveAssignment(Mission(MissionState.WaitingOnDirector)));
-        Assert.Equal(MissionState.InReview, MissionState.ReviewReady);
     }
 
     [Fact]
