@@ -63,12 +63,17 @@ public sealed class AnvilFactory : WebApplicationFactory<Program>
     public async Task<HttpResponseMessage> SignInAsync(string password) =>
         await CreateClient().PostAsJsonAsync("/api/v1/auth/token", new TokenRequest(DirectorEmail, password));
 
+    private Task<TokenResponse?>? _director;
+
+    /// <summary>A client with the director's token, signed in once: sign-in allows 8 attempts a minute.</summary>
     public async Task<HttpClient> DirectorAsync()
     {
-        var token = await (await SignInAsync(Password)).Content.ReadFromJsonAsync<TokenResponse>();
+        var token = await (_director ??= ReadTokenAsync());
         var client = CreateClient();
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token!.Token);
         return client;
+
+        async Task<TokenResponse?> ReadTokenAsync() => await (await SignInAsync(Password)).Content.ReadFromJsonAsync<TokenResponse>();
     }
 
     public static EngineerOnboardingRequest Onboarding(string name) => new(

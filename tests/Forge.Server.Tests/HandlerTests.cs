@@ -5,6 +5,7 @@ using System.Text.Json;
 using Forge.EngineerRegistry.Abstractions;
 using Forge.Messaging.Abstractions;
 using Forge.NodeRegistry.Abstractions;
+using Forge.NodeRegistry.Sqlite;
 using Forge.Operations.Abstractions;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -62,6 +63,13 @@ public sealed class HandlerTests(AnvilFactory anvil) : IClassFixture<AnvilFactor
         }
         var result = await response.Content.ReadFromJsonAsync<SparkExecutionResult>();
         Assert.Equal((request.RequestId, "git rev-parse HEAD"), (result!.RequestId, result.StandardOutput));
+
+        // TelraZo Administration revokes by writing the shared registry alone.
+        var closed = new TaskCompletionSource();
+        connection.Closed += _ => { closed.TrySetResult(); return Task.CompletedTask; };
+        await new SqliteNodeRegistry($"Data Source={Path.Combine(anvil.DataDirectory, "telrazo.db")}").RevokeAsync(spark.SparkId, "administrator", DateTimeOffset.UtcNow);
+        Assert.Equal(HttpStatusCode.Conflict, (await hammer.PostAsJsonAsync(execute, request)).StatusCode);
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]

@@ -44,6 +44,8 @@ public sealed class ServerStartTests(AnvilFactory anvil) : IClassFixture<AnvilFa
 
         var mutation = await director.PostAsJsonAsync("/api/v1/customers", new CreateCustomerRequest("Globex", "ap@globex.example", false));
         Assert.Equal(HttpStatusCode.Locked, mutation.StatusCode);
+        var download = await locked.CreateClient().GetAsync($"/api/v1/spark/products/{Guid.NewGuid()}/attachments/{Guid.NewGuid()}/content");
+        Assert.Equal(HttpStatusCode.Locked, download.StatusCode);
         // The refusing licence server leaves no credential to redeem with: a 400, not the 423.
         var redeem = await director.PostAsJsonAsync("/api/v1/license/redeem", new RedeemLocalCouponRequest("FREE-FOREVER"));
         Assert.Equal(HttpStatusCode.BadRequest, redeem.StatusCode);
