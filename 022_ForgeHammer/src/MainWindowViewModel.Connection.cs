@@ -43,6 +43,8 @@ public sealed partial class MainWindowViewModel
         IsBusy = true;
         try
         {
+            // Pasted invitation text is redeemed first, as an imported file is.
+            if (!string.IsNullOrWhiteSpace(UserInvitation)) await ActivateUserInvitationAsync();
             var connection = await ConnectTrustedCoreAsync(AnvilUrl);
             IsConnectionFormVisible = false;
             StatusMessage = $"Connected to {connection.DisplayName} as {connection.Session.Role}.";
@@ -84,7 +86,8 @@ public sealed partial class MainWindowViewModel
             foreach (var previous in Connections.Where(item => item.Session.AnvilUrl == connection.Session.AnvilUrl).ToArray())
             {
                 Connections.Remove(previous);
-                previous.Dispose();
+                // Engineers checked out through it keep renewing and checking in on it.
+                if (!ActiveSessions.Any(active => ReferenceEquals(active.Connection, previous))) previous.Dispose();
             }
             Connections.Add(connection);
             SelectedConnection = connection;

@@ -12,7 +12,7 @@ public partial class ProjectWorkbookWindow : Window
     private IReadOnlyList<ProjectWorkbookItem> _items=Array.Empty<ProjectWorkbookItem>();
     private IReadOnlyList<EngineerProfile> _engineers=Array.Empty<EngineerProfile>();
     private ProjectWorkbookItem? _editingItem;
-    public ProjectWorkbookWindow(HammerConnection connection,EngineeringProject project){InitializeComponent();_connection=connection;_project=project;ProjectName.Text=project.Name;ItemType.ItemsSource=Enum.GetValues<WorkbookItemType>().Distinct();ItemStatus.ItemsSource=Enum.GetValues<WorkbookItemStatus>().Distinct();ItemPriority.ItemsSource=Enum.GetValues<MissionPriority>().Distinct();Loaded+=async(_,_)=>await RefreshAsync();}
+    public ProjectWorkbookWindow(HammerConnection connection,EngineeringProject project){InitializeComponent();_connection=connection;_project=project;ProjectName.Text=project.Name;ItemType.ItemsSource=Enum.GetValues<WorkbookItemType>().Distinct();ItemStatus.ItemsSource=Enum.GetValues<WorkbookItemStatus>().Distinct();ItemPriority.ItemsSource=Enum.GetValues<MissionPriority>().Distinct();NewRecord();Loaded+=async(_,_)=>await RefreshAsync();}
     /// <summary>
     /// Flatten walks parents depth-first, ordering siblings by SortOrder then CreatedAt, and
     /// indents 18 pixels per level, so a subtask two levels down sits at 36. Items whose
@@ -28,8 +28,8 @@ public partial class ProjectWorkbookWindow : Window
     /// </summary>
     private async void Add_Click(object s,RoutedEventArgs e){try{if(ItemType.SelectedItem is not WorkbookItemType type||string.IsNullOrWhiteSpace(ItemTitle.Text))throw new InvalidOperationException("Choose a type and enter a title.");var parent=(ParentItem.SelectedItem as ParentChoice)?.Id; var owner=(AccountableEngineer.SelectedItem as EngineerChoice)?.Id;
         // The date picker's local date becomes a DateTimeOffset at local midnight. Status and
-        // priority are cast without a null check, which relies on NewRecord or ItemSelected having
-        // already set both combo boxes.
+        // priority are cast without a null check: NewRecord, run when the window opens, or
+        // ItemSelected has already set both combo boxes.
         if(_editingItem is null)await _connection.Client.CreateWorkbookItemAsync(_project.ProjectId,new CreateWorkbookItemRequest(type,ItemTitle.Text.Trim(),ItemDetails.Text.Trim(),(WorkbookItemStatus)ItemStatus.SelectedItem!,(MissionPriority)ItemPriority.SelectedItem!,parent,TargetDate.SelectedDate is {} d?new DateTimeOffset(d):null,0,owner,Array.Empty<Guid>(),null,Verified.IsChecked==true,NextSort(parent)));
         else await _connection.Client.UpdateWorkbookItemAsync(_editingItem with{Type=type,ParentItemId=parent,Title=ItemTitle.Text.Trim(),Details=ItemDetails.Text.Trim(),Status=(WorkbookItemStatus)ItemStatus.SelectedItem!,Priority=(MissionPriority)ItemPriority.SelectedItem!,TargetDate=TargetDate.SelectedDate is {} d1?new DateTimeOffset(d1):null,AccountableEngineerId=owner,Verified=Verified.IsChecked==true});
         // The form is reset before reloading, so after a save the editor always returns to add

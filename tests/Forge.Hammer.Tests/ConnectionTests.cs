@@ -15,8 +15,10 @@ public sealed class ConnectionTests(AnvilFixture anvil)
         Assert.Equal(anvil.OrganizationId, paired.OrganizationId);
 
         var userId = Guid.NewGuid();
-        await device.SaveAnvilUserAsync(userId, new UpsertAnvilUserRequest("Riley Reviewer", "riley@hammer.test", "EngineeringDirector", true, []));
-        var invitation = MainWindowViewModel.ParseUserInvitation((await device.CreateUserInvitationAsync(userId, anvil.Address)).FileContent);
+        var engineer = await anvil.AddEngineerAsync("Reese");
+        await device.SaveAnvilUserAsync(userId, new UpsertAnvilUserRequest("Riley Reviewer", "riley@hammer.test", "EngineeringDirector", true, [engineer.EngineerId]));
+        // The forge-user: text as pasted into the invitation box, line break included.
+        var invitation = MainWindowViewModel.ParseUserInvitation((await device.CreateUserInvitationAsync(userId, anvil.Address)).FileContent + "\r\n");
         using var invited = new AnvilClient();
         var (_, replacement, user) = await invited.RedeemUserInvitationAsync(
             invitation.AnvilUrl, invitation.CertificateSha256, deviceCredential, invitation.InvitationCode, Guid.NewGuid(), "Test Hammer");
@@ -28,6 +30,16 @@ public sealed class ConnectionTests(AnvilFixture anvil)
         Assert.Equal(userId, session.DirectorId);
         Assert.Equal("EngineeringDirector", session.Role);
         Assert.Equal("Hammer Test Works", (await again.GetOrganizationAsync())!.Name);
+
+        // Connecting again leaves the checkout of the earlier connection renewable and able to check in.
+        var hammerId = Guid.NewGuid();
+        var checkout = (await again.CheckoutAsync(engineer.EngineerId, hammerId, "Test Hammer")).Checkout!;
+        using var reconnected = new AnvilClient();
+        await reconnected.SignInAsync(anvil.Address, deviceCredential, user);
+        var renewed = await again.RenewAsync(checkout, hammerId, "Test Hammer");
+        Assert.True(renewed.Approved);
+        await again.CheckInAsync(renewed.Checkout!, hammerId, "Test Hammer");
+        Assert.Null((await reconnected.GetCheckoutStatusAsync(engineer.EngineerId)).Checkout);
     }
 
     [Fact]
