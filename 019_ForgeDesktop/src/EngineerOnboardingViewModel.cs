@@ -325,7 +325,7 @@ public sealed partial class EngineerOnboardingViewModel : ObservableObject
     public event EventHandler<bool>? RequestClose;
 
     [RelayCommand]
-    private void Close() => RequestClose?.Invoke(this, true);
+    private void Close() => RequestClose?.Invoke(this, CurrentStep == 7);
 
     /// <summary>
     /// StepTitle and the navigation flags are computed from CurrentStep and need explicit change

@@ -251,9 +251,11 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     private async Task OnboardEngineerAsync()
     {
         if (!EnsureLicensedForOperation() || SelectedOrganization is null) return;
-        if (await _onboardingDialogService.ShowWizardAsync(SelectedOrganization.Organization))
+        var organization = SelectedOrganization.Organization;
+        if (await _onboardingDialogService.ShowWizardAsync(organization))
         {
-            await ReloadOrganizationsAsync(SelectedOrganization.Organization.Id);
+            SelectedOrganization = null;
+            await ReloadOrganizationsAsync(organization.Id);
             StatusMessage = "The new engineer was onboarded.";
         }
     }
@@ -296,11 +298,13 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     }
 
     [RelayCommand]
-    private void CopySparkEnrollment()
+    private async Task SaveSparkEnrollmentAsync()
     {
         if (!SparkEnrollmentCode.StartsWith("forge-spark:", StringComparison.Ordinal)) { StatusMessage = "Create a Spark enrollment key first."; return; }
-        System.Windows.Clipboard.SetText(SparkEnrollmentCode);
-        StatusMessage = "The Spark enrollment key was copied. Paste it into Forge Spark setup on the Spark's machine.";
+        var dialog = new Microsoft.Win32.SaveFileDialog { Title = "Save Forge Spark Key", FileName = "Spark.forge-spark", Filter = "Forge Spark key (*.forge-spark)|*.forge-spark" };
+        if (dialog.ShowDialog() != true) return;
+        await File.WriteAllTextAsync(dialog.FileName, SparkEnrollmentCode);
+        StatusMessage = "The Spark key file was saved. Choose it in Forge Spark setup on the Spark's machine.";
     }
 
     [RelayCommand]

@@ -26,7 +26,7 @@ public sealed class DeviceEnrollmentTests
 
         var registry = desktop.GetRequiredService<ISparkRegistry>();
         var (spark, keyFile) = await AnvilDeviceEnrollment.CreateSparkKeyAsync(registry, Anvil.OrganizationId, " Build Box ", "https://anvil.acme.example:8443/", "AB12", "tests", expires);
-        var key = Anvil.Read<TelraZo.SparkKeyFileToken>(keyFile);
+        var key = Forge.Spark.Setup.SparkEnrollment.Parse(keyFile);
         Assert.Equal(("https://anvil.acme.example:8443", spark.SparkId, "Build Box"), (key.AnvilUrl, key.SparkId, key.FriendlyName));
         var enrolment = await client.PostAsJsonAsync("/api/v1/sparks/enroll", new EnrollSparkRequest(key.InvitationCode, key.FriendlyName, "linux-x64", "build-01", ["git"], ["/srv/repos"]));
         var enrolled = await enrolment.Content.ReadFromJsonAsync<EnrollSparkResponse>();

@@ -33,6 +33,8 @@ public sealed class OnboardingApprovalTests : IDisposable
         Assert.False(invalid.IsValid);
 
         var result = await onboarding.OnboardAsync(request, provider.GetRequiredService<ForgeRuntimePaths>().EngineerPackageDirectory);
+        Assert.Contains(await provider.GetRequiredService<IOrganizationAdministrationService>().GetEngineersAsync(result.Engineer.OrganizationId),
+            engineer => engineer.EngineerId == result.Engineer.EngineerId);
         var configurations = provider.GetRequiredService<IOrganizationConfigurationProvider>();
         if (await configurations.GetAsync(result.Engineer.OrganizationId) is null)
             await configurations.SaveAsync(OrganizationAdministrationService.DefaultConfiguration(result.Engineer.OrganizationId));
