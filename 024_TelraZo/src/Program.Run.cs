@@ -557,12 +557,10 @@ public partial class Program
             catch (FormatException) { return Results.BadRequest(new { message = "The attachment content is not valid Base64 data." }); }
             catch (InvalidDataException exception) { return Results.BadRequest(new { message = exception.Message }); }
         }).RequireAuthorization();
-        v1.MapPost("/spark/sparks/{sparkId:guid}/execute", async (Guid sparkId, SparkExecutionRequest request, ISparkRegistry registry, SparkExecutionBroker broker, CancellationToken ct) =>
+        v1.MapPost("/spark/sparks/{sparkId:guid}/execute", async (Guid sparkId, SparkExecutionRequest request, SparkExecutionBroker broker, CancellationToken ct) =>
         {
             // The Spark id in the route and body must match, and the organisation must be this one.
             if (request.SparkId != sparkId || request.OrganizationId != options.OrganizationId) return Results.BadRequest(new { message = "Spark or organization identity mismatch." });
-            // A Spark revoked in the registry, also by TelraZo Administration, is dropped as the revoke route drops it.
-            if (await registry.GetSparkAsync(sparkId, ct) is not { State: SparkEnrollmentState.Approved }) broker.Revoked(sparkId);
             try { return Results.Ok(await broker.ExecuteAsync(request, ct)); }
             catch (InvalidOperationException exception) { return Results.Conflict(new { message = exception.Message }); }
             catch (OperationCanceledException) { return Results.StatusCode(StatusCodes.Status504GatewayTimeout); }

@@ -38,7 +38,7 @@ public sealed class SparkHub(ISparkRegistry sparks, SparkExecutionBroker broker)
 /// Relays execution requests to the Spark connected to /hubs/spark, which answers the "Execute"
 /// invocation with its SparkExecutionResult.
 /// </summary>
-public sealed class SparkExecutionBroker(IHubContext<SparkHub> hub)
+public sealed class SparkExecutionBroker(IHubContext<SparkHub> hub, ISparkRegistry sparks)
 {
     private readonly ConcurrentDictionary<Guid, HubCallerContext> connections = new();
 
@@ -56,13 +56,15 @@ public sealed class SparkExecutionBroker(IHubContext<SparkHub> hub)
     }
 
     /// <summary>
-    /// Throws InvalidOperationException when the Spark is not connected.
+    /// Throws InvalidOperationException when the Spark is not connected. A Spark no longer approved
+    /// in the registry, revoked there by TelraZo Administration too, is dropped first.
     /// </summary>
-    public Task<SparkExecutionResult> ExecuteAsync(SparkExecutionRequest request, CancellationToken cancellationToken)
+    public async Task<SparkExecutionResult> ExecuteAsync(SparkExecutionRequest request, CancellationToken cancellationToken)
     {
+        if (await sparks.GetSparkAsync(request.SparkId, cancellationToken) is not { State: SparkEnrollmentState.Approved }) Revoked(request.SparkId);
         if (!connections.TryGetValue(request.SparkId, out var connection))
             throw new InvalidOperationException("The Spark is not connected to this Anvil.");
-        return hub.Clients.Client(connection.ConnectionId).InvokeAsync<SparkExecutionResult>("Execute", request, cancellationToken);
+        return await hub.Clients.Client(connection.ConnectionId).InvokeAsync<SparkExecutionResult>("Execute", request, cancellationToken);
     }
 
     /// <summary>
