@@ -41,15 +41,15 @@ public sealed class EngineerMigrationService : IEngineerMigrationService
         }
 
         var list = new List<EngineerOnboardingResult>();
+        var requests = new List<EngineerOnboardingRequest>();
         // Ordinal path ordering makes onboarding order independent of file system enumeration
         // order, so repeated runs on the same folder onboard engineers in the same sequence.
         string[] array = Directory.EnumerateFiles(migrationDirectory, "*.forgeonboarding.json").OrderBy(path => path, StringComparer.Ordinal).ToArray();
         foreach (string item in array)
         {
             await using FileStream fs = File.OpenRead(item);
-            // A file that deserializes to null aborts the whole migration; engineers onboarded
-            // from earlier files stay onboarded, and because the registry is then non-empty, a
-            // later call skips seeding entirely.
+            // A file that deserializes to null aborts the whole migration; every file is read
+            // before any engineer is onboarded, so no engineer from an earlier file is onboarded.
             EngineerMigrationSeed seed = await JsonSerializer.DeserializeAsync<EngineerMigrationSeed>(fs, JsonOptions, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)
                         ?? throw new InvalidDataException("Migration request " + item + " is invalid.");
 
@@ -69,6 +69,10 @@ public sealed class EngineerMigrationService : IEngineerMigrationService
                 null,
                 "migration:wp001",
                 DateTimeOffset.UtcNow);
+            requests.Add(request);
+        }
+        foreach (EngineerOnboardingRequest request in requests)
+        {
             list.Add(await _onboardingService.OnboardAsync(request, packageDirectory, cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
         }
         // Normalization also runs after seeding so freshly onboarded profiles get the same renames

@@ -61,6 +61,11 @@ public sealed class OnboardingTests : IDisposable
         var seed = new { request.Organization, request.Engineer, request.RulesOfEngagement, InterviewAnswers = new Dictionary<string, string> { ["work.blockers"] = "None known." } };
         await File.WriteAllTextAsync(Path.Combine(seeds, "lighthouse.forgeonboarding.json"), JsonSerializer.Serialize(seed, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
 
+        // An invalid file after a valid one leaves the registry empty, so the next run still migrates.
+        var invalid = Path.Combine(seeds, "zz.forgeonboarding.json");
+        await File.WriteAllTextAsync(invalid, "null");
+        await Assert.ThrowsAsync<InvalidDataException>(() => migration.EnsureMigratedAsync(seeds, Path.Combine(_directory, "packages")));
+        File.Delete(invalid);
         var result = Assert.Single(await migration.EnsureMigratedAsync(seeds, Path.Combine(_directory, "packages")));
         Assert.Equal("None known.", result.Interview.Answers.Single(answer => answer.QuestionId == "work.blockers").Answer);
         Assert.StartsWith("Not yet provided", result.Interview.Answers.Single(answer => answer.QuestionId == "survival").Answer);
