@@ -370,12 +370,12 @@ ON CONFLICT(spark_id) DO UPDATE SET
     {
         // Each spark is updated on its own connection with no enclosing transaction. If one write
         // fails, the sparks before it stay revoked. Already revoked sparks are rewritten as well,
-        // and their updated_at and LastHeartbeatAt move to revokedAt.
+        // and their updated_at moves to revokedAt.
         foreach (var current in await GetSparksAsync(organizationId, cancellationToken).ConfigureAwait(false))
         {
-            // RevokedAt and RevokedBy are not set here. Sparks revoked this way keep whatever
-            // those fields held before.
-            var revoked = current with { State = SparkEnrollmentState.Revoked, IsOnline = false, LastHeartbeatAt = revokedAt };
+            // RevokedAt keeps an earlier value and is otherwise set to revokedAt. RevokedBy is not
+            // set here, because no actor is passed in; it keeps whatever it held before.
+            var revoked = current with { State = SparkEnrollmentState.Revoked, IsOnline = false, RevokedAt = current.RevokedAt ?? revokedAt };
             await using var connection = new SqliteConnection(connectionString);
             await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
             var command = connection.CreateCommand();

@@ -47,5 +47,12 @@ public sealed class SparkEnrollmentTests : IDisposable
         Assert.False(await registry.RecordHeartbeatAsync(spark.SparkId, "credential-hash", now.AddMinutes(5)));
         Assert.Equal(now.AddMinutes(4), (await registry.RevokeAsync(spark.SparkId, "someone", now.AddMinutes(6)))!.RevokedAt);
         Assert.Equal(2, (await registry.GetSparksAsync(organizationId)).Count);
+
+        // As Anvil's start after a restore does: every Spark revoked, with its heartbeat kept and a revocation time.
+        await ((SqliteNodeRegistry)registry).RevokeAllSparksAsync(organizationId, now.AddMinutes(7));
+        var sparks = await registry.GetSparksAsync(organizationId);
+        Assert.All(sparks, item => Assert.Equal(SparkEnrollmentState.Revoked, item.State));
+        Assert.Equal(now.AddMinutes(3), sparks.Single(item => item.SparkId == spark.SparkId).LastHeartbeatAt);
+        Assert.Equal(now.AddMinutes(7), sparks.Single(item => item.SparkId == pending.SparkId).RevokedAt);
     }
 }
