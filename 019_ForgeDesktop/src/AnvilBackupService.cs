@@ -130,11 +130,11 @@ $data = '{{escapedData}}'
 & powershell.exe -NoProfile -ExecutionPolicy Bypass -File '{{escapedScript}}' -ValidateOnly -BackupPath $backup -DestinationDirectory (Join-Path $data 'Backups') -DataDirectory $data
 $currentStatePath = Join-Path $data 'provisioning-state.json'
 $currentState = if (Test-Path $currentStatePath) { Get-Content -LiteralPath $currentStatePath -Raw | ConvertFrom-Json } else { $null }
-Stop-Service TelraZo -Force
-$safety = Join-Path $data ('Backups\pre-restore-' + (Get-Date -Format 'yyyyMMdd-HHmmss') + '.db')
-Copy-Item -LiteralPath (Join-Path $data 'telrazo.db') -Destination $safety -Force
 $temp = Join-Path $env:TEMP ('forge-restore-' + [Guid]::NewGuid().ToString('N'))
 try {
+    Stop-Service TelraZo -Force
+    $safety = Join-Path $data ('Backups\pre-restore-' + (Get-Date -Format 'yyyyMMdd-HHmmss') + '.db')
+    Copy-Item -LiteralPath (Join-Path $data 'telrazo.db') -Destination $safety -Force
     Expand-Archive -LiteralPath $backup -DestinationPath $temp
     $restoredStatePath = Join-Path $temp 'provisioning-state.json'
     if (-not (Test-Path $restoredStatePath)) { throw 'The backup does not contain an Anvil organization identity.' }
@@ -144,7 +144,7 @@ try {
     Copy-Item -LiteralPath (Join-Path $temp 'telrazo.db') -Destination (Join-Path $data 'telrazo.db') -Force
     foreach ($name in @('Organizations','Engineers','Knowledge','Policies','Packages','attachments')) {
         $source = Join-Path $temp $name
-        if (Test-Path $source) { Copy-Item -LiteralPath $source -Destination (Join-Path $data $name) -Recurse -Force }
+        if (Test-Path $source) { $target = Join-Path $data $name; New-Item -ItemType Directory -Path $target -Force | Out-Null; Copy-Item -Path (Join-Path $source '*') -Destination $target -Recurse -Force }
     }
 
     $serviceKey = 'HKLM:\SYSTEM\CurrentControlSet\Services\TelraZo'
