@@ -410,10 +410,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private async Task ShowAdministrationAsync()
     {
         await _administrationDialogService.ShowAsync();
-        await RefreshOrganizationsAsync();
-        // The previous selection is matched by id in the reloaded list, because the refresh has
-        // already replaced SelectedOrganization with the first organization. Nothing is
-        // repopulated when there was no selection before.
+        Guid? previousOrganizationId = SelectedOrganization?.Id;
+        await RefreshOrganizationsAsync(previousOrganizationId);
+        // The previous selection is captured by id before the reload and matched by id in the
+        // reloaded list. Nothing is repopulated when no organization is left.
         if (SelectedOrganization is not null)
         {
             SelectedOrganization = Organizations.FirstOrDefault(item => item.Id == SelectedOrganization.Id) ?? Organizations.FirstOrDefault();
