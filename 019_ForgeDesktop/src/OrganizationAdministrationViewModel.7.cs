@@ -565,6 +565,16 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
             return;
         }
 
+        if (!string.IsNullOrWhiteSpace(EngineerBilledAmountMonthlyPrice)
+            && !decimal.TryParse(EngineerBilledAmountMonthlyPrice, out _))
+        {
+            ActionResultTitle = "Anvil user validation";
+            ActionResult = "Enter a valid monthly price before saving.";
+            Changed(nameof(ActionResult));
+            Changed(nameof(StatusText));
+            return;
+        }
+
         // Decided before the save, because after the refresh a user will be selected and the call
         // would no longer look like a create.
         var createsUser = SelectedAnvilUser is null && string.IsNullOrWhiteSpace(EngineerId);
@@ -589,19 +599,24 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
             false,
             CancellationToken.None);
 
+        // Access selections are saved before the refresh, against the id the save returned, and
+        // their outcome becomes the result text.
+        var accessResult = await SaveEngineerAccessSelectionsAsync(engineer.EngineerId);
         // RefreshAnvilUsersAsync selects the first user, so the saved user is selected again
         // afterwards by matching its id.
         await RefreshAsync();
         await RefreshAnvilUsersAsync();
         SelectedAnvilUser = AnvilUsers.FirstOrDefault(item => item.UserAccountId == engineer.EngineerId);
+        if (SelectedAnvilUser is not null)
+        {
+            await PopulateEngineerAccessSelectionsAsync(SelectedAnvilUser.UserAccountId);
+        }
         ActionResultTitle = createsUser
             ? "Anvil user queued"
             : EngineerAvatarChanged && ParsedEngineerAvatar is not null
                 ? "Anvil user avatar updated"
                 : "Anvil user details updated";
-        // Access selections are saved last, against the id the save returned, and their outcome
-        // becomes the result text.
-        ActionResult = await SaveEngineerAccessSelectionsAsync(engineer.EngineerId);
+        ActionResult = accessResult;
         EngineerAvatarChanged = false;
         Changed(nameof(SelectedAnvilUser));
         Changed(nameof(EngineerAvatarChanged));
@@ -655,11 +670,16 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
             deleteEngineer: false,
             CancellationToken.None);
 
+        var accessResult = await SaveEngineerAccessSelectionsAsync(engineer.EngineerId);
         await RefreshAsync();
         await RefreshAnvilUsersAsync();
         SelectedAnvilUser = AnvilUsers.FirstOrDefault(item => item.UserAccountId == engineer.EngineerId);
+        if (SelectedAnvilUser is not null)
+        {
+            await PopulateEngineerAccessSelectionsAsync(SelectedAnvilUser.UserAccountId);
+        }
         ActionResultTitle = createsUser ? "Anvil user onboarded" : "Anvil user updated";
-        ActionResult = await SaveEngineerAccessSelectionsAsync(engineer.EngineerId);
+        ActionResult = accessResult;
         EngineerAvatarChanged = false;
         Changed(nameof(SelectedAnvilUser));
         Changed(nameof(EngineerAvatarChanged));
@@ -882,9 +902,10 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     {
         if (string.IsNullOrWhiteSpace(GeneratedHammerPairingToken))
         {
-            // Execute starts the async command and returns before it finishes. The copy below can
-            // therefore run before the new code has been stored.
+            // Execute starts the async command and returns before it finishes, so nothing is
+            // copied here; the code can be copied once generation has reported it.
             GenerateHammerPairingCommand.Execute(null);
+            return;
         }
 
         HammerConnectionClipboard.SetText(GeneratedHammerPairingToken);
@@ -1107,11 +1128,11 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
             BackupEncryptionPassphrase,
             CancellationToken.None);
 
-        ActionResultTitle = "Backup restored";
-        ActionResult = $"{result.Status}: {result.RollbackSnapshotPath}{Environment.NewLine}Notes: {string.Join("; ", result.Notes)}";
         // Clears the organization form after the restore so that old selections are not saved back
         // over the restored data.
         NewOrganization();
+        ActionResultTitle = "Backup restored";
+        ActionResult = $"{result.Status}: {result.RollbackSnapshotPath}{Environment.NewLine}Notes: {string.Join("; ", result.Notes)}";
         Changed(nameof(ActionResult));
         Changed(nameof(StatusText));
     }
