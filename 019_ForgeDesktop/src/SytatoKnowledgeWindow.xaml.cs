@@ -37,7 +37,7 @@ public partial class SytatoKnowledgeWindow : Window
 
     private void OpenArticle_Click(object sender, RoutedEventArgs e)
     {
-        // Shell execution hands the URL to the default browser; a blank URL is ignored.
-        if (!string.IsNullOrWhiteSpace(_articleUrl)) Process.Start(new ProcessStartInfo(_articleUrl) { UseShellExecute = true });
+        // Shell execution hands the URL to the default browser; a blank or non-web URL is ignored.
+        if (Uri.TryCreate(_articleUrl, UriKind.Absolute, out Uri? uri) && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp)) Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
     }
 }
