@@ -542,7 +542,7 @@ public partial class AnvilAdministrationWindow
                 var engineerIds = user.EngineerIds.Append(result.Engineer.EngineerId).Distinct().ToArray();
                 await _connection.Client.SaveAnvilUserAsync(user.Account.UserId, new UpsertAnvilUserRequest(
                     user.Account.DisplayName, user.Account.Email, user.Account.Role, user.Account.Enabled,
-                    engineerIds, 0m, "USD", null));
+                    engineerIds, user.Account.HumanCostRate, user.Account.RateCurrency, null));
             }
             // Read before _onboardingTarget is reset on the next line, since the status message
             // depends on whether this run targeted an existing engineer.

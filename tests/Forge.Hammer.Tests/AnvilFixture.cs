@@ -129,7 +129,7 @@ public sealed class AnvilFixture : IDisposable
     {
         var result = await client.OnboardEngineerAsync(HammerBotOnboarding.Build(BotHandoff(name), (await client.GetOrganizationAsync())!, "hammer:test", null));
         var me = (await client.GetAnvilUsersAsync()).Single(user => user.Account.UserId == client.Session!.DirectorId);
-        await client.SaveAnvilUserAsync(me.Account.UserId, new UpsertAnvilUserRequest(me.Account.DisplayName, me.Account.Email!, me.Account.Role, true, [.. me.EngineerIds, result.Engineer.EngineerId]));
+        await client.SaveAnvilUserAsync(me.Account.UserId, new UpsertAnvilUserRequest(me.Account.DisplayName, me.Account.Email!, me.Account.Role, true, [.. me.EngineerIds, result.Engineer.EngineerId], me.Account.HumanCostRate, me.Account.RateCurrency));
         return result.Engineer;
     }
 
