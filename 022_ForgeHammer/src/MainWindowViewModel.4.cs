@@ -259,14 +259,19 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
     [RelayCommand(CanExecute = nameof(CanLoadWorkspace))]
     private async Task SetWorkingStateAsync()
     {
-        // Unlike the other commands this neither sets IsBusy nor catches exceptions, so a kernel
-        // failure propagates to the command instead of appearing in StatusMessage.
+        // Like the other commands this sets IsBusy and reports a kernel failure in StatusMessage.
         if (SelectedActiveSession is null || IsBusy) return;
-        await ((IEngineeringOperationsService)SelectedActiveSession.Connection.Kernel).SetWorkingSessionAsync(
-            SelectedActiveSession.Connection.Session.OrganizationId,
-            SelectedActiveSession.Engineer.EngineerId,
-            WorkingState);
-        StatusMessage = $"{SelectedActiveSession.Engineer.DisplayName} working session changed to {WorkingState}.";
+        IsBusy = true;
+        try
+        {
+            await ((IEngineeringOperationsService)SelectedActiveSession.Connection.Kernel).SetWorkingSessionAsync(
+                SelectedActiveSession.Connection.Session.OrganizationId,
+                SelectedActiveSession.Engineer.EngineerId,
+                WorkingState);
+            StatusMessage = $"{SelectedActiveSession.Engineer.DisplayName} working session changed to {WorkingState}.";
+        }
+        catch (Exception exception) { StatusMessage = exception.Message; }
+        finally { IsBusy = false; }
     }
 
     private async Task TransitionMissionAsync(MissionState state, string reason)
