@@ -31,7 +31,7 @@ public partial class ProjectWorkbookWindow : Window
         // priority are cast without a null check: NewRecord, run when the window opens, or
         // ItemSelected has already set both combo boxes.
         if(_editingItem is null)await _connection.Client.CreateWorkbookItemAsync(_project.ProjectId,new CreateWorkbookItemRequest(type,ItemTitle.Text.Trim(),ItemDetails.Text.Trim(),(WorkbookItemStatus)ItemStatus.SelectedItem!,(MissionPriority)ItemPriority.SelectedItem!,parent,TargetDate.SelectedDate is {} d?new DateTimeOffset(d):null,0,owner,Array.Empty<Guid>(),null,Verified.IsChecked==true,NextSort(parent)));
-        else await _connection.Client.UpdateWorkbookItemAsync(_editingItem with{Type=type,ParentItemId=parent,Title=ItemTitle.Text.Trim(),Details=ItemDetails.Text.Trim(),Status=(WorkbookItemStatus)ItemStatus.SelectedItem!,Priority=(MissionPriority)ItemPriority.SelectedItem!,TargetDate=TargetDate.SelectedDate is {} d1?new DateTimeOffset(d1):null,AccountableEngineerId=owner,Verified=Verified.IsChecked==true});
+        else await _connection.Client.UpdateWorkbookItemAsync((_items.FirstOrDefault(x=>x.ItemId==_editingItem.ItemId)??_editingItem) with{Type=type,ParentItemId=parent,Title=ItemTitle.Text.Trim(),Details=ItemDetails.Text.Trim(),Status=(WorkbookItemStatus)ItemStatus.SelectedItem!,Priority=(MissionPriority)ItemPriority.SelectedItem!,TargetDate=TargetDate.SelectedDate is {} d1?new DateTimeOffset(d1):null,AccountableEngineerId=owner,Verified=Verified.IsChecked==true});
         // The form is reset before reloading, so after a save the editor always returns to add
         // mode.
         NewRecord();await RefreshAsync();}catch(Exception ex){StatusText.Text=ex.Message;}}
