@@ -503,10 +503,10 @@ public sealed class EngineerKernel :
                 ? result.ExecutionRequests ?? []
                 : [],
             workingMemory.AssignmentState is "active" or "none-assigned"
-                ? result.RecommendedNextAction.Trim()
+                ? result.RecommendedNextAction?.Trim() ?? string.Empty
                 : "Resolve the current rules or explicit restriction before execution.",
             workingMemory.AssignmentState is "active" or "none-assigned"
-                ? result.Readiness.Trim()
+                ? result.Readiness?.Trim() ?? string.Empty
                 : workingMemory.AssignmentState);
     }
 
