@@ -121,10 +121,9 @@ public sealed class OperationalSeedService : IOperationalSeedService
             var eventId = Guid.NewGuid();
             await Timeline.AppendTimelineAsync(new EngineerTimelineEntry(eventId, seed.OrganizationId, seed.EngineerId, TimelineEntryType.Note, "Reference mission activated: " + seed.Title, seed.Description, "configuration:" + Path.GetFileName(path), seed.MissionId, now), cancellationToken).ConfigureAwait(false);
             // Active seeds are recorded as Decision facts and all others as Recommendation facts.
-            // The evidence text counts the acceptance criteria, so a seed whose criteria list is
-            // missing from the JSON fails here after the mission and timeline entry are already
-            // written.
-            await Intelligence.AppendFactAsync(new VerifiedIntelligenceFact(Guid.NewGuid(), seed.OrganizationId, seed.EngineerId, seed.MissionId, seed.State == MissionState.Active ? EngineeringFactType.Decision : EngineeringFactType.Recommendation, seed.Title, $"Configured reference mission loaded from {Path.GetFileName(path)} with {seed.AcceptanceCriteria.Count} acceptance criteria.", eventId, now), cancellationToken).ConfigureAwait(false);
+            // The evidence text counts the acceptance criteria; a seed whose criteria list is
+            // missing from the JSON is counted as having zero.
+            await Intelligence.AppendFactAsync(new VerifiedIntelligenceFact(Guid.NewGuid(), seed.OrganizationId, seed.EngineerId, seed.MissionId, seed.State == MissionState.Active ? EngineeringFactType.Decision : EngineeringFactType.Recommendation, seed.Title, $"Configured reference mission loaded from {Path.GetFileName(path)} with {seed.AcceptanceCriteria?.Count ?? 0} acceptance criteria.", eventId, now), cancellationToken).ConfigureAwait(false);
             // Memory is rebuilt after each seed rather than once at the end, so each snapshot
             // reflects the facts appended so far.
             await Operations.RebuildProjectMemoryAsync(seed.OrganizationId, seed.EngineerId, cancellationToken).ConfigureAwait(false);

@@ -35,6 +35,13 @@ public sealed class StartupTests : IDisposable
             MissionId = missionId, OrganizationId = request.Organization.Id, request.Engineer.EngineerId, Project = "Widget Portal", Title = "Ship the portal",
             Priority = "High", Description = "Ship it.", AcceptanceCriteria = new[] { "Deployed" }, State = "Queued"
         }, web));
+        // A seed that leaves out its acceptance criteria is seeded all the same.
+        var plainMissionId = Guid.NewGuid();
+        await File.WriteAllTextAsync(Path.Combine(seeds, "Operations", "plain.forgemission.json"), JsonSerializer.Serialize(new
+        {
+            MissionId = plainMissionId, OrganizationId = request.Organization.Id, request.Engineer.EngineerId, Project = "Widget Portal", Title = "Plan the portal",
+            Priority = "Normal", Description = "Plan it.", State = "Queued"
+        }, web));
 
         var services = new ServiceCollection();
         DesktopServices.Add(services, _directory, Path.Combine(_directory, "forge.db"), false, null, string.Empty);
@@ -47,6 +54,7 @@ public sealed class StartupTests : IDisposable
         Assert.Equal(request.Engineer.EngineerId, engineer.EngineerId);
         var missions = await provider.GetRequiredService<IMissionStore>().GetMissionsAsync(engineer.EngineerId);
         Assert.Equal(MissionState.Queued, missions.Single(mission => mission.MissionId == missionId).State);
+        Assert.Contains(missions, mission => mission.MissionId == plainMissionId);
         Assert.Contains(missions, mission => mission.State == MissionState.Done);
     }
 }
