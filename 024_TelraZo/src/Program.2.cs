@@ -372,7 +372,7 @@ api.MapPost("/sparks", async (CreateSparkRequest request, ClaimsPrincipal princi
         request.PairingApproval,
         request.EstimatedLatitude,
         request.EstimatedLongitude,
-        cancellationToken) is var direct
+        cancellationToken) is { } direct
         ? Results.Ok(direct)
         : Results.BadRequest(new HttpValidationProblemDetails(new Dictionary<string, string[]>
         {
