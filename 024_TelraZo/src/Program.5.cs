@@ -144,6 +144,7 @@ else
         logger.LogError(exception, "Unhandled Anvil exception for {Method} {Path} with correlation {CorrelationId}.", context.Request.Method, context.Request.Path, correlation);
         await context.Response.WriteAsJsonAsync(new { status = 500, type = "https://forge.local/problems/anvil", title = "The Anvil could not complete the request.", detail = "The service encountered an error and recorded a correlation identifier for diagnostics.", instance = context.Request.Path.Value, correlationId = correlation });
     }));
+    app.UseCors("AnvilConsole");
 }
 app.UseAuthentication(); app.UseAuthorization();
 app.MapPost("/api/v1/onboarding/nodes/register", (NodeRegistrationRequest request, HttpRequest http, OnboardingConfiguration onboarding, NodeRegistrySigningService signing) => {
@@ -305,7 +306,7 @@ api.MapPost("/migrations/{targetOrganizationId:guid}/reboot-preparation", async 
     {
         if (!File.Exists("/run/keystone-host/docker.sock")) return Results.Problem("Reinstate Core must be installed with Keystone Host Services enabled before it can prepare the existing Anvil.", statusCode: StatusCodes.Status503ServiceUnavailable);
         if (string.IsNullOrWhiteSpace(options.LocalRebootAuthorizationSecret)) return Results.Problem("The Keystone host migration permit is not configured.", statusCode: StatusCodes.Status503ServiceUnavailable);
-        using var http = new HttpClient(new SocketsHttpHandler { ConnectCallback = static (_, ct) => { var path = "/run/keystone-host/docker.sock"; var endpoint = new System.Net.Sockets.UnixDomainSocketEndPoint(path); var socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Unspecified); return socket.ConnectAsync(endpoint, ct).ContinueWith(_ => new System.Net.Sockets.NetworkStream(socket, true), ct); } }) { BaseAddress = new Uri("http://localhost"), Timeout = TimeSpan.FromSeconds(15) };
+        using var http = new HttpClient(new SocketsHttpHandler { ConnectCallback = static async (_, ct) => { var path = "/run/keystone-host/docker.sock"; var endpoint = new System.Net.Sockets.UnixDomainSocketEndPoint(path); var socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.Unix, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Unspecified); await socket.ConnectAsync(endpoint, ct); return new System.Net.Sockets.NetworkStream(socket, true); } }) { BaseAddress = new Uri("http://localhost"), Timeout = TimeSpan.FromSeconds(15) };
         int exitCode = await http.PostAsJsonAsync("/task-ingress/install/prepare", new PrepareTaskIngressInstallRequest(null, migration.IngressArtifactDirectory), ct) is { StatusCode: var status } response && status == System.Net.HttpStatusCode.OK ? 0 : 1;
         await AnvilHostApiClient.AppendAuditAsync(options, exitCode == 0 ? "Local Anvil reboot preparation recorded and verified." : "Local Anvil reboot preparation was refused.", migration, ct);
         return exitCode == 0 ? Results.Ok(success()) : Results.Problem("The host migration permit was refused. Check host audit logs.", statusCode: StatusCodes.Status502BadGateway);
@@ -334,7 +335,7 @@ api.MapPost("/migrations/{targetOrganizationId:guid}/approve", async (Guid targe
 {
     var state = await migrations.GetAsync(targetOrganizationId, ct); if (state is null) return Results.NotFound();
     var signedPayload = state.ResultStatus == MigrationResultStatus.ReadOnlyDrifted ? (state.ApprovedScope with { MessagingAuthority = AnvilManifestEntryState.Absent, OrganizationRegistryWriteAuthority = false, TaskExecutionAuthority = false }, state.LocalRestartPayload?.Payload with { Environment = state.LocalRestartPayload.Payload.Environment with { AllowedOrigins = [], ReadOnly = true, AuthenticationMode = "LocalAdmin" } } ?? throw new InvalidOperationException("Drifted migration has no source restart authority to withdraw.")) : (state.ApprovedScope, state.LocalRestartPayload?.Payload ?? throw new InvalidOperationException("Manifest has no restart payload."));
-    var finalSignature = await signing.SignAsync(state.TargetOrganizationId, finalSignature: default!, ct);
+    var finalSignature = await signing.SignAsync(state.TargetOrganizationId, signedPayload, ct);
     HttpResponseMessage response = await factory.CreateClient().PostAsJsonAsync($"http://127.0.0.1:{state.TargetAdminPort}/migration/approval", new SignedMigrationApproval(new MigrationExecutionRequest(state.SourceInstallationDirectory, targetOrganizationId, options.AdminApiKey.Trim(), state.ArtifactDirectory, null, options.RegistryBaseUrl, state.IngressArtifactDirectory, state.ResultStatus == MigrationResultStatus.ReadOnlyDrifted), 1, signedPayload, finalSignature, await configurations.GetNodeSigningPublicKeyAsync(ct)), ct);
     return response.IsSuccessStatusCode ? Results.Ok() : Results.Problem("Target Anvil did not authenticate the approval.", statusCode: StatusCodes.Status409Conflict);
 });
