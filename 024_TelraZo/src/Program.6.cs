@@ -230,6 +230,8 @@ api.MapPost("/sessions/{sessionId:guid}/end", async (
     // it.
     var delegated = await users.CanAccessEngineerAsync(actor.Id, existing.EngineerId, ct) || existing.EngineeringDirectorId == actor.Id;
     if (!delegated) return Results.Forbid();
+    if (existing.Status != EngineeringSessionStatus.Open)
+        return Results.Conflict(new { message = "Only an open session can be ended." });
     var ended = existing with
     {
         Status = request.Status,
