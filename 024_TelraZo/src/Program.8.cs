@@ -267,11 +267,10 @@ public partial class Program
                 });
             }
             Guid sparkId = Program.kb(invitation.InvitationId);
-            // The credential is a SHA-256 of a fixed label, a NUL separator and the raw enrollment
-            // code, Base64Url-encoded. The same code always yields the same value. This plain hash
-            // goes back to the caller in the response, while the registry receives it only after
-            // passing through ka.
-            string credentialHash = Microsoft.IdentityModel.Tokens.Base64UrlEncoder.Encode(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("Forge Spark Credential\0" + request.EnrollmentCode)));
+            // The credential is 32 bytes from a cryptographic random source, Base64Url-encoded.
+            // Each enrollment yields a new value. This plain value goes back to the caller in the
+            // response, while the registry receives it only after passing through ka.
+            string credentialHash = Microsoft.IdentityModel.Tokens.Base64UrlEncoder.Encode(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
             Forge.NodeRegistry.Abstractions.SparkRegistration? existing = await registry.GetSparkAsync(sparkId, ct);
             // A revoked registration blocks re-enrollment even with a valid invitation. A missing
             // registration, or one in any other state, falls through and is overwritten as
