@@ -436,11 +436,12 @@ static async Task<IResult> resetPassword(Guid userId, ResetPasswordRequest reque
     // Director directly resets; non-director submits a reset request for someone else's account.
     if (userId != id.Value && actor.ActorId != options.DirectorId)
         return await store.RequestPasswordResetAsync(userId, id.Value, ct) ? Results.Ok(new { success = true, pending = true }) : Results.NotFound();
-    var result = await store.ResetPasswordAsync(userId, request.NewPassword, actor.ActorId, actor.Role, options, ct);
+    var target = await store.FindUserAsync(userId, ct);
+    var temporaryPassword = target is not null && target.GeneratedEmailAddress ? new CredentialPasswordGenerator().Generate() : null;
+    var result = await store.ResetPasswordAsync(userId, temporaryPassword ?? request.NewPassword, actor.ActorId, actor.Role, options, ct);
     if (result == Forge.Registries.Sqlite.AnvilPasswordResetResult.Reset) {
-        var target = await store.FindUserAsync(actor.ActorId, ct);
         LoggerExtensions.LogInformation(logs.CreateLogger(nameof(resetPassword)), "Anvil user password reset");
-        return Results.Ok(new { success = true, temporary_password = target is not null && target.GeneratedEmailAddress ? new CredentialPasswordGenerator().Generate() : null });
+        return Results.Ok(new { success = true, temporary_password = temporaryPassword });
     }
     return result == Forge.Registries.Sqlite.AnvilPasswordResetResult.NotFound ? Results.NotFound() :
         result == Forge.Registries.Sqlite.AnvilPasswordResetResult.Forbidden ? Results.Forbid() :
@@ -448,8 +449,10 @@ static async Task<IResult> resetPassword(Guid userId, ResetPasswordRequest reque
 }
 
 static string RoleForProvisioning(TelraZo.AnvilOptions options, Guid? userId, Forge.Registries.Sqlite.AnvilUserRole? requestedRole) {
-    if (userId == options.DirectorId || userId == options.OwnerId)
+    if (userId == options.DirectorId)
         return Forge_AccessRole_DirectorValue;
+    if (userId == options.OwnerId)
+        return Forge_AccessRole_OwnerValue;
     return requestedRole switch {
         Forge.Registries.Sqlite.AnvilUserRole.Owner => Forge_AccessRole_OwnerValue,
         Forge.Registries.Sqlite.AnvilUserRole.Director => Forge_AccessRole_DirectorValue,
