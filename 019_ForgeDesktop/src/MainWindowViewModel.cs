@@ -680,22 +680,26 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     /// <summary>
     /// This runs outside RunOperationalAsync, so it does not set the busy flag or reload the
-    /// workspace. A failure here is not turned into a message.
+    /// workspace. A failure here is reported in OperationalMessage.
     /// </summary>
     [RelayCommand]
     private async Task SetWorkingSessionAsync(WorkingSessionState state)
     {
         if (SelectedEngineer is null) return;
-        EngineerWorkingSession session = await _operationsService.SetWorkingSessionAsync(
-            SelectedEngineer.Engineer.OrganizationId,
-            SelectedEngineer.Engineer.EngineerId,
-            state);
-        WorkingSession = session;
-        // This raise repeats the one in OnWorkingSessionChanged. It also covers a session object
-        // that the generated setter finds equal to the previous one, in which case no change event
-        // fires.
-        OnPropertyChanged(nameof(SessionLabel));
-        OperationalMessage = "Working session is now " + Display(state) + ". Presence and operational health remain separate.";
+        try
+        {
+            EngineerWorkingSession session = await _operationsService.SetWorkingSessionAsync(
+                SelectedEngineer.Engineer.OrganizationId,
+                SelectedEngineer.Engineer.EngineerId,
+                state);
+            WorkingSession = session;
+            // This raise repeats the one in OnWorkingSessionChanged. It also covers a session
+            // object that the generated setter finds equal to the previous one, in which case no
+            // change event fires.
+            OnPropertyChanged(nameof(SessionLabel));
+            OperationalMessage = "Working session is now " + Display(state) + ". Presence and operational health remain separate.";
+        }
+        catch (Exception exception) { OperationalMessage = exception.Message; }
     }
 
     [RelayCommand]
