@@ -46,7 +46,7 @@ public partial class Program
         private sealed class CompleteAccess : BeginAccess;
     }
 
-    private sealed partial class ag(AnvilOptions options)
+    private sealed partial class OperationalEndpointHandlers(AnvilOptions options)
     {
         private readonly AnvilOptions options = options;
     }
@@ -55,11 +55,4 @@ public partial class Program
     private static bool SameEngineer(Guid organizationId, Guid recordEngineerId, Guid routeEngineerId, AnvilOptions options) => MatchesSparkContext(organizationId, recordEngineerId, routeEngineerId, options);
     private static int Limit(int? value, int fallback, int maximum) => Clamp(value, fallback, maximum);
     private static Task<IResult> TryAppend(Func<Task> append) => AcceptAppendAsync(append);
-
-    internal static Task<EngineerProfile?> jv(Guid engineerId, AnvilOptions options, IEngineerRegistry registry, CancellationToken ct) => VerifiedEngineerAsync(engineerId, options, registry, ct);
-    internal static bool jw(Guid organizationId, Guid recordEngineerId, Guid routeEngineerId, AnvilOptions options) => MatchesSparkContext(organizationId, recordEngineerId, routeEngineerId, options);
-    internal static int jx(int? value, int fallback, int maximum) => Clamp(value, fallback, maximum);
-    internal static Task<IResult> kd(Func<Task> append) => AcceptAppendAsync(append);
-    internal static string ka(string value) => HashValue(value);
-    internal static Guid kb(Guid invitationId) => InvitationGuid(invitationId);
 }

@@ -1108,17 +1108,17 @@ public partial class Program
         api.MapGet("/engineers/{engineerId:guid}/intelligence/working", handlers.GetWorkingFacts);
         api.MapGet("/engineers/{engineerId:guid}/intelligence", handlers.GetFacts);
 
-        var memory = new ag(options);
-        api.MapPost("/engineers/{engineerId:guid}/intelligence", memory.afw);
-        api.MapGet("/engineers/{engineerId:guid}/memory", memory.afx);
-        api.MapGet("/engineers/{engineerId:guid}/memory/history", memory.afy);
-        api.MapPost("/engineers/{engineerId:guid}/memory", memory.afz);
-        api.MapGet("/engineers/{engineerId:guid}/session-telemetry", memory.aga);
-        api.MapPost("/engineers/{engineerId:guid}/session-telemetry", memory.agb);
-        api.MapGet("/engineers/{engineerId:guid}/working-session", memory.agc);
-        api.MapPut("/engineers/{engineerId:guid}/working-session", memory.agd);
-        api.MapGet("/customer/projects", memory.age);
-        app.MapPost("/api/v1/sparks/enroll", memory.afh).AllowAnonymous();
+        var operationalHandlers = new OperationalEndpointHandlers(options);
+        api.MapPost("/engineers/{engineerId:guid}/intelligence", operationalHandlers.AppendFact);
+        api.MapGet("/engineers/{engineerId:guid}/memory", operationalHandlers.GetMemory);
+        api.MapGet("/engineers/{engineerId:guid}/memory/history", operationalHandlers.GetMemoryHistory);
+        api.MapPost("/engineers/{engineerId:guid}/memory", operationalHandlers.SaveMemorySnapshot);
+        api.MapGet("/engineers/{engineerId:guid}/session-telemetry", operationalHandlers.GetSessionTelemetry);
+        api.MapPost("/engineers/{engineerId:guid}/session-telemetry", operationalHandlers.AppendSessionTelemetry);
+        api.MapGet("/engineers/{engineerId:guid}/working-session", operationalHandlers.GetWorkingSession);
+        api.MapPut("/engineers/{engineerId:guid}/working-session", operationalHandlers.SaveWorkingSession);
+        api.MapGet("/customer/projects", operationalHandlers.GetCustomerProjects);
+        app.MapPost("/api/v1/sparks/enroll", operationalHandlers.EnrollSpark).AllowAnonymous();
         await app.RunAsync();
 
         async Task<IResult> AttachmentContentAsync(Guid attachmentId, Guid sparkId, HttpContext context, ISparkRegistry sparks, AnvilAttachmentStore attachments, CancellationToken ct)

@@ -25,34 +25,35 @@ using Forge.OrganizationRegistry.Abstractions;
 
 public partial class Program
 {
-    private sealed partial class ag
+    private sealed partial class OperationalEndpointHandlers
     {
-        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> afw(
+        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> AppendFact(
         System.Guid engineerId,
         Forge.Operations.Abstractions.VerifiedIntelligenceFact fact,
         Forge.EngineerRegistry.Abstractions.IEngineerRegistry engineers,
         Forge.Operations.Abstractions.IOperationalIntelligenceStore store,
         System.Threading.CancellationToken ct)
         {
-            // The body's organization and engineer must pass jw against the route engineer before
-            // the registry is consulted. A mismatch never reaches the registry lookup. Both
-            // failures return the same bare 400, so the caller cannot tell which check failed.
-            bool rejected = !Program.jw(fact.OrganizationId, fact.EngineerId, engineerId, options);
+            // The body's organization and engineer must pass MatchesSparkContext against the route
+            // engineer before the registry is consulted. A mismatch never reaches the registry
+            // lookup. Both failures return the same bare 400, so the caller cannot tell which check
+            // failed.
+            bool rejected = !Program.MatchesSparkContext(fact.OrganizationId, fact.EngineerId, engineerId, options);
             if(!rejected)
             {
-                Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.jv(engineerId, options, engineers, ct);
+                Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.VerifiedEngineerAsync(engineerId, options, engineers, ct);
                 rejected = engineer is null;
             }
             if(rejected)
             {
                 return Microsoft.AspNetCore.Http.Results.BadRequest();
             }
-            // The append is wrapped in kd, so the response shape comes from kd rather than from
-            // this method.
-            return await Program.kd(() => store.AppendFactAsync(fact, ct));
+            // The append is wrapped in AcceptAppendAsync, so the response shape comes from
+            // AcceptAppendAsync rather than from this method.
+            return await Program.AcceptAppendAsync(() => store.AppendFactAsync(fact, ct));
         }
 
-        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> afx(
+        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> GetMemory(
         System.Guid engineerId,
         Forge.EngineerRegistry.Abstractions.IEngineerRegistry engineers,
         Forge.Operations.Abstractions.IOperationalMemoryStore store,
@@ -60,7 +61,7 @@ public partial class Program
         {
             // Read endpoints return 404 for an unknown engineer, whereas write endpoints return
             // 400 for the same condition.
-            Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.jv(engineerId, options, engineers, ct);
+            Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.VerifiedEngineerAsync(engineerId, options, engineers, ct);
             if(engineer is null)
             {
                 return Microsoft.AspNetCore.Http.Results.NotFound();
@@ -68,24 +69,24 @@ public partial class Program
             return Microsoft.AspNetCore.Http.Results.Ok(await store.GetCurrentAsync(engineerId, ct));
         }
 
-        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> afy(
+        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> GetMemoryHistory(
         System.Guid engineerId,
         int? limit,
         Forge.EngineerRegistry.Abstractions.IEngineerRegistry engineers,
         Forge.Operations.Abstractions.IOperationalMemoryStore store,
         System.Threading.CancellationToken ct)
         {
-            Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.jv(engineerId, options, engineers, ct);
+            Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.VerifiedEngineerAsync(engineerId, options, engineers, ct);
             if(engineer is null)
             {
                 return Microsoft.AspNetCore.Http.Results.NotFound();
             }
-            // The history limit is passed through jx with 100 and 500. The telemetry endpoint uses
+            // The history limit is passed through Clamp with 100 and 500. The telemetry endpoint uses
             // 50 and 200 instead.
-            return Microsoft.AspNetCore.Http.Results.Ok(await store.GetHistoryAsync(engineerId, Program.jx(limit, 100, 500), ct));
+            return Microsoft.AspNetCore.Http.Results.Ok(await store.GetHistoryAsync(engineerId, Program.Clamp(limit, 100, 500), ct));
         }
 
-        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> afz(
+        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> SaveMemorySnapshot(
         System.Guid engineerId,
         Forge.Operations.Abstractions.OperationalMemorySnapshot snapshot,
         Forge.EngineerRegistry.Abstractions.IEngineerRegistry engineers,
@@ -94,35 +95,35 @@ public partial class Program
         {
             // This uses the same two-step rejection as the fact endpoint. The snapshot's own ids
             // must match the route before the engineer lookup runs.
-            bool rejected = !Program.jw(snapshot.OrganizationId, snapshot.EngineerId, engineerId, options);
+            bool rejected = !Program.MatchesSparkContext(snapshot.OrganizationId, snapshot.EngineerId, engineerId, options);
             if(!rejected)
             {
-                Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.jv(engineerId, options, engineers, ct);
+                Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.VerifiedEngineerAsync(engineerId, options, engineers, ct);
                 rejected = engineer is null;
             }
             if(rejected)
             {
                 return Microsoft.AspNetCore.Http.Results.BadRequest();
             }
-            return await Program.kd(() => store.SaveSnapshotAsync(snapshot, ct));
+            return await Program.AcceptAppendAsync(() => store.SaveSnapshotAsync(snapshot, ct));
         }
 
-        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> aga(
+        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> GetSessionTelemetry(
         System.Guid engineerId,
         int? limit,
         Forge.EngineerRegistry.Abstractions.IEngineerRegistry engineers,
         Forge.Operations.Abstractions.IReasoningSessionTelemetryStore store,
         System.Threading.CancellationToken ct)
         {
-            Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.jv(engineerId, options, engineers, ct);
+            Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.VerifiedEngineerAsync(engineerId, options, engineers, ct);
             if(engineer is null)
             {
                 return Microsoft.AspNetCore.Http.Results.NotFound();
             }
-            return Microsoft.AspNetCore.Http.Results.Ok(await store.GetRecentAsync(engineerId, Program.jx(limit, 50, 200), ct));
+            return Microsoft.AspNetCore.Http.Results.Ok(await store.GetRecentAsync(engineerId, Program.Clamp(limit, 50, 200), ct));
         }
 
-        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> agb(
+        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> AppendSessionTelemetry(
         System.Guid engineerId,
         Forge.Operations.Abstractions.ReasoningSessionTelemetry telemetry,
         Forge.EngineerRegistry.Abstractions.IEngineerRegistry engineers,
@@ -131,26 +132,26 @@ public partial class Program
         {
             // Telemetry follows the same ownership-then-existence order as the other write
             // endpoints and returns a bare 400 on either failure.
-            bool rejected = !Program.jw(telemetry.OrganizationId, telemetry.EngineerId, engineerId, options);
+            bool rejected = !Program.MatchesSparkContext(telemetry.OrganizationId, telemetry.EngineerId, engineerId, options);
             if(!rejected)
             {
-                Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.jv(engineerId, options, engineers, ct);
+                Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.VerifiedEngineerAsync(engineerId, options, engineers, ct);
                 rejected = engineer is null;
             }
             if(rejected)
             {
                 return Microsoft.AspNetCore.Http.Results.BadRequest();
             }
-            return await Program.kd(() => store.AppendAsync(telemetry, ct));
+            return await Program.AcceptAppendAsync(() => store.AppendAsync(telemetry, ct));
         }
 
-        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> agc(
+        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> GetWorkingSession(
         System.Guid engineerId,
         Forge.EngineerRegistry.Abstractions.IEngineerRegistry engineers,
         Forge.Operations.Abstractions.IWorkingSessionStore store,
         System.Threading.CancellationToken ct)
         {
-            Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.jv(engineerId, options, engineers, ct);
+            Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.VerifiedEngineerAsync(engineerId, options, engineers, ct);
             if(engineer is null)
             {
                 return Microsoft.AspNetCore.Http.Results.NotFound();
@@ -158,7 +159,7 @@ public partial class Program
             return Microsoft.AspNetCore.Http.Results.Ok(await store.GetSessionAsync(engineerId, ct));
         }
 
-        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> agd(
+        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> SaveWorkingSession(
         System.Guid engineerId,
         Forge.Operations.Abstractions.EngineerWorkingSession session,
         Forge.EngineerRegistry.Abstractions.IEngineerRegistry engineers,
@@ -166,11 +167,12 @@ public partial class Program
         System.Threading.CancellationToken ct)
         {
             // Unlike the other write endpoints, this one returns an error message. It also saves
-            // directly, without kd, and echoes the submitted session rather than a stored result.
-            bool rejected = !Program.jw(session.OrganizationId, session.EngineerId, engineerId, options);
+            // directly, without AcceptAppendAsync, and echoes the submitted session rather than a
+            // stored result.
+            bool rejected = !Program.MatchesSparkContext(session.OrganizationId, session.EngineerId, engineerId, options);
             if(!rejected)
             {
-                Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.jv(engineerId, options, engineers, ct);
+                Forge.EngineerRegistry.Abstractions.EngineerProfile? engineer = await Program.VerifiedEngineerAsync(engineerId, options, engineers, ct);
                 rejected = engineer is null;
             }
             if(rejected)
@@ -186,7 +188,7 @@ public partial class Program
             return Microsoft.AspNetCore.Http.Results.Ok(session);
         }
 
-        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> age(
+        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> GetCustomerProjects(
         Forge.OrganizationRegistry.Abstractions.IOrganizationRegistry organizations,
         Forge.EngineerRegistry.Abstractions.IEngineerRegistry engineers,
         Forge.Operations.Abstractions.IMissionStore missions,
@@ -241,7 +243,7 @@ public partial class Program
             return Microsoft.AspNetCore.Http.Results.Ok(projects);
         }
 
-        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> afh(
+        internal async System.Threading.Tasks.Task<Microsoft.AspNetCore.Http.IResult> EnrollSpark(
         TelraZo.EnrollSparkRequest request,
         Forge.NodeRegistry.Abstractions.ISparkRegistry registry,
         Microsoft.AspNetCore.Http.HttpContext httpContext,
@@ -258,7 +260,7 @@ public partial class Program
             // The invitation is looked up before any Spark state is checked. A later rejection,
             // such as the revoked case below, therefore comes after this call has already run on
             // the code.
-            Forge.NodeRegistry.Abstractions.SparkEnrollmentInvitation? invitation = await registry.ConsumeInvitationAsync(Program.ka(request.EnrollmentCode), DateTimeOffset.UtcNow, ct);
+            Forge.NodeRegistry.Abstractions.SparkEnrollmentInvitation? invitation = await registry.ConsumeInvitationAsync(Program.HashValue(request.EnrollmentCode), DateTimeOffset.UtcNow, ct);
             if(invitation is null)
             {
                 return Microsoft.AspNetCore.Http.Results.BadRequest(new
@@ -266,10 +268,10 @@ public partial class Program
                     error = "The enrollment code is invalid, expired, or already used."
                 });
             }
-            Guid sparkId = Program.kb(invitation.InvitationId);
+            Guid sparkId = Program.InvitationGuid(invitation.InvitationId);
             // The credential is 32 bytes from a cryptographic random source, Base64Url-encoded.
             // Each enrollment yields a new value. This plain value goes back to the caller in the
-            // response, while the registry receives it only after passing through ka.
+            // response, while the registry receives it only after passing through HashValue.
             string credentialHash = Microsoft.IdentityModel.Tokens.Base64UrlEncoder.Encode(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
             Forge.NodeRegistry.Abstractions.SparkRegistration? existing = await registry.GetSparkAsync(sparkId, ct);
             // A revoked registration blocks re-enrollment even with a valid invitation. A missing
@@ -311,7 +313,7 @@ public partial class Program
             // The response carries the values ActivateAsync returned, not the locally built
             // registration. Any id, organization or state the registry changes is what the caller
             // sees.
-            Forge.NodeRegistry.Abstractions.SparkRegistration stored = await registry.ActivateAsync(registration, Program.ka(credentialHash), ct);
+            Forge.NodeRegistry.Abstractions.SparkRegistration stored = await registry.ActivateAsync(registration, Program.HashValue(credentialHash), ct);
             return Microsoft.AspNetCore.Http.Results.Ok(new TelraZo.EnrollSparkResponse(stored.SparkId, stored.OrganizationId, credentialHash, stored.State));
         }
     }
