@@ -40,45 +40,43 @@ public sealed class EngineerMigrationService : IEngineerMigrationService
             throw new DirectoryNotFoundException("Engineer migration directory was not found: " + migrationDirectory);
         }
 
-        var list = new List<EngineerOnboardingResult>();
+        var results = new List<EngineerOnboardingResult>();
         var requests = new List<EngineerOnboardingRequest>();
         // Ordinal path ordering makes onboarding order independent of file system enumeration
         // order, so repeated runs on the same folder onboard engineers in the same sequence.
-        string[] array = Directory.EnumerateFiles(migrationDirectory, "*.forgeonboarding.json").OrderBy(path => path, StringComparer.Ordinal).ToArray();
-        foreach (string item in array)
+        foreach (string seedPath in Directory.EnumerateFiles(migrationDirectory, "*.forgeonboarding.json").OrderBy(path => path, StringComparer.Ordinal).ToArray())
         {
-            await using FileStream fs = File.OpenRead(item);
+            await using FileStream stream = File.OpenRead(seedPath);
             // A file that deserializes to null aborts the whole migration; every file is read
             // before any engineer is onboarded, so no engineer from an earlier file is onboarded.
-            EngineerMigrationSeed seed = await JsonSerializer.DeserializeAsync<EngineerMigrationSeed>(fs, JsonOptions, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)
-                        ?? throw new InvalidDataException("Migration request " + item + " is invalid.");
+            EngineerMigrationSeed seed = await JsonSerializer.DeserializeAsync<EngineerMigrationSeed>(stream, JsonOptions, cancellationToken).ConfigureAwait(continueOnCapturedContext: false)
+                        ?? throw new InvalidDataException("Migration request " + seedPath + " is invalid.");
 
             // Every standard question gets an answer, so the request always has one entry per
             // question in InstitutionalKnowledgeQuestions.All; a question missing from the
             // interview gets a placeholder naming the engineer instead of being dropped.
-            KnowledgeAnswer[] itemAnswers = InstitutionalKnowledgeQuestions.All.Select((question) =>
+            KnowledgeAnswer[] answers = InstitutionalKnowledgeQuestions.All.Select((question) =>
             {
-                // Lookup uses the first tuple element as the key, so interview answer keys must
-                // match it exactly under the dictionary's comparer.
-                return new KnowledgeAnswer(question.Item1, question.Item2, question.Item3, seed.InterviewAnswers.TryGetValue(question.Item1, out var s) ? s : "Not yet provided; requires verification with " + seed.Engineer.DisplayName + " before this can become authoritative project history.", 1, KnowledgeDisposition.Verified, null, false);
+                // Lookup uses the question id as the key, so interview answer keys must match it
+                // exactly under the dictionary's comparer.
+                return new KnowledgeAnswer(question.Id, question.Category, question.Title, seed.InterviewAnswers.TryGetValue(question.Id, out var providedAnswer) ? providedAnswer : "Not yet provided; requires verification with " + seed.Engineer.DisplayName + " before this can become authoritative project history.", 1, KnowledgeDisposition.Verified, null, false);
             }).ToArray();
-            EngineerOnboardingRequest request = new(seed.Organization,
+            requests.Add(new EngineerOnboardingRequest(seed.Organization,
                 seed.Engineer,
                 seed.RulesOfEngagement,
-                itemAnswers,
+                answers,
                 null,
                 "migration:wp001",
-                DateTimeOffset.UtcNow);
-            requests.Add(request);
+                DateTimeOffset.UtcNow));
         }
         foreach (EngineerOnboardingRequest request in requests)
         {
-            list.Add(await _onboardingService.OnboardAsync(request, packageDirectory, cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
+            results.Add(await _onboardingService.OnboardAsync(request, packageDirectory, cancellationToken).ConfigureAwait(continueOnCapturedContext: false));
         }
         // Normalization also runs after seeding so freshly onboarded profiles get the same renames
         // and node resets as existing ones.
         await NormalizeEditableProfilesAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        return list;
+        return results;
     }
     /// <summary>
     /// Normalizes stored engineer profiles.<br /> Profiles whose display name is "Lighthouse" are renamed to
@@ -91,10 +89,10 @@ public sealed class EngineerMigrationService : IEngineerMigrationService
     /// <returns>A task that represents the asynchronous normalization operation.</returns>
     private async Task NormalizeEditableProfilesAsync(CancellationToken cancellationToken)
     {
-        IReadOnlyList<Forge.Domain.Organization> items = await _organizationRegistry.GetOrganizationsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        foreach (Forge.Domain.Organization item in items)
+        IReadOnlyList<Forge.Domain.Organization> organizations = await _organizationRegistry.GetOrganizationsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        foreach (Forge.Domain.Organization organization in organizations)
         {
-            IReadOnlyList<EngineerProfile> profiles = await _engineerRegistry.GetEngineersAsync(item.Id, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+            IReadOnlyList<EngineerProfile> profiles = await _engineerRegistry.GetEngineersAsync(organization.Id, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             foreach (EngineerProfile profile in profiles)
             {
                 EngineerProfile normalized = profile;

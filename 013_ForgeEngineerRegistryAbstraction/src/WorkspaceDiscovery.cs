@@ -35,7 +35,7 @@ public sealed record WorkspaceDiscoveryVerification(
     string? WorkspaceRoot = null);
 
 /// <summary>
-/// Independently observed contents of a declared filesystem root (DF-92b F4). Present only for
+/// Independently observed contents of a declared filesystem root. Present only for
 /// filesystem verifications; omitted from serialized bytes when null, keeping git artifacts
 /// unchanged and their detached signatures valid.
 /// </summary>

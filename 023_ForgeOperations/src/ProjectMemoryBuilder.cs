@@ -22,10 +22,9 @@ public sealed class ProjectMemoryBuilder : IProjectMemoryBuilder
     }
     public async Task<OperationalMemorySnapshot> BuildAsync(Guid organizationId, Guid engineerId, CancellationToken cancellationToken = default)
     {
-        IReadOnlyList<VerifiedIntelligenceFact> workingFacts = await _intelligenceStore.GetWorkingFactsAsync(engineerId, cancellationToken).ConfigureAwait(false);
         // The facts are copied into an array once because they are counted, sorted and serialized
         // several times.
-        VerifiedIntelligenceFact[] facts = workingFacts.ToArray();
+        VerifiedIntelligenceFact[] facts = (await _intelligenceStore.GetWorkingFactsAsync(engineerId, cancellationToken).ConfigureAwait(false)).ToArray();
         IReadOnlyList<EngineerMission> missions = await _missionStore.GetMissionsAsync(engineerId, true, cancellationToken).ConfigureAwait(false);
         // Journal and timeline reads are capped at 500 entries, so their counts stop at 500 and
         // stop changing once that cap is reached.

@@ -86,8 +86,8 @@ public sealed class WorkingMemoryBuilder : IWorkingMemoryBuilder
         var interview = await _knowledgeInterviewStore.GetCurrentAsync(engineerId, cancellationToken).ConfigureAwait(false);
         var verifiedFacts = await _intelligenceStore.GetWorkingFactsAsync(engineerId, cancellationToken).ConfigureAwait(false);
         MandatoryKnowledgePolicy.RequireKnowledge(interview);
-        var legacyReviews = _intelligenceStore is ILegacyAuthorityReviewStore credentialReviews
-            ? await credentialReviews.GetAuthorityReviewsAsync(engineerId, cancellationToken)
+        var legacyReviews = _intelligenceStore is ILegacyAuthorityReviewStore authorityReviewStore
+            ? await authorityReviewStore.GetAuthorityReviewsAsync(engineerId, cancellationToken)
             : [];
         // Only the most recent review for this mission decides revocation. An earlier revoke is
         // overridden by any later decision.
@@ -108,9 +108,9 @@ public sealed class WorkingMemoryBuilder : IWorkingMemoryBuilder
             .Select(fact => $"{fact.Type}: {fact.Title} — {fact.Evidence} [fact:{fact.FactId}; source:{fact.SourceEventId}; verified:{fact.VerifiedAt:O}]")
             .ToArray();
         var verifiedResolutions = verifiedFacts.Where(fact => fact.Type == EngineeringFactType.Resolution).Select(fact => $"{fact.Title} — {fact.Evidence} [fact:{fact.FactId}; source:{fact.SourceEventId}; verified:{fact.VerifiedAt:O}]").ToArray();
-        IReadOnlyList<string> recentEngineeringHistory = System.Array.Empty<string>();
+        IReadOnlyList<string> openDecisions = System.Array.Empty<string>();
         IReadOnlyList<string> recentWorkspaceObservations = System.Array.Empty<string>();
-        IReadOnlyList<string> proposals = System.Array.Empty<string>();
+        IReadOnlyList<string> recentEngineeringHistory = System.Array.Empty<string>();
         IReadOnlyList<string> blockedWork = mission?.State == MissionState.Blocked ? [mission.CurrentStateReason ?? "Unresolved legacy blocker: retrieve the linked mission transition before engineering."] : System.Array.Empty<string>();
         // The working directory and the primary repository are merged with exact-match duplicates
         // and blank entries removed.
@@ -153,9 +153,9 @@ public sealed class WorkingMemoryBuilder : IWorkingMemoryBuilder
             environment,
             jobHistory,
             recentWorkspaceObservations,
-            recentEngineeringHistory,
+            openDecisions,
             verifiedResolutions,
-            proposals,
+            recentEngineeringHistory,
             0,
             budget.MaximumTokens,
             DateTimeOffset.UtcNow,
