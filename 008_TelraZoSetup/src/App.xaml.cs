@@ -65,7 +65,6 @@ public partial class App : Application
             return;
         }
 
-        MainWindow mainWindow = new(new ProvisioningViewModel(new AnvilProvisioningService()));
-        mainWindow.Show();
+        new MainWindow(new ProvisioningViewModel(new AnvilProvisioningService())).Show();
     }
 }

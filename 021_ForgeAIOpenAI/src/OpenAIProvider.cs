@@ -151,7 +151,7 @@ The session is disposable. Do not rely on earlier model conversations or imply t
     {
         // Concerns and questions are required, so the model must always send them, even if only as
         // empty arrays.
-        var schema = new JsonObject
+        return new JsonObject
         {
             ["type"] = "object",
             ["properties"] = new JsonObject
@@ -173,7 +173,6 @@ The session is disposable. Do not rely on earlier model conversations or imply t
             ["required"] = new JsonArray("message", "assessment", "concerns", "questions", "recommended_next_action", "impact_areas", "durable_updates", "execution_requests", "readiness"),
             ["additionalProperties"] = false
         };
-        return schema;
     }
 
     private static JsonObject StringProperty(string description) => new()
