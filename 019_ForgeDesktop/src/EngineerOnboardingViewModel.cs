@@ -419,9 +419,8 @@ public sealed partial class EngineerOnboardingViewModel : ObservableObject
         DiscoveryStatus = "Discovering workspace through the configured provider…";
         try
         {
-            var request = BuildEngineer();
             // The snapshot is kept so that BuildRequest can send it with the onboarding request.
-            _discovery = await discoveryProvider.DiscoverAsync(request);
+            _discovery = await discoveryProvider.DiscoverAsync(BuildEngineer());
             // The list is replaced rather than merged, so it always reflects the latest discovery
             // run only.
             DiscoveredRepositories.Clear();
@@ -793,8 +792,7 @@ public sealed partial class EngineerOnboardingViewModel : ObservableObject
         // The selection is restored by id after the reload, because the list holds new instances.
         var selectedId = SelectedExistingEngineer?.EngineerId;
         ExistingEngineers.Clear();
-        var engineers = await engineerRegistry.GetEngineersAsync(organizationId);
-        foreach (var engineer in engineers)
+        foreach (var engineer in await engineerRegistry.GetEngineersAsync(organizationId))
         {
             ExistingEngineers.Add(engineer);
         }

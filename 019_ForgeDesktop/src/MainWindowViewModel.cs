@@ -410,8 +410,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private async Task ShowAdministrationAsync()
     {
         await _administrationDialogService.ShowAsync();
-        Guid? previousOrganizationId = SelectedOrganization?.Id;
-        await RefreshOrganizationsAsync(previousOrganizationId);
+        await RefreshOrganizationsAsync(SelectedOrganization?.Id);
         // The previous selection is captured by id before the reload and matched by id in the
         // reloaded list. Nothing is repopulated when no organization is left.
         if (SelectedOrganization is not null)
@@ -457,10 +456,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 engineer.Engineer.ProductOwnership);
         }
 
-        WorkspaceSnapshot? snapshot = await _workspaceProvider.GetWorkspaceAsync(engineer.Engineer.EngineerId);
-        Workspace = snapshot;
-        ProjectMemory memory = await _memoryProvider.GetForEngineerAsync(engineer.Engineer.EngineerId);
-        ProjectMemory = memory;
+        Workspace = await _workspaceProvider.GetWorkspaceAsync(engineer.Engineer.EngineerId);
+        ProjectMemory = await _memoryProvider.GetForEngineerAsync(engineer.Engineer.EngineerId);
 
         Intelligence.Clear();
         foreach (IntelligenceItem item in await _intelligenceProvider.GetForEngineerAsync(engineer.Engineer.EngineerId))
@@ -688,11 +685,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         if (SelectedEngineer is null) return;
         try
         {
-            EngineerWorkingSession session = await _operationsService.SetWorkingSessionAsync(
+            WorkingSession = await _operationsService.SetWorkingSessionAsync(
                 SelectedEngineer.Engineer.OrganizationId,
                 SelectedEngineer.Engineer.EngineerId,
                 state);
-            WorkingSession = session;
             // This raise repeats the one in OnWorkingSessionChanged. It also covers a session
             // object that the generated setter finds equal to the previous one, in which case no
             // change event fires.
@@ -820,13 +816,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         Timeline.ReplaceWith(await _timelineStore.GetTimelineAsync(engineer.EngineerId, 200));
         JournalEntries.ReplaceWith(await _engineeringJournal.GetEntriesAsync(engineer.EngineerId, 200));
         WorkingSession = await _sessionStore.GetSessionAsync(engineer.EngineerId);
-        DailyBriefing dailyBriefing = await _operationsService.GetDailyBriefingAsync(engineer.EngineerId, engineer.DisplayName);
-        Briefing = dailyBriefing;
-        OperationalMemorySnapshot operationalMemory = await _operationalMemoryStore.GetCurrentAsync(engineer.EngineerId);
-        OperationalMemory = operationalMemory;
+        Briefing = await _operationsService.GetDailyBriefingAsync(engineer.EngineerId, engineer.DisplayName);
+        OperationalMemory = await _operationalMemoryStore.GetCurrentAsync(engineer.EngineerId);
         VerifiedFacts.ReplaceWith(await _operationalIntelligenceStore.GetFactsAsync(engineer.EngineerId, 500));
-        ProjectMemory projectMemory = await _memoryProvider.GetForEngineerAsync(engineer.EngineerId);
-        ProjectMemory = projectMemory;
+        ProjectMemory = await _memoryProvider.GetForEngineerAsync(engineer.EngineerId);
         Intelligence.ReplaceWith(await _intelligenceProvider.GetForEngineerAsync(engineer.EngineerId));
         ReasoningSessions.ReplaceWith(await _reasoningSessionTelemetryStore.GetRecentAsync(engineer.EngineerId, 50));
         // A session from a directive sent just before this reload is kept. The most recent stored
@@ -1010,8 +1003,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private async Task ReloadAfterOnboardingAsync()
     {
-        var selectedOrganizationId = SelectedOrganization?.Id;
-        await RefreshOrganizationsAsync(selectedOrganizationId);
+        await RefreshOrganizationsAsync(SelectedOrganization?.Id);
         var statuses = await _nodeProvider.GetEngineerStatusesAsync();
         await PopulateEngineersAsync(SelectedOrganization, statuses);
         if (IsPortalOpen)

@@ -209,10 +209,9 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     {
         if (SelectedOrganization is null) return;
         await _sentinelStore.InitializeAsync();
-        var value = await _sentinelStore.GetAsync(SelectedOrganization.Organization.Id);
         // The stored value is assigned before the null check, so a missing configuration clears
         // any earlier one and leaves SaveSentinel refusing.
-        SentinelConfiguration = value;
+        SentinelConfiguration = await _sentinelStore.GetAsync(SelectedOrganization.Organization.Id);
         SentinelPolicies.Clear();
         if (SentinelConfiguration is null) return;
         SentinelMode = SentinelConfiguration.Mode;

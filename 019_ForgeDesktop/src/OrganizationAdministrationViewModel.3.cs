@@ -42,8 +42,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
         // reselected afterwards.
         var selectedId = SelectedTrustedHammer?.HammerId;
         TrustedHammers.Clear();
-        var hammers = await _hammerTrustStore.GetTrustedAsync(SelectedOrganization.Organization.Id);
-        foreach (var hammer in hammers)
+        foreach (var hammer in await _hammerTrustStore.GetTrustedAsync(SelectedOrganization.Organization.Id))
         {
             // Revoked records are retained by Anvil for audit. The administrator workbench is a
             // trust-management surface, not a forensic viewer; prevent a surplus row from

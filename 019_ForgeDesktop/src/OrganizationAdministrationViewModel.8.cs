@@ -29,8 +29,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
     private async Task ReloadEngineersAsync(Guid organizationId, Guid? selectId = null)
     {
         var keep = selectId ?? SelectedEngineer?.EngineerId;
-        var engineers = await _administrationService.GetEngineersAsync(organizationId);
-        Engineers.ReplaceWith(engineers.Where(engineer => ShowArchivedEngineers || engineer.OperationalState != EngineerOperationalState.Archived));
+        Engineers.ReplaceWith((await _administrationService.GetEngineersAsync(organizationId)).Where(engineer => ShowArchivedEngineers || engineer.OperationalState != EngineerOperationalState.Archived));
         SelectedEngineer = Engineers.FirstOrDefault(engineer => engineer.EngineerId == keep) ?? Engineers.FirstOrDefault();
     }
 

@@ -21,16 +21,16 @@ public sealed class SytatoKnowledgeService : IDisposable
         string raw = await response.Content.ReadAsStringAsync(cancellationToken);
         if (!response.IsSuccessStatusCode) throw new InvalidOperationException($"Sytato Knowledge Service returned HTTP {(int)response.StatusCode}.");
         using JsonDocument document = JsonDocument.Parse(raw);
-        JsonElement r = document.RootElement;
+        JsonElement root = document.RootElement;
         // Each field accepts several spellings; the first name present as a JSON string wins, so
         // camelCase takes precedence over snake_case.
-        string? article = Text(r, "articleId", "article_id");
-        string? caseId = Text(r, "supportCaseId", "support_case_id", "caseId");
+        string? article = Text(root, "articleId", "article_id");
+        string? caseId = Text(root, "supportCaseId", "support_case_id", "caseId");
         // A missing answer still yields a displayable message rather than null.
-        string answer = Text(r, "answer", "message", "escalationMessage") ?? "Sytato returned no verified answer.";
+        string answer = Text(root, "answer", "message", "escalationMessage") ?? "Sytato returned no verified answer.";
         // When no article URL is sent, one is built from the article id under the base address; an
         // id of "a b" becomes ".../articles/a%20b".
-        string? url = Text(r, "articleUrl", "article_url") ?? (string.IsNullOrWhiteSpace(article) ? null : new Uri(_client.BaseAddress!, "articles/" + Uri.EscapeDataString(article)).ToString());
+        string? url = Text(root, "articleUrl", "article_url") ?? (string.IsNullOrWhiteSpace(article) ? null : new Uri(_client.BaseAddress!, "articles/" + Uri.EscapeDataString(article)).ToString());
         // Escalation is inferred solely from a non-blank case id.
         return new SytatoAnswer(answer, article, url, caseId, !string.IsNullOrWhiteSpace(caseId));
     }
