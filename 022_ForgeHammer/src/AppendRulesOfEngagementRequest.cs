@@ -1,7 +1,7 @@
 namespace Forge.Hammer;
 
 /// <summary>
-/// Request contract for appending a rules-of-engagement revision through a longshoreman.
+/// Request contract for appending a rules-of-engagement revision, sent by Hammer to Anvil.
 /// </summary>
 /// <param name="Format">Document format, such as markdown or plain text.</param>
 /// <param name="Content">Replacement document content.</param>

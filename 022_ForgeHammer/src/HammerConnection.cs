@@ -19,7 +19,7 @@ public sealed class HammerConnection : IDisposable
     /// One client with a three-minute timeout, shared by the OpenAI and Anthropic providers and
     /// disposed with this connection.
     /// </summary>
-    private readonly HttpClient _openAiHttpClient = new()
+    private readonly HttpClient _providerHttpClient = new()
     {
         Timeout = TimeSpan.FromMinutes(3)
     };
@@ -81,8 +81,8 @@ public sealed class HammerConnection : IDisposable
     private IAIProvider CreateProvider(AnvilClient client, Guid organizationId, ICodexExecutionToolHost codexToolHost)
     {
         var keyResolver = new AnvilSecretProvider(client, organizationId);
-        var openAiProvider = new OpenAIProvider(_openAiHttpClient, keyResolver);
-        var anthropicProvider = new AnthropicProvider(_openAiHttpClient, keyResolver);
+        var openAiProvider = new OpenAIProvider(_providerHttpClient, keyResolver);
+        var anthropicProvider = new AnthropicProvider(_providerHttpClient, keyResolver);
         var codexProvider = new CodexProvider(codexToolHost);
         // Provider names match case-insensitively; "Claude" and "Anthropic" route to the same
         // provider instance.
@@ -101,7 +101,7 @@ public sealed class HammerConnection : IDisposable
     {
         // Disposes the shared HTTP client and the Anvil client, so this connection and its kernel
         // must not be used afterwards.
-        _openAiHttpClient.Dispose();
+        _providerHttpClient.Dispose();
         Client.Dispose();
     }
 }

@@ -78,10 +78,10 @@ public partial class MainWindow : Window
 
     private void OperationalRecord_OnClick(object sender, RoutedEventArgs e)
     {
-        if (sender is Button { CommandParameter: var p, DataContext: var d })
+        if (sender is Button { CommandParameter: var parameter, DataContext: var context })
         {
             // Falls back to the button's DataContext when no CommandParameter is bound.
-            _viewModel.OpenRecordDetails(p ?? d);
+            _viewModel.OpenRecordDetails(parameter ?? context);
         }
     }
 

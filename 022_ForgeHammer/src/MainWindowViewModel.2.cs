@@ -222,7 +222,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
             var info = new FileInfo(path);
             // The limit is 20 × 1024 × 1024 = 20,971,520 bytes. A rejected file is skipped and the
             // remaining selections are still processed.
-            if (info.Length == 0 || info.Length > 20L * 1024 * 1024)
+            if (info.Length == 0 || info.Length > AnvilAttachmentStoreMaximumBytes)
             {
                 StatusMessage = $"{info.Name} was not attached. Files must be between 1 byte and 20 MB.";
                 continue;
@@ -246,7 +246,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
             return;
         }
         var info = new FileInfo(path);
-        if (!info.Exists || info.Length == 0 || info.Length > 20L * 1024 * 1024)
+        if (!info.Exists || info.Length == 0 || info.Length > AnvilAttachmentStoreMaximumBytes)
         {
             TryDeleteTemporaryAttachment(path);
             StatusMessage = "The screenshot was not attached. Images must be between 1 byte and 20 MB.";

@@ -34,9 +34,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
     {
         var turn = RequireCodexToolTurn(context);
         cancellationToken.ThrowIfCancellationRequested();
-        if (turn.ExecutionCount >= 100)
+        if (turn.ExecutionCount >= CodexToolTurn.MaximumOperations)
         {
-            return $"BLOCKED / Forge stopped the GO turn after {100} Spark operations. " +
+            return $"BLOCKED / Forge stopped the GO turn after {CodexToolTurn.MaximumOperations} Spark operations. " +
                    "Synthesize the strongest supported result now.";
         }
 
@@ -129,7 +129,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
             $"Spark={request.SparkHint} | Kind={request.Kind} | Directory={request.WorkingDirectory} | " +
             $"Executable={request.Executable} | Purpose={request.Purpose}");
 
-        return result + $"\nFORGE GO USAGE: {turn.ExecutionCount}/{100} Spark operations. " +
+        return result + $"\nFORGE GO USAGE: {turn.ExecutionCount}/{CodexToolTurn.MaximumOperations} Spark operations. " +
             $"CURRENT PHASE: {phase}.";
     }
 

@@ -27,15 +27,15 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
             return "(none)";
         }
 
-        var redacted = value.Trim();
-        if (redacted.Length <= 4000)
+        var trimmed = value.Trim();
+        if (trimmed.Length <= 4000)
         {
-            return redacted;
+            return trimmed;
         }
 
         // Past the 4000-character budget the text is rebuilt line by line: empty lines are dropped
         // and every line is trimmed, so the excerpt's layout differs from the original.
-        var lines = redacted.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var lines = trimmed.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var actionable = lines
             .Where(line => System.Text.RegularExpressions.Regex.IsMatch(
                 line,
@@ -44,14 +44,14 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
         // Order is first 8 lines, then every matching line, then last 8 lines. Distinct keeps the
         // first occurrence, so a line in both the head and the matches appears once, in its head
         // position.
-        var lines0 = lines.Take(8)
+        var excerptLines = lines.Take(8)
             .Concat(actionable)
             .Concat(lines.TakeLast(8))
             .Distinct(StringComparer.Ordinal)
             .ToArray();
 
         var budgeted = new System.Text.StringBuilder();
-        foreach (var line in lines0)
+        foreach (var line in excerptLines)
         {
             // Lines are kept whole and the loop stops at the first line that would overflow, so
             // one very long early line can end the excerpt before later matches. The trailer
@@ -68,7 +68,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
         // "original characters: 12,345". The N0 format follows the current culture's group
         // separator.
         return budgeted.Append("[Forge preserved decisive error lines from truncated stderr; original characters: ")
-            .Append(redacted.Length.ToString("N0"))
+            .Append(trimmed.Length.ToString("N0"))
             .Append(']')
             .ToString();
     }
@@ -352,7 +352,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
 
         // Selection priority: the requested mission if it is still listed, then the first mission
         // in an open state, then any mission, else null when the list is empty.
-        var selected = Missions.FirstOrDefault(item => item.MissionId == selectMissionId)
+        SelectedMission = Missions.FirstOrDefault(item => item.MissionId == selectMissionId)
             ?? Missions.FirstOrDefault(item =>
                 item.State is MissionState.Assigned or
                     MissionState.Acknowledged or
@@ -360,7 +360,6 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable,
                     MissionState.WaitingOnDirector or
                     MissionState.ReviewReady)
             ?? Missions.FirstOrDefault();
-        SelectedMission = selected;
         Timeline.ReplaceWith(timeline);
         JournalEntries.ReplaceWith(journal);
         VerifiedFacts.ReplaceWith(facts);

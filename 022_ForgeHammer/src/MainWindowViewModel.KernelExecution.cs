@@ -154,7 +154,7 @@ public sealed partial class MainWindowViewModel
             var blockedDuplicateFingerprints = new HashSet<string>(StringComparer.Ordinal);
             var artifactSearchUnavailable = false;
             var executionLedger = new List<string>();
-            for (var cycle = 0; cycle < 8; cycle++)
+            for (var cycle = 0; cycle < MaximumExecutionCyclesPerGo; cycle++)
             {
                 EngineerResponse = exchange.Response.Content;
                 // At most 8 requests are taken per reasoning cycle; any beyond that are dropped,
@@ -323,7 +323,7 @@ public sealed partial class MainWindowViewModel
 
                 // Reaching the execution budget requires a final synthesis from the
                 // evidence already preserved in this turn.
-                if (cycle == 7 || executionCount >= MaximumExecutionRequestsPerGo)
+                if (cycle == MaximumExecutionCyclesPerGo - 1 || executionCount >= MaximumExecutionRequestsPerGo)
                 {
                     var budgetReason = $"The bounded execution budget closed after {executionCount} Spark operation{(executionCount == 1 ? string.Empty : "s")}. Completed evidence remains in the live-work audit; no additional operation may be started in this GO turn.";
                     active.WorkActivity.Add(new WorkspaceActivityEvent(
