@@ -14,7 +14,7 @@ namespace Forge.Desktop;
 
 public sealed partial class OrganizationAdministrationViewModel : ObservableObject
 {
-#if false // Repeats the service fields that OrganizationAdministrationViewModel.2.cs declares and assigns; left out of the build.
+#if false // Repeats the service fields that OrganizationAdministrationViewModel.Initialization.cs declares and assigns; left out of the build.
     /// <summary>
     /// The dependency fields are all mutable and set elsewhere in this partial class; nothing here
     /// assigns them, so they are null until that code runs.

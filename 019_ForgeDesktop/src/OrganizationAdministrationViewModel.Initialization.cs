@@ -323,7 +323,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
         foreach (var access in UserEngineerAccess) access.IsGranted = false;
     }
 
-#if false // A second SaveAnvilUserAsync, built on members that exist nowhere; App.2.xaml.cs holds the one that is built.
+#if false // A second SaveAnvilUserAsync, built on members that exist nowhere; OrganizationAdministrationViewModel.SaveCommands.cs holds the one that is built.
     [RelayCommand]
     private async Task SaveAnvilUserAsync()
     {

@@ -223,7 +223,7 @@ public sealed partial class OrganizationAdministrationViewModel : ObservableObje
 
     partial void OnSelectedAnvilUserChanged(AnvilUserAccount? value) =>
         _ = LoadSelectedAnvilUserAsync(value);
-#if false // Another variant of commands that OrganizationAdministrationViewModel.2.cs holds, built on names that exist nowhere; left out of the build.
+#if false // Another variant of commands that OrganizationAdministrationViewModel.Initialization.cs holds, built on names that exist nowhere; left out of the build.
 
     [RelayCommand]
     private async Task ArchiveEngineerAsync()
