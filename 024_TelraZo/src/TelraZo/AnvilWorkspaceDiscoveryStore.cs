@@ -23,25 +23,25 @@ public sealed class AnvilWorkspaceDiscoveryStore(AnvilOptions options, SqlitePla
   /// Pooling is off, so every call opens a fresh connection and re-runs the idempotent schema
   /// creation.
   /// </summary>
-  private async Task<SqliteConnection> Open(CancellationToken ct){SqliteConnection c=new($"Data Source={Path.Combine(options.DataDirectory,"telrazo.db")};Pooling=False");await c.OpenAsync(ct);SqliteCommand q=c.CreateCommand();try{q.CommandText="CREATE TABLE IF NOT EXISTS workspace_discovery_events(sequence INTEGER PRIMARY KEY AUTOINCREMENT, engineer_id TEXT NOT NULL, event_json TEXT NOT NULL, signature TEXT NOT NULL); CREATE INDEX IF NOT EXISTS ix_discovery_events ON workspace_discovery_events(engineer_id,sequence);";await q.ExecuteNonQueryAsync(ct);return c;}finally{q.Dispose();}}
+  private async Task<SqliteConnection> Open(CancellationToken ct){SqliteConnection connection=new($"Data Source={Path.Combine(options.DataDirectory,"telrazo.db")};Pooling=False");await connection.OpenAsync(ct);SqliteCommand command=connection.CreateCommand();try{command.CommandText="CREATE TABLE IF NOT EXISTS workspace_discovery_events(sequence INTEGER PRIMARY KEY AUTOINCREMENT, engineer_id TEXT NOT NULL, event_json TEXT NOT NULL, signature TEXT NOT NULL); CREATE INDEX IF NOT EXISTS ix_discovery_events ON workspace_discovery_events(engineer_id,sequence);";await command.ExecuteNonQueryAsync(ct);return connection;}finally{command.Dispose();}}
   /// <summary>
   /// The signature covers the exact serialized string that is stored, so the read side must hash
   /// the stored text, not a re-serialization.
   /// </summary>
-  internal async Task Append(WorkspaceDiscoveryEvent record,CancellationToken ct){string json=JsonSerializer.Serialize(record,Json);string signature=Convert.ToHexString(HMACSHA256.HashData(await Key(ct),Encoding.UTF8.GetBytes(json)));await using SqliteConnection connection=await Open(ct);using(SqliteCommand c=connection.CreateCommand()){c.CommandText="INSERT INTO workspace_discovery_events(engineer_id,event_json,signature) VALUES($id,$json,$signature)";
-    c.Parameters.AddWithValue("$id",record.EngineerId.ToString());c.Parameters.AddWithValue("$json",json);c.Parameters.AddWithValue("$signature",signature);await c.ExecuteNonQueryAsync(ct);
+  internal async Task Append(WorkspaceDiscoveryEvent record,CancellationToken ct){string json=JsonSerializer.Serialize(record,Json);string signature=Convert.ToHexString(HMACSHA256.HashData(await Key(ct),Encoding.UTF8.GetBytes(json)));await using SqliteConnection connection=await Open(ct);using(SqliteCommand command=connection.CreateCommand()){command.CommandText="INSERT INTO workspace_discovery_events(engineer_id,event_json,signature) VALUES($id,$json,$signature)";
+    command.Parameters.AddWithValue("$id",record.EngineerId.ToString());command.Parameters.AddWithValue("$json",json);command.Parameters.AddWithValue("$signature",signature);await command.ExecuteNonQueryAsync(ct);
     // The head digest is stored after the insert, so a failure between the two leaves the newest
     // row unanchored and reads fall back to the unsigned snapshot.
     await vault.StoreAsync(options.OrganizationId,HeadReference(record.EngineerId),Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(json))),ct);
   }}
   private string HeadReference(Guid engineerId)=>$"secret:organization/{options.OrganizationId:N}/workspace-discovery-head/{engineerId:N}";
-  public async Task<IReadOnlyList<WorkspaceDiscoveryEvent>> History(Guid engineerId,int offset,CancellationToken ct){await using SqliteConnection connection=await Open(ct);using SqliteCommand c=connection.CreateCommand();
+  public async Task<IReadOnlyList<WorkspaceDiscoveryEvent>> History(Guid engineerId,int offset,CancellationToken ct){await using SqliteConnection connection=await Open(ct);using SqliteCommand command=connection.CreateCommand();
     // LIMIT 1 returns at most one record, newest first; offset 0 is the latest and negative
     // offsets are clamped to 0.
-    c.CommandText="SELECT event_json,signature FROM workspace_discovery_events WHERE engineer_id=$id ORDER BY sequence DESC LIMIT 1 OFFSET $offset";c.Parameters.AddWithValue("$id",engineerId.ToString());c.Parameters.AddWithValue("$offset",Math.Max(0,offset));using SqliteDataReader r=await c.ExecuteReaderAsync(ct);List<WorkspaceDiscoveryEvent> records=[];
+    command.CommandText="SELECT event_json,signature FROM workspace_discovery_events WHERE engineer_id=$id ORDER BY sequence DESC LIMIT 1 OFFSET $offset";command.Parameters.AddWithValue("$id",engineerId.ToString());command.Parameters.AddWithValue("$offset",Math.Max(0,offset));using SqliteDataReader reader=await command.ExecuteReaderAsync(ct);List<WorkspaceDiscoveryEvent> records=[];
     // Rows whose signature no longer matches their JSON throw instead of being skipped, so a
     // tampered record cannot be silently passed over to an older one.
-    while(await r.ReadAsync(ct)){string json=r.GetString(0);string expected=Convert.ToHexString(HMACSHA256.HashData(await Key(ct),Encoding.UTF8.GetBytes(json)));if(!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(expected),Encoding.ASCII.GetBytes(r.GetString(1))))throw new InvalidDataException("WORKSPACE_DISCOVERY_EVIDENCE_INTEGRITY");records.Add(JsonSerializer.Deserialize<WorkspaceDiscoveryEvent>(json,Json)!);}
+    while(await reader.ReadAsync(ct)){string json=reader.GetString(0);string expected=Convert.ToHexString(HMACSHA256.HashData(await Key(ct),Encoding.UTF8.GetBytes(json)));if(!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(expected),Encoding.ASCII.GetBytes(reader.GetString(1))))throw new InvalidDataException("WORKSPACE_DISCOVERY_EVIDENCE_INTEGRITY");records.Add(JsonSerializer.Deserialize<WorkspaceDiscoveryEvent>(json,Json)!);}
     return records;
   }
   /// <summary>

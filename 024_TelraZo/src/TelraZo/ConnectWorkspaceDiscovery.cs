@@ -100,12 +100,12 @@ if(challenge.WorkspaceKind=="filesystem"){
  // just after trimming slashes.
  if(parts.Length!=11||parts[0]!=challenge.Nonce||parts[10]!=""||parts.Take(10).Any(x=>x.Any(char.IsControl))||parts[1]!=challenge.WorkspaceRoot||parts[2]!=challenge.WorkingDirectory||!Within(parts[1],parts[2])||!System.Text.RegularExpressions.Regex.IsMatch(parts[3],"^[0-9]+:[0-9]+:[0-7]+:[0-9]+:[0-9]+$")||!System.Text.RegularExpressions.Regex.IsMatch(parts[4],"^[0-9]+:[0-9]+:[0-7]+:[0-9]+:[0-9]+$")||parts[5] is not("read-search"or"read-search-write")||!System.Text.RegularExpressions.Regex.IsMatch(parts[6],"^[0-9]+$")||string.IsNullOrWhiteSpace(parts[7])||!parts[8].StartsWith("Linux ",StringComparison.Ordinal)||parts[9]!="filesystem/v1")throw new InvalidDataException("SSH_OBSERVATION_MISMATCH");
  var now=DateTimeOffset.UtcNow;var proof=new WorkspaceDiscoveryVerification(challenge.ChallengeId,Guid.Empty,challenge.Binding,Convert.ToHexString(SHA256.HashData(payload)),parts[2],"",parts[7],parts[8],userId.ToString(),now,"connect-ssh",deviceId,grant.GrantId,receipt.HostKeySha256,"filesystem",parts[1]);
- var fs=new WorkspaceDiscoverySnapshot(engineerId,Array.Empty<DiscoveredRepository>(),now,"ForgeConnectSshWorkspaceDiscovery/v1",proof,new(parts[1],parts[2],parts[3],parts[4],parts[5],parts[6]));
- var e2=await engineers.GetEngineerAsync(engineerId,ct);
+ var filesystemSnapshot=new WorkspaceDiscoverySnapshot(engineerId,Array.Empty<DiscoveredRepository>(),now,"ForgeConnectSshWorkspaceDiscovery/v1",proof,new(parts[1],parts[2],parts[3],parts[4],parts[5],parts[6]));
+ var refreshed=await engineers.GetEngineerAsync(engineerId,ct);
  // Authority is checked again after parsing, since the engineer record or device grant may have
  // changed while the probe output was being validated.
- if(e2 is null||!await authorized(ct)||!await trust.IsCurrent(e2,proof,ct))throw new InvalidOperationException("WORKSPACE_AUTHORITY_CHANGED");
- await store.SaveAsync(fs,ct);await store.Append(new WorkspaceDiscoveryEvent(challenge.ChallengeId,engineerId,"verified",userId.ToString(),challenge.Binding,now,fs,Array.Empty<WorkspaceProbe>(),null,evidence),ct);
+ if(refreshed is null||!await authorized(ct)||!await trust.IsCurrent(refreshed,proof,ct))throw new InvalidOperationException("WORKSPACE_AUTHORITY_CHANGED");
+ await store.SaveAsync(filesystemSnapshot,ct);await store.Append(new WorkspaceDiscoveryEvent(challenge.ChallengeId,engineerId,"verified",userId.ToString(),challenge.Binding,now,filesystemSnapshot,Array.Empty<WorkspaceProbe>(),null,evidence),ct);
  var saved=await store.GetCurrentAsync(engineerId,ct);
  // The snapshot is read back so the caller receives what the store holds; a missing verification
  // is reported as an authority change.
@@ -114,12 +114,12 @@ if(challenge.WorkspaceKind=="filesystem"){
 // Git output is nine NUL-separated fields with an empty last field, and the first field must echo
 // the challenge nonce.
 if(parts.Length!=9||parts[0]!=challenge.Nonce||parts[8]!=""||parts.Take(8).Any(x=>x.Any(char.IsControl)))throw new InvalidDataException("SSH_PROBE_INCOMPLETE");
-var top=parts[1];var head=parts[2];var objectId=parts[3];var obj=parts[4];var git=parts[5];
+var repositoryRoot=parts[1];var workingDirectory=parts[2];var branch=parts[3];var commit=parts[4];var gitVersion=parts[5];
 // Paths here are compared with trailing slashes removed, so "/repo/" matches "/repo"; the object
 // id must be 40 or 64 hex characters.
-if(top.TrimEnd('/')!=challenge.RepositoryRoot.TrimEnd('/')||head.TrimEnd('/')!=challenge.WorkingDirectory.TrimEnd('/')||string.IsNullOrWhiteSpace(objectId)||obj.Length is not(40 or 64)||!obj.All(Uri.IsHexDigit)||!git.StartsWith("git version ",StringComparison.Ordinal)||string.IsNullOrWhiteSpace(parts[6])||!parts[7].StartsWith("Linux ",StringComparison.Ordinal))throw new InvalidDataException("SSH_OBSERVATION_MISMATCH");
-var observedAt=DateTimeOffset.UtcNow;var proof2=new WorkspaceDiscoveryVerification(challenge.ChallengeId,Guid.Empty,challenge.Binding,Convert.ToHexString(SHA256.HashData(payload)),head,top,parts[6],parts[7],userId.ToString(),observedAt,"connect-ssh",deviceId,grant.GrantId,receipt.HostKeySha256,null,null);
-var snapshot=new WorkspaceDiscoverySnapshot(engineerId,[new DiscoveredRepository(top,objectId,[obj],0,[git],[],[],[],[],[],[])],observedAt,"ForgeConnectSshWorkspaceDiscovery/v1",proof2,null);
+if(repositoryRoot.TrimEnd('/')!=challenge.RepositoryRoot.TrimEnd('/')||workingDirectory.TrimEnd('/')!=challenge.WorkingDirectory.TrimEnd('/')||string.IsNullOrWhiteSpace(branch)||commit.Length is not(40 or 64)||!commit.All(Uri.IsHexDigit)||!gitVersion.StartsWith("git version ",StringComparison.Ordinal)||string.IsNullOrWhiteSpace(parts[6])||!parts[7].StartsWith("Linux ",StringComparison.Ordinal))throw new InvalidDataException("SSH_OBSERVATION_MISMATCH");
+var observedAt=DateTimeOffset.UtcNow;var proof2=new WorkspaceDiscoveryVerification(challenge.ChallengeId,Guid.Empty,challenge.Binding,Convert.ToHexString(SHA256.HashData(payload)),workingDirectory,repositoryRoot,parts[6],parts[7],userId.ToString(),observedAt,"connect-ssh",deviceId,grant.GrantId,receipt.HostKeySha256,null,null);
+var snapshot=new WorkspaceDiscoverySnapshot(engineerId,[new DiscoveredRepository(repositoryRoot,branch,[commit],0,[gitVersion],[],[],[],[],[],[])],observedAt,"ForgeConnectSshWorkspaceDiscovery/v1",proof2,null);
 var latest=await engineers.GetEngineerAsync(engineerId,ct);if(latest is null||!await authorized(ct)||!await trust.IsCurrent(latest,proof2,ct))throw new InvalidOperationException("WORKSPACE_AUTHORITY_CHANGED");
 await store.SaveAsync(snapshot,ct);await store.Append(new WorkspaceDiscoveryEvent(challenge.ChallengeId,engineerId,"verified",userId.ToString(),challenge.Binding,observedAt,snapshot,Array.Empty<WorkspaceProbe>(),null,evidence),ct);var stored=await store.GetCurrentAsync(engineerId,ct);return stored?.Verification is null?throw new InvalidOperationException("WORKSPACE_AUTHORITY_CHANGED"):stored;
         }
