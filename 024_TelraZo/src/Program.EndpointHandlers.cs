@@ -80,14 +80,13 @@ public partial class Program
             {
                 // A missing NameIdentifier claim passes null through; this handler does not turn
                 // it into a 403.
-                var snapshot = await discovery.Verify(access.engineerId, access.user.FindFirstValue(ClaimTypes.NameIdentifier), access.StillAuthorized, ct);
-                return Results.Ok(snapshot);
+                return Results.Ok(await discovery.Verify(access.engineerId, access.user.FindFirstValue(ClaimTypes.NameIdentifier), access.StillAuthorized, ct));
             }
             catch (OperationCanceledException)
             {
                 // Cancellation, including the request being aborted, maps to 504 rather than
                 // rethrowing, so the client sees a timeout.
-                return Results.StatusCode(504);
+                return Results.StatusCode(StatusCodes.Status504GatewayTimeout);
             }
             catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException or IOException)
             {
@@ -145,8 +144,7 @@ public partial class Program
             try
             {
                 // A missing role claim is passed as an empty string, not null.
-                var grant = await trust.Approve(engineer, device, userId, user.FindFirstValue(ClaimTypes.Role) ?? "", approval, ct);
-                return Results.Ok(grant);
+                return Results.Ok(await trust.Approve(engineer, device, userId, user.FindFirstValue(ClaimTypes.Role) ?? "", approval, ct));
             }
             catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or FormatException or CryptographicException)
             {
@@ -176,8 +174,7 @@ public partial class Program
                 return Results.Forbid();
             try
             {
-                var challenge = await discovery.Begin(access.engineerId, access.device, access.userId, access.StillAuthorized, ct);
-                return Results.Ok(challenge);
+                return Results.Ok(await discovery.Begin(access.engineerId, access.device, access.userId, access.StillAuthorized, ct));
             }
             catch (InvalidOperationException ex)
             {
@@ -199,8 +196,7 @@ public partial class Program
                 // The receipt is checked against the challenge issued by Begin to this same device
                 // and user. StillAuthorized lets the check re-run authorization before accepting
                 // it.
-                var snapshot = await discovery.Complete(access.engineerId, access.device, access.userId, receipt, access.StillAuthorized, ct);
-                return Results.Ok(snapshot);
+                return Results.Ok(await discovery.Complete(access.engineerId, access.device, access.userId, receipt, access.StillAuthorized, ct));
             }
             catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or FormatException or CryptographicException or JsonException)
             {
@@ -278,8 +274,7 @@ public partial class Program
             {
                 // The order defaults to newest and the limit to 20. Ceiling and after are passed
                 // through unchanged as the cursor.
-                var page = await store.GetEvidencePageAsync(options.OrganizationId, engineerId, collection, order ?? "newest", ceiling, after, limit ?? 20, ct);
-                return Results.Ok(page);
+                return Results.Ok(await store.GetEvidencePageAsync(options.OrganizationId, engineerId, collection, order ?? "newest", ceiling, after, limit ?? 20, ct));
             }
             catch (ArgumentException)
             {

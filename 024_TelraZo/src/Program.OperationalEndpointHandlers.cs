@@ -272,7 +272,7 @@ public partial class Program
             // The credential is 32 bytes from a cryptographic random source, Base64Url-encoded.
             // Each enrollment yields a new value. This plain value goes back to the caller in the
             // response, while the registry receives it only after passing through HashValue.
-            string credentialHash = Microsoft.IdentityModel.Tokens.Base64UrlEncoder.Encode(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+            string credential = Microsoft.IdentityModel.Tokens.Base64UrlEncoder.Encode(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
             Forge.NodeRegistry.Abstractions.SparkRegistration? existing = await registry.GetSparkAsync(sparkId, ct);
             // A revoked registration blocks re-enrollment even with a valid invitation. A missing
             // registration, or one in any other state, falls through and is overwritten as
@@ -313,8 +313,8 @@ public partial class Program
             // The response carries the values ActivateAsync returned, not the locally built
             // registration. Any id, organization or state the registry changes is what the caller
             // sees.
-            Forge.NodeRegistry.Abstractions.SparkRegistration stored = await registry.ActivateAsync(registration, Program.HashValue(credentialHash), ct);
-            return Microsoft.AspNetCore.Http.Results.Ok(new TelraZo.EnrollSparkResponse(stored.SparkId, stored.OrganizationId, credentialHash, stored.State));
+            Forge.NodeRegistry.Abstractions.SparkRegistration stored = await registry.ActivateAsync(registration, Program.HashValue(credential), ct);
+            return Microsoft.AspNetCore.Http.Results.Ok(new TelraZo.EnrollSparkResponse(stored.SparkId, stored.OrganizationId, credential, stored.State));
         }
     }
 }

@@ -222,8 +222,7 @@ public partial class Program
                 Guid.TryParse(context.Request.RouteValues["engineerId"]?.ToString(), out var engineerId))
             {
                 var accessStore = context.RequestServices.GetRequiredService<AnvilUserAccessStore>();
-                var allowed = await accessStore.CanAccessEngineerAsync(directorId, engineerId, context.RequestAborted);
-                if (!allowed)
+                if (!await accessStore.CanAccessEngineerAsync(directorId, engineerId, context.RequestAborted))
                 {
                     // A denied request ends here, and the endpoint never runs.
                     context.Response.StatusCode = StatusCodes.Status403Forbidden;
@@ -551,8 +550,7 @@ public partial class Program
                 return Results.Forbid();
             try
             {
-                var saved = await attachments.SaveAsync(options.OrganizationId, request, directorIdentity.DisplayName, ct);
-                return Results.Ok(saved);
+                return Results.Ok(await attachments.SaveAsync(options.OrganizationId, request, directorIdentity.DisplayName, ct));
             }
             catch (FormatException) { return Results.BadRequest(new { message = "The attachment content is not valid Base64 data." }); }
             catch (InvalidDataException exception) { return Results.BadRequest(new { message = exception.Message }); }
@@ -570,7 +568,7 @@ public partial class Program
         {
             var engineers = (await registry.GetEngineersAsync(options.OrganizationId, ct))
                 .Where(e => includeArchived == true || e.OperationalState != EngineerOperationalState.Archived).ToArray();
-            (Guid directorId, string? role) = VerifiedDirector(principal);
+            (Guid directorId, _) = VerifiedDirector(principal);
             if (directorId == options.DirectorId) return Results.Ok(engineers);
             var grants = await users.GetEngineerGrantsAsync(directorId, ct);
             return Results.Ok(engineers.Where(engineer => grants.Contains(engineer.EngineerId)));
@@ -585,7 +583,7 @@ public partial class Program
             return Results.Ok(await modules.GetModuleAsync(moduleId, ct));
         });
         api.MapGet("/modules/{moduleId:guid}/knowledge", async (Guid moduleId, IModuleStore modules, CancellationToken ct) =>
-            await modules.GetModuleAsync(moduleId, ct) is { OrganizationId: var module } && module == options.OrganizationId
+            await modules.GetModuleAsync(moduleId, ct) is { OrganizationId: var moduleOrganization } && moduleOrganization == options.OrganizationId
                 ? Results.Ok(await modules.GetModuleKnowledgeAsync(moduleId, ct)) : Results.NotFound());
         api.MapPost("/modules/{moduleId:guid}/knowledge", async (Guid moduleId, CreateModuleKnowledgeRequest request, IModuleStore modules, CancellationToken ct) =>
         {
@@ -632,8 +630,8 @@ public partial class Program
             await modules.GetReleaseCandidateAsync(releaseCandidateId, ct) is { } release && release.OrganizationId == options.OrganizationId ? Results.Ok(release) : Results.NotFound());
         api.MapPost("/module-releases", async (CreateReleaseCandidateRequest request, IModuleStore modules, IMissionStore missions, CancellationToken ct) =>
         {
-            if (await modules.GetModuleAsync(request.ModuleId, ct) is not { OrganizationId: var module } || module != options.OrganizationId) return Results.BadRequest(new { message = "Release module does not belong to this Anvil." });
-            if (await missions.GetMissionAsync(request.MissionId, ct) is not { OrganizationId: var mission } || mission != options.OrganizationId) return Results.BadRequest(new { message = "Release mission does not belong to this Anvil." });
+            if (await modules.GetModuleAsync(request.ModuleId, ct) is not { OrganizationId: var moduleOrganization } || moduleOrganization != options.OrganizationId) return Results.BadRequest(new { message = "Release module does not belong to this Anvil." });
+            if (await missions.GetMissionAsync(request.MissionId, ct) is not { OrganizationId: var missionOrganization } || missionOrganization != options.OrganizationId) return Results.BadRequest(new { message = "Release mission does not belong to this Anvil." });
             DateTimeOffset now = DateTimeOffset.UtcNow;
             ModuleReleaseCandidate release = new(Guid.NewGuid(), options.OrganizationId, request.ModuleId, request.MissionId, request.ImplementingEngineerId, ModuleReleaseStatus.InReview, request.PlatformVersion.Trim(), request.Commits ?? Array.Empty<string>(), request.ChangedFiles ?? Array.Empty<string>(), request.ValidationEvidence ?? Array.Empty<string>(), request.AffectedPlatformContracts ?? Array.Empty<string>(), request.RollbackPlan.Trim(), request.ArtifactHashes ?? Array.Empty<string>(), now, now);
             await modules.UpsertReleaseCandidateAsync(release, ct);
@@ -657,8 +655,7 @@ public partial class Program
         {
             try
             {
-                var material = await vault.ResolveAsync(options.OrganizationId, request.SecretReference, ct);
-                return Results.Ok(new SecretResolutionResponse(material));
+                return Results.Ok(new SecretResolutionResponse(await vault.ResolveAsync(options.OrganizationId, request.SecretReference, ct)));
             }
             catch (FileNotFoundException)
             {
@@ -854,8 +851,7 @@ public partial class Program
             // records behind.
             if (!validation.IsValid) return Results.BadRequest(new { message = "Onboarding validation failed.", validation.Issues });
 
-            var packages = Path.Combine(options.DataDirectory, "packages");
-            var result = await onboarding.OnboardAsync(request, packages, ct);
+            var result = await onboarding.OnboardAsync(request, Path.Combine(options.DataDirectory, "packages"), ct);
             return Results.Created($"/api/v1/engineers/{result.Engineer.EngineerId:D}", result);
         }).WithName("OnboardAnvilEngineer");
         api.MapGet("/engineers/{engineerId:guid}/availability", async (Guid engineerId, IEngineerRegistry engineers, IEngineerCheckoutStore checkouts, CancellationToken ct) =>
@@ -1268,14 +1264,14 @@ public partial class Program
             return Results.Ok(new CompleteEngineeringSessionResponse(completed, record));
         }
 
-        static Guid? User(System.Security.Claims.ClaimsPrincipal user) {
-            var value = System.Security.Claims.PrincipalExtensions.FindFirstValue(user, "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier");
+        static Guid? UserId(System.Security.Claims.ClaimsPrincipal user) {
+            var value = System.Security.Claims.PrincipalExtensions.FindFirstValue(user, ClaimTypes.NameIdentifier);
             return Guid.TryParse(value, out var id) ? id : null;
         }
 
         static (Guid ActorId, string Role) CurrentActor(System.Security.Claims.ClaimsPrincipal user) =>
             (
-                User(user) ?? Guid.Empty,
+                UserId(user) ?? Guid.Empty,
                 System.Security.Claims.PrincipalExtensions.FindFirstValue(
                     user,
                     System.Security.Claims.ClaimTypes.Role) ?? "");

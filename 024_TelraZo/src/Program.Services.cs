@@ -109,8 +109,7 @@ public partial class Program
 
     internal static (Guid Id, string DisplayName) VerifiedDirector(ClaimsPrincipal user)
     {
-        var rawIdentifier = user.FindFirstValue(ClaimTypes.NameIdentifier);
-        if (!Guid.TryParse(rawIdentifier, out var directorId))
+        if (!Guid.TryParse(user.FindFirstValue(ClaimTypes.NameIdentifier), out var directorId))
         {
             // A missing or non-Guid identifier rejects the caller.
             throw new UnauthorizedAccessException("Engineering Director identity is missing.");
