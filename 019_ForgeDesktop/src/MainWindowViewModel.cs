@@ -411,11 +411,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         await _administrationDialogService.ShowAsync();
         await RefreshOrganizationsAsync(SelectedOrganization?.Id);
-        // The previous selection is captured by id before the reload and matched by id in the
-        // reloaded list. Nothing is repopulated when no organization is left.
+        // The previous selection is passed by id and matched in the reloaded list. Nothing is
+        // repopulated when no organization is left.
         if (SelectedOrganization is not null)
         {
-            SelectedOrganization = Organizations.FirstOrDefault(item => item.Id == SelectedOrganization.Id) ?? Organizations.FirstOrDefault();
             var statuses = await _nodeProvider.GetEngineerStatusesAsync();
             await PopulateEngineersAsync(SelectedOrganization!, statuses);
             await UpdateProviderStatusAsync();
