@@ -54,12 +54,13 @@ public sealed class EngineerMigrationService : IEngineerMigrationService
 
             // Every standard question gets an answer, so the request always has one entry per
             // question in InstitutionalKnowledgeQuestions.All; a question missing from the
-            // interview gets a placeholder naming the engineer instead of being dropped.
+            // interview gets a placeholder naming the engineer instead of being dropped, left Pending
+            // until it is verified.
             KnowledgeAnswer[] answers = InstitutionalKnowledgeQuestions.All.Select((question) =>
             {
                 // Lookup uses the question id as the key, so interview answer keys must match it
                 // exactly under the dictionary's comparer.
-                return new KnowledgeAnswer(question.Id, question.Category, question.Title, seed.InterviewAnswers.TryGetValue(question.Id, out var providedAnswer) ? providedAnswer : "Not yet provided; requires verification with " + seed.Engineer.DisplayName + " before this can become authoritative project history.", 1, KnowledgeDisposition.Verified, null, false);
+                return new KnowledgeAnswer(question.Id, question.Category, question.Title, seed.InterviewAnswers.TryGetValue(question.Id, out var providedAnswer) ? providedAnswer : "Not yet provided; requires verification with " + seed.Engineer.DisplayName + " before this can become authoritative project history.", 1, providedAnswer is null ? KnowledgeDisposition.Pending : KnowledgeDisposition.Verified, null, false);
             }).ToArray();
             requests.Add(new EngineerOnboardingRequest(seed.Organization,
                 seed.Engineer,

@@ -68,7 +68,11 @@ public sealed class OnboardingTests : IDisposable
         File.Delete(invalid);
         var result = Assert.Single(await migration.EnsureMigratedAsync(seeds, Path.Combine(_directory, "packages")));
         Assert.Equal("None known.", result.Interview.Answers.Single(answer => answer.QuestionId == "work.blockers").Answer);
-        Assert.StartsWith("Not yet provided", result.Interview.Answers.Single(answer => answer.QuestionId == "survival").Answer);
+        var placeholder = result.Interview.Answers.Single(answer => answer.QuestionId == "survival");
+        Assert.StartsWith("Not yet provided", placeholder.Answer);
+        // The placeholder awaits verification; only the answers the interview gave are verified.
+        Assert.Equal(KnowledgeDisposition.Pending, placeholder.Disposition);
+        Assert.Equal(KnowledgeDisposition.Verified, result.Interview.Answers.Single(answer => answer.QuestionId == "work.blockers").Disposition);
         Assert.Empty(await migration.EnsureMigratedAsync(Path.Combine(_directory, "missing"), _directory));
         var engineer = Assert.Single(await registry.GetEngineersAsync(request.Organization.Id));
         Assert.Equal(("Elle", "elle-node", 2), (engineer.DisplayName, engineer.NodeAssignment.NodeName, engineer.Version));
