@@ -791,8 +791,9 @@ public sealed partial class EngineerOnboardingViewModel : ObservableObject
     {
         // The selection is restored by id after the reload, because the list holds new instances.
         var selectedId = SelectedExistingEngineer?.EngineerId;
+        var engineers = await engineerRegistry.GetEngineersAsync(organizationId);
         ExistingEngineers.Clear();
-        foreach (var engineer in await engineerRegistry.GetEngineersAsync(organizationId))
+        foreach (var engineer in engineers)
         {
             ExistingEngineers.Add(engineer);
         }
