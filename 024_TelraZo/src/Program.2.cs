@@ -790,7 +790,7 @@ api.MapPost("/modules/{moduleId:guid}/migrate-engineer/{engineerId:guid}", async
             ["migration"] = ["Module and target engineer must exist with the same boundary and domain, and the target must be active."]
         }));
     }
-    if (await engineers.GetActiveAssignmentsAsync(cancellationToken) is { Count: >= AnvilStandardsPolicy.MaximumConcurrentAssignmentsPerEngineer })
+    if ((await engineers.GetActiveAssignmentsAsync(cancellationToken)).Count(assignment => assignment.EngineerId == engineerId) >= AnvilStandardsPolicy.MaximumConcurrentAssignmentsPerEngineer)
     {
         return Results.Conflict();
     }
@@ -1039,6 +1039,7 @@ api.MapPost("/engineers/{engineerId:guid}/checkout/{checkoutId:guid}/renew", asy
     ClaimsPrincipal principal,
     IEngineerRegistry registry,
     IEngineerCheckoutStore checkouts,
+    AnvilUserAccessStore users,
     CancellationToken cancellationToken) =>
 {
     // Renewal requires the original holder's Connection identity. Assignment context is retained.
@@ -1061,10 +1062,12 @@ api.MapPost("/engineers/{engineerId:guid}/checkout/{checkoutId:guid}/renew", asy
     {
         return Results.Conflict(new EngineerCheckoutResponse(null, EngineerCheckoutAcquisitionStatus.Conflict, false, null));
     }
+    if (await users.GetAsync(principal, cancellationToken) is not { } access || access.UserId != existingCheckout.HolderUserId)
+    {
+        return Results.Forbid();
+    }
     var holderUsername = principal.FindFirstValue("username") ?? string.Empty;
-    var holderUserId = Guid.TryParse(principal.FindFirstValue(ClaimTypes.NameIdentifier), out var parsedHolderUserId)
-        ? parsedHolderUserId
-        : Guid.Empty;
+    var holderUserId = access.UserId;
     var activeCheckouts = await checkouts.ListActiveAsync(engineerId, cancellationToken);
     var blockingCheckout = activeCheckouts.FirstOrDefault(held => held.BlocksAssignment);
     var previousCheckout = blockingCheckout ?? activeCheckouts.FirstOrDefault(
@@ -1127,6 +1130,7 @@ api.MapPost("/engineers/{engineerId:guid}/checkout/{checkoutId:guid}/check-in", 
     ClaimsPrincipal principal,
     IEngineerRegistry registry,
     IEngineerCheckoutStore checkouts,
+    AnvilUserAccessStore users,
     CancellationToken cancellationToken) =>
 {
     if (request.ConnectionMethod != ConnectionMethodSolo)
@@ -1139,6 +1143,10 @@ api.MapPost("/engineers/{engineerId:guid}/checkout/{checkoutId:guid}/check-in", 
     if (await checkouts.GetAsync(checkoutId, cancellationToken) is not { } checkout || checkout.EngineerId != engineerId)
     {
         return Results.NotFound();
+    }
+    if (await users.GetAsync(principal, cancellationToken) is not { } access || access.UserId != checkout.HolderUserId)
+    {
+        return Results.Forbid();
     }
     if (!await checkouts.CheckInAsync(checkoutId, Instant.FromDateTimeUtc(DateTime.UtcNow), cancellationToken))
     {

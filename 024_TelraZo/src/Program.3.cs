@@ -144,7 +144,7 @@ builder.Services.AddRateLimiter(rateLimiting => rateLimiting.AddPolicy("authenti
         new FixedWindowRateLimiterOptions { PermitLimit = 5, Window = TimeSpan.FromMinutes(1), QueueLimit = 0, AutoReplenishment = true })));
 
 var app = builder.Build();
-var registry = builder.Services.BuildServiceProvider().GetRequiredService<SqlitePlatformRegistry>();
+var registry = app.Services.GetRequiredService<SqlitePlatformRegistry>();
 app.UseMiddleware<AnvilExceptionMiddleware>();
 app.UseMiddleware<ForgeLanguageDocumentValidationMiddleware>();
 app.UseAuthentication();
@@ -176,7 +176,7 @@ foreach (var constituent in builder.Configuration.GetSection("Forge:Constituents
         if (string.IsNullOrWhiteSpace(repository)) continue;
         var branch = system["Branch"] ?? "main";
         await registry.UpdateSystemGitSettingsAsync(constituent.Key, system.Key, repository, branch,
-            repository.Equals(project?.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase));
+            repository.Replace('\\', '/').Equals(project?.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase));
     }
 
 var operationsForgePolicy = app.Services.GetRequiredService<OperationsForgePolicyGate>();
@@ -191,7 +191,7 @@ Func<EngineerMission, string> acceptancePackageTitle = mission =>
 Func<EngineerMission, string> releasePackageTitle = mission =>
     mission.Title;
 Func<EngineerMission, bool> blocksModuleMutation = mission =>
-    mission.State is MissionState.Requested or MissionState.Configuration;
+    mission?.State is MissionState.Requested or MissionState.Configuration;
 Func<EngineerMission, string> reviewReferenceCheckout = mission =>
     mission.Title;
 Func<EngineerMission, string> reviewReferceBaseDirectory = mission =>
@@ -221,7 +221,8 @@ foreach (var constituent in registry.Constituents)
         {
             var installedReviewReference = OperationsReviewReferenceResolver.CanUseCheckout(
                 reviewReferenceCheckout, constituent.Name, system.Name, registry.PathsFor(system));
-            if (!blocksModuleMutation(registry.GetOperationsStore(constituent.ConstituentKey,
+            if (registry.GetOperationsStore(constituent.ConstituentKey, system.SystemKey).Active is not null &&
+                    !blocksModuleMutation(registry.GetOperationsStore(constituent.ConstituentKey,
                         system.SystemKey).Active) && !installedReviewReference)
                 AnvilReferenceCheckoutService.EnsureAcceptanceCheckout(
                     registry.GetOperationsStore(constituent.ConstituentKey, system.SystemKey)
@@ -372,8 +373,8 @@ foreach (var constituent in registry.Constituents)
                 var pendingText = await File.ReadAllTextAsync(pendingPath);
                 var storedText = await store.GetEngineeringDocketDocumentAsync(docket.Id);
                 string? existingStorePath = null;
-                if (storedText is null && await store.RestoreDatabaseForArtifactPathwayWithoutLineageAsync(
-                    pathway!.LineageId, pathway.Path, pathway.BaseDirectory) is { } restoredPath)
+                if (storedText is null && pathway is not null && await store.RestoreDatabaseForArtifactPathwayWithoutLineageAsync(
+                    pathway.LineageId, pathway.Path, pathway.BaseDirectory) is { } restoredPath)
                 {
                     await store.RebuildForArtifactPathwayLineageAsync(pathway.LineageId, restoredPath,
                         pathway.BaseDirectory);
@@ -381,7 +382,7 @@ foreach (var constituent in registry.Constituents)
                 }
                 else
                 {
-                    existingStorePath = registry.DatabaseFilePath(pathway!.BaseDirectory);
+                    existingStorePath = pathway is null ? null : registry.DatabaseFilePath(pathway.BaseDirectory);
                 }
                 if (storedText is null)
                 {

@@ -84,6 +84,7 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJw
     };
 });
 builder.Services.AddSingleton(_ => new EngineerRepositoryRouter(paths.Root));
+builder.Services.AddSingleton<OperatorBindingEditor>();
 builder.Services.AddSingleton(sp => new ProductAttestationStore(Path.Combine(paths.Root, "product-attestations.json"),
     sp.GetRequiredService<ILoggerFactory>().CreateLogger<ProductAttestationStore>()));
 builder.Services.AddSingleton(sp => new ProductUpdateService(
@@ -176,9 +177,9 @@ app.MapGet("/products/{engineerId:guid}/conversation", async (Guid engineerId, C
         .Select(legacy => new EngineeringChatMessageRecord(options.OrganizationId, engineerId, legacy.MessageId,
             legacy.Role == EngineeringChatRole.Director ? EngineeringChatRole.Director : EngineeringChatRole.Engineer,
             legacy.Text, legacy.Timestamp, legacy.KnowledgeUsed)));
-    // Messages are sorted by creation time and the first 100 are returned, which are the oldest
+    // Messages are sorted by creation time and the last 100 are returned, which are the newest
     // ones.
-    return Results.Ok(actual.OrderBy(message => message.CreatedAt).Take(100));
+    return Results.Ok(actual.OrderBy(message => message.CreatedAt).TakeLast(100));
 }).RequireAuthorization();
 app.MapPost("/products/{engineerId:guid}/conversation", async (Guid engineerId, ConversationRequest request, ClaimsPrincipal principal, AnvilUserAccessStore users, SparkExecutionBroker broker, IEngineerRegistry engineers, IEngineeringChatMessageStore messages, CancellationToken ct) =>
 {

@@ -265,11 +265,12 @@ static async Task<IResult> submitReport(DailyEngineeringReport report, IPlatform
     var engineer = await Authorize(store, options, report.EngineerId, ct);
     return engineer is null ? Results.Forbid() : Results.Ok(await TelraZo.AnvilOperationsHandlers.SubmitDailyReportAsync(store, report, options, engineer, ct));
 }
-static async Task<IResult> getReports(IPlatformOperationsStore store, TelraZo.AnvilOptions options, CancellationToken ct, Guid? engineerId = null, DateTimeOffset? start = null, DateTimeOffset? end = null, int page = 1, int size = 100) {
+static async Task<IResult> getReports(System.Security.Claims.ClaimsPrincipal user, IPlatformOperationsStore store, TelraZo.AnvilOptions options, CancellationToken ct, Guid? engineerId = null, DateTimeOffset? start = null, DateTimeOffset? end = null, int page = 1, int size = 100) {
     if (engineerId is { } callerEngineerId) {
         var engineer = await Authorize(store, options, callerEngineerId, ct);
         return engineer is null ? Results.Forbid() : Results.Ok(await TelraZo.AnvilOperationsHandlers.EngineerReportsAsync(store, engineer, start, end, page, size, ct));
     }
+    if (CurrentActor(user).ActorId != options.DirectorId) return Results.Forbid();
     return Results.Ok(await TelraZo.AnvilOperationsHandlers.DirectorReportsAsync(store, page, size, start, end, ct));
 }
 static async Task<Forge.EngineerRegistry.Abstractions.EngineerProfile?> Authorize(IPlatformOperationsStore store, TelraZo.AnvilOptions options, Guid engineerId, CancellationToken ct) => await TelraZo.AnvilOperationsHandlers.AuthorizedEngineerAsync(store, options, engineerId, ct);
